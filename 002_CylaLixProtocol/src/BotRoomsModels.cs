@@ -161,3 +161,15 @@ public sealed class ChunkResetClaimConflict
     [JsonProperty("platformId")]
     public string PlatformId { get; set; } = "";
 }
+
+/// <summary>
+/// One region file by its region coordinates; Rx=-1, Rz=2 names "r.-1.2.7rg".
+/// </summary>
+public sealed class RegionRef
+{
+    [JsonProperty("rx")]
+    public int Rx { get; set; }
+
+    [JsonProperty("rz")]
+    public int Rz { get; set; }
+}
