@@ -330,6 +330,96 @@ namespace CylaLix.Agent
             ["agent.time_night"] =
                 "night",
 
+            ["agent.settp_usage"] =
+                "Usage: /settp <name> — saves your current position as a teleport slot.",
+
+            ["agent.settp_no_position"] =
+                "Couldn't read your position — try again.",
+
+            ["agent.settp_slots_full"] =
+                "All {slots} teleport slots are used. Delete one with /deletetp <name> first.",
+
+            ["agent.settp_exists"] =
+                "You already have a slot named '{name}' at [00CCFF]{x} {y} {z}[-].",
+
+            ["agent.settp_overwrite_hint"] =
+                "Type [00e5ff]/settp {name} confirm[-] to overwrite it with your current position.",
+
+            ["agent.settp_pick_other"] =
+                "Or pick another name ({used}/{slots} slots used).",
+
+            ["agent.settp_saved"] =
+                "Teleport slot '{name}' saved.  [00CCFF]{x} {y} {z}[-]",
+
+            ["agent.settp_overwritten"] =
+                "Teleport slot '{name}' moved here.  [00CCFF]{x} {y} {z}[-]",
+
+            ["agent.tplist_empty"] =
+                "No teleport slots saved yet — you have {slots}. Use /settp <name>.",
+
+            ["agent.tplist_header"] =
+                "[00CCFF]Teleport slots ({count}/{slots})[-]",
+
+            ["agent.tplist_row"] =
+                "{name}  [00CCFF]{x} {y} {z}[-]",
+
+            ["agent.tplist_hint"] =
+                "Use [00e5ff]/tp <name>[-] to go there, [00e5ff]/deletetp <name>[-] to remove one.",
+
+            ["agent.deletetp_usage"] =
+                "Usage: /deletetp <name>",
+
+            ["agent.deletetp_deleted"] =
+                "Teleport slot '{name}' deleted.",
+
+            ["agent.deletetp_not_found"] =
+                "No teleport slot named '{name}'.",
+
+            ["agent.tp_usage"] =
+                "Usage: /tp <name> — see your slots with /tplist.",
+
+            ["agent.tp_not_found"] =
+                "No teleport slot named '{name}'. See your slots with /tplist.",
+
+            ["agent.tp_teleporting"] =
+                "Teleporting to '{name}' in {delay} seconds…",
+
+            ["agent.adventure_warning"] =
+                "[ff8800]/adventure drops you at a random spot in the wild. There is no way back except on foot.[-]",
+
+            ["agent.adventure_confirm_hint"] =
+                "Type [00e5ff]/adventure confirm[-] to go.",
+
+            ["agent.adventure_launching"] =
+                "Off on an adventure in {delay} seconds…",
+
+            ["agent.adventure_landed"] =
+                "You landed at [00CCFF]{x} {z}[-]. Good luck out there.",
+
+            ["agent.heal_no_access"] =
+                "Your role doesn't include /heal.",
+
+            ["agent.heal_cooldown"] =
+                "/heal is cooling down. Try again in [4fc3f7]{wait}[-] seconds.",
+
+            ["agent.heal_done"] =
+                "[00ff88]{label}: healed {amount}.[-] Next /heal in {cooldown} seconds.",
+
+            ["agent.repair_no_access"] =
+                "Your role doesn't include /repair.",
+
+            ["agent.repair_cooldown"] =
+                "/repair is cooling down. Try again in [4fc3f7]{wait}[-] seconds.",
+
+            ["agent.repair_done"] =
+                "[00ff88]{label}: repaired {percent}% of your held item.[-] Next /repair in {cooldown} seconds.",
+
+            ["agent.repair_need_item"] =
+                "Hold a damaged item that can be repaired, then try again.",
+
+            ["agent.claim_protected"] =
+                "[FFAA66]This land is protected. You cannot change blocks here.[-]",
+
         };
 
         // --------------------------------------------------------------------------

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,9 +12,9 @@ namespace CylaLix.Agent
 {
     public sealed partial class AgentMod : IModApi
     {
-        public void InitMod(Mod modInstance)
+        private static void RegisterWorldToolHandlers(CommandRouter router)
         {
-            modInstance.RegisterHandler("region_list_snapshots", (payload) =>
+            router.Register("region_list_snapshots", (payload) =>
             {
                 var response = new RegionListSnapshotsResponse();
                 try
@@ -88,7 +89,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("prefab_list", (payload) =>
+            router.Register("prefab_list", (payload) =>
             {
                 var req = payload?.ToObject<PrefabListRequest>() ?? new PrefabListRequest();
                 var resp = new PrefabListResponse();
@@ -100,20 +101,20 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("poi_reset_preview", (payload) =>
+            router.Register("poi_reset_preview", (payload) =>
             {
                 var req = payload?.ToObject<PoiResetRequest>() ?? new PoiResetRequest();
                 return Task.FromResult(JToken.FromObject(PoiResetManager.Preview(req)));
             });
 
-            modInstance.RegisterHandler("poi_reset_execute", async (payload) =>
+            router.Register("poi_reset_execute", async (payload) =>
             {
                 var req = payload?.ToObject<PoiResetRequest>() ?? new PoiResetRequest();
                 var resp = await PoiResetManager.ExecuteAsync(req).ConfigureAwait(false);
                 return JToken.FromObject(resp);
             });
 
-            modInstance.RegisterHandler("prefab_preview", (payload) =>
+            router.Register("prefab_preview", (payload) =>
             {
                 var req = payload?.ToObject<PrefabPreviewRequest>() ?? new PrefabPreviewRequest();
                 var resp = new PrefabPreviewResponse();
@@ -124,7 +125,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("prefab_place", (payload) =>
+            router.Register("prefab_place", (payload) =>
             {
                 var req = payload?.ToObject<PrefabPlaceRequest>() ?? new PrefabPlaceRequest();
                 var resp = new PrefabPlaceResponse();
@@ -137,7 +138,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("prefab_undo", (payload) =>
+            router.Register("prefab_undo", (payload) =>
             {
                 var req = payload?.ToObject<PrefabUndoRequest>() ?? new PrefabUndoRequest();
                 var resp = new PrefabUndoResponse();
@@ -150,13 +151,13 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("prefab_history", (payload) =>
+            router.Register("prefab_history", (payload) =>
             {
                 var resp = new PrefabHistoryResponse { History = PrefabManager.GetUndoHistory() };
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("prefab_export", (payload) =>
+            router.Register("prefab_export", (payload) =>
             {
                 var req = payload?.ToObject<PrefabExportRequest>() ?? new PrefabExportRequest();
                 var resp = new PrefabExportResponse();
@@ -171,7 +172,7 @@ namespace CylaLix.Agent
 
             // ── Base Section Saving handlers ────────────────────────────
 
-            modInstance.RegisterHandler("base_save_capture", (payload) =>
+            router.Register("base_save_capture", (payload) =>
             {
                 var req = payload?.ToObject<BaseSaveCaptureRequest>() ?? new BaseSaveCaptureRequest();
                 var resp = new BaseSaveCaptureResponse();
@@ -182,7 +183,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("base_save_restore", (payload) =>
+            router.Register("base_save_restore", (payload) =>
             {
                 var req = payload?.ToObject<BaseSaveRestoreRequest>() ?? new BaseSaveRestoreRequest();
                 var resp = new BaseSaveRestoreResponse();
@@ -193,7 +194,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("base_save_undo", (payload) =>
+            router.Register("base_save_undo", (payload) =>
             {
                 var req = payload?.ToObject<BaseSaveUndoRequest>() ?? new BaseSaveUndoRequest();
                 var resp = new BaseSaveUndoResponse();
@@ -204,7 +205,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("buff_catalog", (_) =>
+            router.Register("buff_catalog", (_) =>
             {
                 var entries = new System.Collections.Generic.List<BuffCatalogEntry>();
                 MainThread.Run(() =>
@@ -240,7 +241,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("workshop_preview", async (payload) => {
+            router.Register("workshop_preview", async (payload) => {
                 var request = payload?.ToObject<WorkshopRequest>() ?? new WorkshopRequest();
                 WorkshopResponse response = null;
                 if (request.PrepareChunks)
@@ -254,7 +255,7 @@ namespace CylaLix.Agent
                 return JToken.FromObject(response ?? new WorkshopResponse { Error = "preview did not run" });
             });
 
-            modInstance.RegisterHandler("workshop_apply", async (payload) => {
+            router.Register("workshop_apply", async (payload) => {
                 var request = payload?.ToObject<WorkshopRequest>() ?? new WorkshopRequest();
                 WorkshopResponse response = null;
                 if (request.PrepareChunks)
@@ -268,7 +269,7 @@ namespace CylaLix.Agent
                 return JToken.FromObject(response ?? new WorkshopResponse { Error = "operation did not run" });
             });
 
-            modInstance.RegisterHandler("workshop_undo", async (payload) => {
+            router.Register("workshop_undo", async (payload) => {
                 var request = payload?.ToObject<WorkshopUndoRequest>() ?? new WorkshopUndoRequest();
                 WorkshopResponse response = null;
                 if (request.PrepareChunks)
@@ -281,19 +282,19 @@ namespace CylaLix.Agent
                 }
                 return JToken.FromObject(response ?? new WorkshopResponse { Error = "undo did not run" });
             });
-            modInstance.RegisterHandler("workshop_chunk_load_start", (payload) => {
+            router.Register("workshop_chunk_load", (payload) => {
                 var req = payload?.ToObject<WorkshopChunkLoadRequest>() ?? new WorkshopChunkLoadRequest();
                 var response = WorkshopManager.StartChunkLoad(req);
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("workshop_chunk_load_status", (payload) => {
+            router.Register("workshop_chunk_load_status", (payload) => {
                 var req = payload?.ToObject<WorkshopChunkLoadRequest>() ?? new WorkshopChunkLoadRequest();
                 var response = WorkshopManager.ChunkLoadStatus(req);
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("dep_check", (_) =>
+            router.Register("dep_check", (_) =>
             {
                 var resp = new DepCheckResponse();
                 try
@@ -307,7 +308,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("dep_install_prismacore", (_) =>
+            router.Register("dep_install_prisma", (_) =>
             {
                 var paths = ResolveInstallPaths();
                 System.IO.Directory.CreateDirectory(paths.ModsDirectory);
@@ -315,7 +316,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(result));
             });
 
-            modInstance.RegisterHandler("dep_install_allocsfixes", (_) =>
+            router.Register("dep_install_allocs", (_) =>
             {
                 var paths = ResolveInstallPaths();
                 System.IO.Directory.CreateDirectory(paths.ModsDirectory);
@@ -323,7 +324,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(result));
             });
 
-            modInstance.RegisterHandler("lua_entity_spawn", (payload) =>
+            router.Register("lua_entity_spawn", (payload) =>
             {
                 var req = payload?.ToObject<LuaEntitySpawnRequest>() ?? new LuaEntitySpawnRequest();
                 var response = new LuaEntitySpawnResponse();
@@ -371,7 +372,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("lua_entity_get", (payload) =>
+            router.Register("lua_entity_get", (payload) =>
             {
                 var req = payload?.ToObject<LuaEntityGetRequest>() ?? new LuaEntityGetRequest();
                 var response = new LuaEntityGetResponse { EntityId = req.EntityId };
@@ -405,7 +406,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("lua_entity_kill", (payload) =>
+            router.Register("lua_entity_kill", (payload) =>
             {
                 var req = payload?.ToObject<LuaEntityKillRequest>() ?? new LuaEntityKillRequest();
                 var response = new LuaEntityKillResponse();
@@ -436,14 +437,14 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(response));
             });
 
-            modInstance.RegisterHandler("dep_disable_prismacore", (_) =>
+            router.Register("dep_disable_prisma", (_) =>
             {
                 var paths = ResolveInstallPaths();
                 var result = DependencyInstaller.DisablePrismaCore(paths.ModsDirectory);
                 return Task.FromResult(JToken.FromObject(result));
             });
 
-            modInstance.RegisterHandler("mod_install", (payload) =>
+            router.Register("mod_install", (payload) =>
             {
                 var req = payload?.ToObject<ModInstallRequest>() ?? new ModInstallRequest();
                 var resp = new ModInstallResponse();
@@ -530,7 +531,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            modInstance.RegisterHandler("spawn_prefab", (payload) =>
+            router.Register("spawn_prefab", (payload) =>
             {
                 var req = payload?.ToObject<SpawnPrefabRequest>() ?? new SpawnPrefabRequest();
                 var resp = new SpawnPrefabResponse();

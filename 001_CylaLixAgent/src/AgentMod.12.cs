@@ -19,8 +19,9 @@ namespace CylaLix.Agent
         /// registration are logged and do not stop loading, so the remaining handlers are still
         /// registered.
         /// </summary>
-        public void InitMod(Mod _modInstance)
+        private static void RegisterPlayerToolHandlers(CommandRouter router)
         {
+#if CYLALIX_OTHER_BOOT // boot steps and handlers of another version; this build boots in AgentMod.cs InitMod
             try { HarmonySetup.InstallDefensivePatches(_modInstance); }
             catch (Exception ex) { Log.Warning("[CylaLix] Harmony defensive init failed: " + ex.Message); }
             try { _modInstance.RegisterHandler(ChatInbox.Handlers()); }
@@ -57,14 +58,15 @@ namespace CylaLix.Agent
                 var resp = await BanPlayer.ExecuteUnbanAsync(req).ConfigureAwait(false);
                 return JToken.FromObject(resp);
             });
-            _modInstance.RegisterHandler("ttp_scan", _ =>
+#endif
+            router.Register("ttp_scan", _ =>
             {
                 TtpScanResponse resp;
                 try { resp = TtpScanner.ScanAll(); }
                 catch (Exception ex) { Log.Warning("[CylaLix] ttp_scan: " + ex.Message); resp = new TtpScanResponse(); }
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("ttp_inspect", payload =>
+            router.Register("ttp_inspect", payload =>
             {
                 var req = payload?.ToObject<TtpInspectRequest>() ?? new TtpInspectRequest();
                 TtpInspectResponse resp;
@@ -73,7 +75,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("ttp_edit", payload =>
+            router.Register("ttp_edit", payload =>
             {
                 var req = payload?.ToObject<TtpEditRequest>() ?? new TtpEditRequest();
                 var resp = new TtpEditResponse();
@@ -99,7 +101,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("quest_remove", payload =>
+            router.Register("quest_remove", payload =>
             {
                 var req = payload?.ToObject<QuestRemoveRequest>() ?? new QuestRemoveRequest();
                 QuestRemoveResponse resp;
@@ -114,13 +116,13 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("ttp_reset_preview", payload =>
+            router.Register("ttp_reset_preview", payload =>
             {
                 var req = payload?.ToObject<TtpResetPreviewRequest>() ?? new TtpResetPreviewRequest();
                 try { return Task.FromResult(JToken.FromObject(TtpResetManager.Preview(req.PlatformId, req.Kind))); }
                 catch (Exception ex) { return Task.FromResult(JToken.FromObject(new TtpResetPreviewResponse { Error = ex.Message, Reason = "preview_failed" })); }
             });
-            _modInstance.RegisterHandler("ttp_reset_execute", payload =>
+            router.Register("ttp_reset_execute", payload =>
             {
                 var req = payload?.ToObject<TtpResetExecuteRequest>() ?? new TtpResetExecuteRequest();
                 // Reset and restore each need their own exact phrase; a phrase valid for edit does
@@ -132,7 +134,7 @@ namespace CylaLix.Agent
                 try { return Task.FromResult(JToken.FromObject(TtpResetManager.Execute(req.PlatformId, req.Kind, req.ExpectedFingerprint))); }
                 catch (Exception ex) { return Task.FromResult(JToken.FromObject(new TtpResetExecuteResponse { Error = ex.Message })); }
             });
-            _modInstance.RegisterHandler("ttp_reset_restore", payload =>
+            router.Register("ttp_reset_restore", payload =>
             {
                 var req = payload?.ToObject<TtpResetRestoreRequest>() ?? new TtpResetRestoreRequest();
                 if (!string.Equals(req.Confirmation, "RESTORE OFFLINE TTP", StringComparison.Ordinal))
@@ -141,31 +143,31 @@ namespace CylaLix.Agent
                 catch (Exception ex) { return Task.FromResult(JToken.FromObject(new TtpResetRestoreResponse { Error = ex.Message })); }
             });
 
-            _modInstance.RegisterHandler("player_snapshot_import", async payload =>
+            router.Register("player_snapshot_import", async payload =>
             {
                 var req = payload?.ToObject<PlayerSnapshotImportRequest>() ?? new PlayerSnapshotImportRequest();
                 try { return JToken.FromObject(await PlayerSnapshotManager.ImportMonitorAsync(req).ConfigureAwait(false)); }
                 catch (Exception ex) { Log.Warning("[CylaLix] player_snapshot_import: " + ex.Message); return JToken.FromObject(new PlayerSnapshotImportResponse { Error = "snapshot_import_failed" }); }
             });
-            _modInstance.RegisterHandler("player_snapshot_list", payload =>
+            router.Register("player_snapshot_list", payload =>
             {
                 var req = payload?.ToObject<PlayerSnapshotListRequest>() ?? new PlayerSnapshotListRequest();
                 try { return Task.FromResult(JToken.FromObject(PlayerSnapshotManager.List(req.PlatformId))); }
                 catch (Exception ex) { Log.Warning("[CylaLix] player_snapshot_list: " + ex.Message); return Task.FromResult(JToken.FromObject(new PlayerSnapshotListResponse { Error = "snapshot_list_failed" })); }
             });
-            _modInstance.RegisterHandler("player_snapshot_restore", async payload =>
+            router.Register("player_snapshot_restore", async payload =>
             {
                 var req = payload?.ToObject<PlayerSnapshotRestoreRequest>() ?? new PlayerSnapshotRestoreRequest();
                 try { return JToken.FromObject(await PlayerSnapshotManager.RestoreAsync(req).ConfigureAwait(false)); }
                 catch (Exception ex) { Log.Warning("[CylaLix] player_snapshot_restore: " + ex.Message); return JToken.FromObject(PlayerSnapshotReceiptCoordinator.Unknown(req, "snapshot_restore_handler_failed")); }
             });
-            _modInstance.RegisterHandler("player_snapshot_restore_status", payload =>
+            router.Register("player_snapshot_restore_status", payload =>
             {
                 var req = payload?.ToObject<PlayerSnapshotRestoreStatusRequest>() ?? new PlayerSnapshotRestoreStatusRequest();
                 try { return Task.FromResult(JToken.FromObject(PlayerSnapshotManager.RestoreStatus(req))); }
                 catch (Exception ex) { Log.Warning("[CylaLix] player_snapshot_restore_status: " + ex.Message); return Task.FromResult(JToken.FromObject(new PlayerSnapshotRestoreStatusResponse { OperationId = req.OperationId, Error = "snapshot_receipt_store_unavailable" })); }
             });
-            _modInstance.RegisterHandler("host_info", _ =>
+            router.Register("host_info", _ =>
             {
                 HostInfoResponse resp;
                 try { resp = HostInfoHelper.Read(); }
@@ -177,7 +179,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("world_stats", _ =>
+            router.Register("world_stats", _ =>
             {
                 var resp = new WorldStatsResponse();
                 // Game state is read on the main thread. The response is captured in a closure and
@@ -191,7 +193,7 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("list_homes", payload =>
+            router.Register("list_homes", payload =>
             {
                 var req = payload?.ToObject<ListHomesRequest>() ?? new ListHomesRequest();
                 var resp = new ListHomesResponse();
@@ -210,7 +212,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("garage_snapshot", payload =>
+            router.Register("garage_snapshot", payload =>
             {
                 var req = payload?.ToObject<GarageSnapshotRequest>() ?? new GarageSnapshotRequest();
                 var resp = new GarageSnapshotResponse();
@@ -222,7 +224,7 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("garage_action", payload =>
+            router.Register("garage_action", payload =>
             {
                 var req = payload?.ToObject<GarageActionRequest>() ?? new GarageActionRequest();
                 var resp = new GarageSnapshotResponse();
@@ -232,7 +234,7 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("garage_policy", payload =>
+            router.Register("garage_policy", payload =>
             {
                 var req = payload?.ToObject<GaragePolicyRequest>() ?? new GaragePolicyRequest();
                 var resp = new GaragePolicyResponse();
@@ -243,7 +245,7 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("player_skills", payload =>
+            router.Register("player_skills", payload =>
             {
                 var req = payload?.ToObject<PlayerSkillsRequest>() ?? new PlayerSkillsRequest();
                 // Found stays false when the player is not online or has no progression; those
@@ -340,7 +342,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             });
 
-            _modInstance.RegisterHandler("inspect_look_target", payload =>
+            router.Register("inspect_look_target", payload =>
             {
                 var req = payload?.ToObject<InspectLookTargetRequest>() ?? new InspectLookTargetRequest();
                 var resp = new InspectLookTargetResponse();
@@ -351,14 +353,14 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("recipe_lookup", payload =>
+            router.Register("recipe_lookup", payload =>
             {
                 var req = payload?.ToObject<RecipeLookupRequest>() ?? new RecipeLookupRequest();
                 var resp = new RecipeLookupResponse { CapturedAtUtc = DateTime.UtcNow };
                 MainThread.Run(() => { resp = RecipeLookupReader.Read(req); });
                 return Task.FromResult(JToken.FromObject(resp));
             });
-            _modInstance.RegisterHandler("player_party", payload =>
+            router.Register("player_party", payload =>
             {
                 var req = payload?.ToObject<PlayerPartyRequest>() ?? new PlayerPartyRequest();
                 var resp = new PlayerPartyResponse { Found = false };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 using CylaLix.Protocol;
@@ -17,188 +18,155 @@ namespace CylaLix.Agent
         /// </summary>
         private static void RegisterHandlers(CommandRouter router)
         {
-            router.Register("player_data_reset", r => PlayerDataResetTransaction.Execute(r, _client));
+            var c = new ce(); var h = new Handlers(); var ch = new CommandHandlers();
+            router.Register("player_data_reset", async r => JToken.FromObject(await PlayerDataReset.HandleAsync(r?.ToObject<PlayerDataResetRequest>() ?? new PlayerDataResetRequest())));
             NativeReadiness.Register(router);
             // Handlers whose own Apply returns nothing are wrapped to reply with { applied = true
             // }, so the panel always gets a non-empty acknowledgement; the unwrapped sync commands
             // pass back whatever their handler returns.
-            router.Register("sync_first_spawn", r => { FirstSpawnSync.Apply(r); return new { applied = true }; });
-            router.Register("sync_adventure", r => { AdventureEffectsHandler.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_pending_teleports", r => { PendingTeleportSync.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_command_policy", r => { PlayerCommandPolicy.Apply(r); return new { applied = true }; });
-            router.Register("sync_messages", r => { MessageSender.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_claims", r => { ClaimsHandler.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_vehicle_reaper", r => { VehicleReaperHandler.Apply(r); return new { applied = true }; });
-            router.Register("sync_ghost_reaper", r => { GhostReaperHandler.Apply(r); return new { applied = true }; });
-            router.Register("sync_vehicle_cleanup", r => { VehicleCleanupSync.Apply(r); return new { applied = true }; });
-            router.Register("sync_anticheat", r => { RconProxy.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_bloodmoon_spawner", r => BloodmoonSpawner.Apply(r, _client));
-            router.Register("sync_chat_mod", r => ChatModHandler.Apply(r, _client));
-            router.Register("sync_event_messages", r => EventMessageSync.Apply(r, _client));
-            router.Register("sync_world_protection", r => WorldProtectionHandler.Apply(r, _client));
-            router.Register("sync_reserved_slots", r => ReservedSlots.Apply(r, _client));
-            router.Register("sync_loctrack", r => LocationTracker.Apply(r, _client));
-            router.Register("sync_safety_policy", r => { SafetyPolicy.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_player_protection", r => PlayerProtectionSync.Apply(r, _client));
-            router.Register("sync_banned_items", r => BannedItemsHandler.Apply(r));
-            router.Register("sync_market_policy", r => MarketPolicyHandler.Apply(r));
-            router.Register("sync_network_bans", r => { NetworkBansHandler.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_prisma_compat", r => { PrismaCompat.Apply(r, _client); return new { applied = true }; });
-            router.Register("map_uncover_status", r => MapUncoverHandler.ExecuteStatus(r));
-            router.Register("map_uncover_full", r => MapUncoverHandler.ExecuteFull(r));
-            // The poll path is read lazily through a delegate, and any exception while reading it
-            // becomes an empty string, so the handler never throws just because the transport path
-            // is unavailable.
-            BeamMeUpHandler.Register(router, () => { try { return CommandTransport.LastPollPath; } catch { return ""; } });
-            router.Register("admin_xml_write", r => AdminXmlWriteHandler.Execute(r, _client));
-            router.Register("exec_console", r => RconProxy.ExecConsole(r));
-            router.Register("chat_say", r => RconProxy.ChatSay(r));
-            router.Register("chat_to_player", r => RconProxy.ChatToPlayer(r));
-            router.Register("show_url_prompt", r => PlayerMessageNotifier.ShowUrlPrompt(r));
-            router.Register("player_list", r => ReservedSlots.PlayerList());
-            router.Register("player_cvar_catalog", r => PlayerCvarCatalog.Full(r));
-            router.Register("xui_studio_snapshot", r => PlayerCvarCatalog.XuiIntegration.Snapshot(r));
-            router.Register("sync_xui_wallets", r => PlayerCvarCatalog.XuiPlayerWallets.Apply(r, _client));
-            router.Register("console_commands", r => ConsoleCatalog.List(r));
-            router.Register("whitelist_list", r => WhitelistBlacklistHandler.WhitelistList(r, _client));
-            router.Register("blacklist_list", r => WhitelistBlacklistHandler.BlacklistList(r, _client));
-            router.Register("game_admins", r => AdminsHandler.List());
-            router.Register("resolve_caller_eos", r => CallerEosHandler.Resolve(r));
-            router.Register("give_item", r => InventoryHandler.GiveItem(r));
-            router.Register("player_service", r => PlayerServiceHandler.Execute(r));
-            router.Register("remove_item", r => InventoryHandler.RemoveItem(r));
-            router.Register("item_catalog", r => ItemCatalogHandler.Catalog(r));
-            router.Register("item_icon", r => ItemCatalogHandler.Icon(r));
+            router.Register("sync_first_spawn", r => { var q = r?.ToObject<SyncFirstSpawnRequest>() ?? new SyncFirstSpawnRequest(); SpawnPatch.SetSpawn(q.X, q.Y, q.Z); return Applied(); });
+            router.Register("sync_adventure", r => { var q = r?.ToObject<SyncAdventureRequest>() ?? new SyncAdventureRequest(); AdventureConfig.Set(q.XMin, q.XMax, q.ZMin, q.ZMax, q.Y, q.TpDelaySeconds); TeleportPolicy.Configure(q.TeleportCooldownSeconds, q.TeleportRolling24HourLimit, q.TeleportStaffBypass, q.TeleportStaffPermissionLevel); return Applied(); });
+            router.Register("sync_pending_teleports", r => { var q = r?.ToObject<SyncPendingTeleportsRequest>() ?? new SyncPendingTeleportsRequest(); SpawnPatch.ApplySync(q.Entries?.Select(e => (e.PlatformId, e.X, e.Y, e.Z, e.Remove)), q.IsFullSnapshot); return Applied(); });
+            router.Register("sync_command_policy", r => { var q = r?.ToObject<SyncCommandPolicyRequest>() ?? new SyncCommandPolicyRequest(); CommandPolicy.Set(q.Disabled); CommandPolicy.SetKnown(q.Known); CommandPolicy.SetAckSuppressed(q.AckSuppressed); CommandPolicy.SetAliases(q.Aliases); ResetRegionPolicy.Set(q.ResetRegions); return Applied(); });
+            router.Register("sync_messages", r => { AgentMessages.Set((string)r?["locale"], r?["messages"]?.ToObject<Dictionary<string, string>>()); return Applied(); });
+            router.Register("sync_claims", r => { ClaimEnforcer.SetClaims((r?.ToObject<SyncClaimsRequest>() ?? new SyncClaimsRequest()).Claims); return Applied(); });
+            router.Register("sync_vehicle_reaper", r => { VehicleSyncReaper.SetEnabled((r?.ToObject<SyncVehicleReaperRequest>() ?? new SyncVehicleReaperRequest()).Enabled); return Applied(); });
+            router.Register("sync_ghost_reaper", c.apw);
+            router.Register("sync_vehicle_cleanup", c.apx);
+            router.Register("sync_anticheat", c.apy);
+            router.Register("sync_bloodmoon_spawner", c.apz);
+            router.Register("sync_chat_mod", c.aqa);
+            router.Register("sync_event_messages", c.aqb);
+            router.Register("sync_world_protection", c.aqc);
+            router.Register("sync_reserved_slots", c.aqd);
+            router.Register("sync_loctrack", c.aqe);
+            router.Register("sync_safety_policy", c.aqf);
+            router.Register("sync_player_protection", c.aqg);
+            router.Register("sync_banned_items", c.aqh);
+            router.Register("sync_market_policy", c.aqi);
+            router.Register("sync_network_bans", c.aqj);
+            router.Register("sync_prisma_compat", c.aqk);
+            router.Register("map_uncover_status", c.aql);
+            router.Register("map_uncover_full", c.aqm);
+            // The receipt directory is read lazily through a delegate, and any exception while
+            // reading it becomes an empty string, so the handler never throws just because the data
+            // folder is unavailable.
+            BeamMeUpHandler.Register(router, () => { try { return c.aqp(); } catch { return ""; } });
+            router.Register("admin_xml_write", c.aqq);
+            router.Register("exec_console", c.aqr);
+            router.Register("chat_say", c.aqs);
+            router.Register("chat_to_player", c.aqt);
+            router.Register("show_url_prompt", c.aqu);
+            router.Register("player_list", c.aqv);
+            router.Register("player_cvar_catalog", c.aqw);
+            router.Register("xui_studio_snapshot", c.aqx);
+            router.Register("sync_xui_wallets", c.aqy);
+            router.Register("console_commands", HandleConsoleCommands);
+            router.Register("whitelist_list", HandleWhitelistList);
+            router.Register("blacklist_list", HandleBlacklist);
+            router.Register("game_admins", HandleGameAdmins);
+            router.Register("resolve_caller_eos", HandleResolveCallerEos);
+            router.Register("give_item", HandleGiveItem);
+            router.Register("player_service", HandlePlayerService);
+            router.Register("remove_item", HandleRemoveItem);
+            router.Register("item_catalog", HandleItemCatalog);
+            router.Register("item_icon", HandleItemIcon);
             // map / claims
-            router.Register("map_base", r => MapCoreHandler.MapBase(r, _client));
-            router.Register("map_info", r => MapCoreHandler.MapInfo(r, _client));
-            router.Register("map_terrain", r => MapCoreHandler.MapTerrain(r, _client));
-            router.Register("map_tile", r => MapCoreHandler.MapTile(r));
-            router.Register("map_entities", r => MapCoreHandler.MapEntities(r));
-            router.Register("player_owned_entities", r => PlayerOwnedEntityAdmin.List(r));
-            router.Register("player_owned_entity_remove", r => PlayerOwnedEntityAdmin.Remove(r));
-            router.Register("map_pois", r => MapCoreHandler.MapPois(r, _client));
-            router.Register("poi_voxel_preview", r => PoiVoxelPreview.Execute(r, _client));
-            router.Register("map_claims", r => MapCoreHandler.MapClaims(r, _client));
-            router.Register("map_claim_delete", r => MapCoreHandler.MapClaimDelete(r, _client));
-            router.Register("teleport", r => MapCoreHandler.Teleport(r, _client));
-            router.Register("player_inventory", r => InventoryHandler.PlayerInventory(r));
-            router.Register("player_buffs", r => PlayerBuffsHandler.List(r, _client));
-            router.Register("player_buff_remove", r => PlayerBuffsHandler.Remove(r));
-            router.Register("player_admin_reset", r => PlayerAdminReset.Execute(r));
-            router.Register("wipe_inventory_live", r => InventoryHandler.WipeInventoryLive(r));
-            router.Register("read_crate", r => InventoryHandler.ReadCrate(r));
-            router.Register("supply_relay_scan", r => InventoryHandler.SupplyRelayScan(r));
-            // Both delegates fall back to an empty string on failure, and the instance id is also
-            // empty while _client is null, so the handler must treat an empty value as unknown
-            // rather than as a real path or id.
-            SupplyRelayHandler.Register(router, () => { try { return CommandTransport.LastPollPath; } catch { return ""; } }, () => { try { return _client != null ? _client.InstanceId : ""; } catch { return ""; } });
-            router.Register("take_crate", r => InventoryHandler.TakeCrate(r));
-            router.Register("player_stats", r => PlayerStatsHandler.PlayerStats(r, _client));
-            router.Register("players_kills", r => PlayerStatsHandler.PlayersKills(r, _client));
-            router.Register("friend_teleport", r => PlayerStatsHandler.FriendTeleport(r, _client));
-            router.Register("is_party_of", r => PlayerStatsHandler.IsPartyOf(r, _client));
-            router.Register("agent_info", r => ClientConfigHandler.AgentInfo(r, _client));
-            router.Register("set_auto_update", r => ClientConfigHandler.SetAutoUpdate(r, _client));
-            router.Register("homes_export", r => HomesTransferHandler.Export(r));
-            router.Register("homes_import", r => HomesTransferHandler.Import(r));
-            router.Register("jail_export", r => JailTransferHandler.Export(r));
-            router.Register("jail_import", r => JailTransferHandler.Import(r));
-            router.Register("chatstate_export", r => ChatStateTransferHandler.Export(r));
-            router.Register("chatstate_import", r => ChatStateTransferHandler.Import(r));
-            router.Register("entity_catalog", r => EntityCatalogHandler.Catalog(r));
-            router.Register("spawn_horde", r => HordeSpawnHandler.SpawnHorde(r));
-            router.Register("fight_arena_entities_clear", r => FightArenaHandler.ClearAllEntities(r));
-            router.Register("icons_bulk", r => MapArtifactsHandler.IconsBulk(r));
-            router.Register("map_tiles_bulk", r => MapArtifactsHandler.MapTilesBulk(r));
-            router.Register("sync_economy_roles", r => EconomyRolesHandler.Apply(r, _client));
-            router.Register("sync_donor_tiers", r => DonorTiersHandler.Apply(r, _client));
-            router.Register("files_roots", r => FilesHandler.Roots(r));
-            router.Register("files_list", r => FilesHandler.List(r));
-            router.Register("files_read", r => FilesHandler.Read(r));
-            router.Register("files_save", r => FilesHandler.Save(r));
-            router.Register("files_mkdir", r => FilesHandler.MakeDir(r));
-            router.Register("files_delete", r => FilesHandler.Delete(r));
-            router.Register("files_rename", r => FilesHandler.Rename(r));
-            router.Register("files_copy", r => FilesHandler.Copy(r));
-            router.Register("files_extract", r => FilesHandler.Extract(r));
-            router.Register("files_upload", r => FilesHandler.Upload(r));
-            router.Register("files_download", r => FilesHandler.Download(r));
-            router.Register("chunk_reset_preview", r => ChunkResetHandler.Preview(r));
-            router.Register("chunk_reset_execute", r => ChunkResetHandler.Execute(r));
-            router.Register("config_file_path", r => ConfigFileHandler.ResolvePath(r));
-            router.Register("ai_knowledge_snapshot", r => PanelApi.AiKnowledgeSnapshot(r, _client));
-            router.Register("sync_panel", r => { PanelApi.Apply(r, _client); return new { applied = true }; });
-            router.Register("sync_player_cluster_presence", r => PlayerClusterPresence.Apply(r, _client));
-            router.Register("economy_role_heal", r => EconomyRoleAilments.Heal(r, _client));
-            router.Register("economy_role_repair", r => EconomyRoleAilments.Repair(r, _client));
-            router.Register("economy_role_buff", r => EconomyRoleAilments.Buff(r, _client));
-            router.Register("region_scan", r => RegionHandler.Scan(r, _client));
-            router.Register("region_fix", r => RegionHandler.Fix(r, _client));
-            router.Register("region_snapshot", r => RegionBackupHandler.Snapshot(r, _client));
-            router.Register("region_restore", r => RegionBackupHandler.Restore(r, _client));
-            router.Register("region_delete_snapshot", r => RegionBackupHandler.Delete(r, _client));
-            router.Register("set_home", r => HomesTransferHandler.SetHome(r));
-            router.Register("delete_home", r => HomesTransferHandler.DeleteHome(r));
-            router.Register("vehicle_list", r => VehicleListHandler.List(r));
-            router.Register("region_list_snapshots", r => RegionBackupHandler.ListSnapshots(r));
-            router.Register("prefab_list", r => PrefabHandler.PrefabList(r, _client));
-            router.Register("poi_reset_preview", r => PoiResetHandler.Preview(r));
-            router.Register("poi_reset_execute", r => PoiResetHandler.Execute(r, _client));
-            router.Register("prefab_preview", r => PrefabHandler.Preview(r, _client));
-            router.Register("prefab_place", r => PrefabHandler.Place(r, _client));
-            router.Register("prefab_undo", r => PrefabHandler.Undo(r));
-            router.Register("prefab_history", r => PrefabHandler.History(r));
-            router.Register("prefab_export", r => PrefabExportHandler.Export(r, _client));
-            router.Register("base_save_capture", r => BaseSaveRestoreHandler.Capture(r));
-            router.Register("base_save_restore", r => BaseSaveRestoreHandler.Preview(r));
-            router.Register("base_save_undo", r => BaseSaveRestoreHandler.Undo(r));
-            router.Register("buff_catalog", r => BuffCatalog.Catalog(r));
-            router.Register("workshop_preview", r => WorkshopPrefabHandler.Preview(r, _client));
-            router.Register("workshop_apply", r => WorkshopPrefabHandler.Apply(r, _client));
-            router.Register("workshop_undo", r => WorkshopPrefabHandler.Undo(r));
-            router.Register("workshop_chunk_load", r => WorkshopChunkLoad.Request(r, _client));
-            router.Register("workshop_chunk_load_status", r => WorkshopChunkLoad.Status(r));
-            router.Register("dep_check", r => DepsHandler.Check(r));
-            router.Register("dep_install_prisma", r => DepsHandler.InstallPrisma(r, _client));
-            router.Register("dep_install_allocs", r => DepsHandler.InstallAllocs(r, _client));
-            router.Register("lua_entity_spawn", r => LuadedEventSpawnHandler.Spawn(r, _client));
-            router.Register("lua_entity_get", r => LuadedEntityQueryHandler.Get(r, _client));
-            router.Register("lua_entity_kill", r => LuadedEntityQueryHandler.Kill(r, _client));
-            router.Register("dep_disable_prisma", r => DepsHandler.DisablePrisma(r));
-            router.Register("mod_install", r => DepsHandler.ModInstall(r, _client));
-            router.Register("spawn_prefab", r => PrefabSpawnHandler.Spawn(r, _client));
-            router.Register("ttp_scan", r => TtpHandler.Scan(r, _client));
-            router.Register("ttp_inspect", r => TtpHandler.Inspect(r));
-            router.Register("ttp_edit", r => TtpHandler.Edit(r));
-            router.Register("quest_remove", r => TtpHandler.RemoveQuest(r));
-            router.Register("ttp_reset_preview", r => TtpResetHandler.Preview(r));
-            router.Register("ttp_reset_execute", r => TtpResetHandler.Execute(r));
-            router.Register("ttp_reset_restore", r => TtpResetHandler.Restore(r));
-            router.Register("player_snapshot_import", r => PlayerSnapshotHandler.Import(r));
-            router.Register("player_snapshot_list", r => PlayerSnapshotLiveHandler.List(r, _client));
-            router.Register("player_snapshot_restore", r => PlayerSnapshotLiveHandler.Restore(r, _client));
-            router.Register("player_snapshot_restore_status", r => PlayerSnapshotLiveHandler.RestoreStatus(r));
-            // Registration of host_info and world_stats is guarded on its own, so a failure here
-            // is logged as a warning and registration continues with the remaining commands
-            // instead of aborting the whole table.
-            try { router.Register("host_info", r => WorldStatsHelper.HostInfo(r)); }
-            catch (Exception ex) { Log.Warning("[CylaLix] failed to register host_info: " + ex.Message); }
-            try { router.Register("world_stats", r => WorldStatsHelper.WorldStats(r, _client)); }
-            catch (Exception ex) { Log.Warning("[CylaLix] failed to register world_stats: " + ex.Message); }
-            // Handlers registered after the guarded pair still get registered even if host_info or
-            // world_stats failed.
-            router.Register("list_homes", r => ListHomesHandler.Execute(r, _client));
-            router.Register("garage_snapshot", r => GarageRuntime.Snapshot(r, _client));
-            router.Register("garage_action", r => GarageRuntime.Action(r, _client));
-            router.Register("garage_policy", r => GarageRuntime.Policy(r));
-            router.Register("player_skills", r => PlayerSkillsAdminHandler.Execute(r));
-            router.Register("inspect_look_target", r => InspectTargetHandler.Execute(r));
-            router.Register("recipe_lookup", r => RecipeHandler.Execute(r));
-            router.Register("player_party", r => PartySocial.Party(r, _client));
-            router.Register("party_quick_join", r => PartySocial.QuickJoin(r, _client));
-            router.Register("resolve_player_quest_poi", r => PartySocial.ResolveQuestPoi(r, _client));
-            router.Register("player_social_snapshot", r => PartySocial.Messages(r, _client));
+            router.Register("map_base", HandleMapBase);
+            router.Register("map_info", HandleMapInfo);
+            router.Register("map_terrain", HandleMapTerrain);
+            router.Register("map_tile", HandleMapTile);
+            router.Register("map_entities", HandleMapEntities);
+            router.Register("player_owned_entities", HandlePlayerOwnedEntities);
+            router.Register("player_owned_entity_remove", h.HandleRemoveOwnedEntity);
+            router.Register("map_pois", h.HandleMapPois);
+            router.Register("poi_voxel_preview", h.HandleMapPoiVoxels);
+            router.Register("map_claims", h.HandleMapClaims);
+            router.Register("map_claim_delete", h.HandleRemoveLandClaim);
+            router.Register("teleport", h.HandleTeleport);
+            router.Register("player_inventory", h.HandlePlayerInventory);
+            router.Register("player_buffs", h.HandlePlayerBuffs);
+            router.Register("player_buff_remove", h.HandleRemovePlayerBuff);
+            router.Register("player_admin_reset", h.HandleResetPlayerAdmin);
+            router.Register("wipe_inventory_live", h.HandleWipeInventoryLive);
+            router.Register("read_crate", h.HandleReadCrate);
+            router.Register("supply_relay_scan", h.HandleSupplyRelayScan);
+            // The directory falls back to an empty string on failure; the authority is the Relay
+            // authority bound on the router, and reading it throws while none is bound, so no
+            // receipt is ever written under an unknown authority.
+            SupplyRelayHandler.Register(router, () => { try { return h.GetSupplyRelayReceiptsDir(); } catch { return ""; } }, new cg { router = router }.ayh);
+            router.Register("take_crate", h.HandleTakeCrate);
+            router.Register("player_stats", h.HandlePlayerStats);
+            router.Register("players_kills", h.HandlePlayersKills);
+            router.Register("friend_teleport", h.HandleFriendTeleport);
+            router.Register("is_party_of", h.HandleIsPartyOf);
+            router.Register("agent_info", h.HandleAgentInfo);
+            router.Register("set_auto_update", ch.SetAutoUpdate);
+            router.Register("homes_export", ch.HomesExport);
+            router.Register("homes_import", ch.HomesImport);
+            router.Register("jail_export", ch.JailExport);
+            router.Register("jail_import", ch.JailImport);
+            router.Register("chatstate_export", ch.ChatStateExport);
+            router.Register("chatstate_import", ch.ChatStateImport);
+            router.Register("entity_catalog", ch.EntityCatalog);
+            router.Register("spawn_horde", ch.SpawnHorde);
+            router.Register("fight_arena_entities_clear", ch.FightArenaEntitiesClear);
+            router.Register("icons_bulk", ch.IconsBulk);
+            router.Register("map_tiles_bulk", ch.MapTilesBulk);
+            router.Register("sync_economy_roles", ch.SyncEconomyRoles);
+            router.Register("sync_donor_tiers", ch.SyncDonorTiers);
+            router.Register("files_roots", ch.FilesRoots);
+            router.Register("files_list", ch.FilesList);
+            router.Register("files_read", ch.FilesRead);
+            router.Register("files_save", ch.FilesSave);
+            router.Register("files_mkdir", ch.FilesMkdir);
+            router.Register("files_delete", ch.FilesDelete);
+            router.Register("files_rename", ch.FilesRename);
+            router.Register("files_copy", ch.FilesCopy);
+            router.Register("files_extract", h.FilesExtract);
+            router.Register("files_upload", h.FilesUpload);
+            router.Register("files_download", h.FilesDownload);
+            router.Register("chunk_reset_preview", h.ChunkResetPreview);
+            router.Register("chunk_reset_execute", h.ChunkResetExecute);
+            router.Register("config_file_path", h.ConfigFilePath);
+            router.Register("ai_knowledge_snapshot", h.AiKnowledge);
+            router.Register("sync_panel", h.SyncPanel);
+            router.Register("sync_player_cluster_presence", h.SyncPlayerClusterPresence);
+            router.Register("economy_role_heal", h.EconomyHeal);
+            router.Register("economy_role_repair", h.EconomyRepair);
+            router.Register("economy_role_buff", h.EconomyBuff);
+            router.Register("region_scan", h.RegionScan);
+            router.Register("region_fix", h.RegionFix);
+            router.Register("region_snapshot", h.RegionSnapshot);
+            router.Register("region_restore", h.RegionRestore);
+            router.Register("region_delete_snapshot", h.RegionDeleteSnapshot);
+            router.Register("set_home", h.SetHome);
+            router.Register("delete_home", h.DeleteHome);
+            router.Register("vehicle_list", h.VehicleList);
+            RegisterWorldToolHandlers(router);
+            RegisterPlayerToolHandlers(router);
+            router.Register("go_home", GoHome);
+            router.Register("party_quick_join", c.axe);
+            router.Register("resolve_player_quest_poi", c.axf);
+            router.Register("player_social_snapshot", c.axg);
+        }
+
+        /// <summary>The { applied = true } acknowledgement of the sync commands above.</summary>
+        private static Task<JToken> Applied() => Task.FromResult(JToken.FromObject(new { applied = true }));
+
+        /// <summary>
+        /// Sends an online player to one of their homes with the same delay as chat /tp. Home names
+        /// are lowercased as /settp stores them; an unknown home or an offline player is refused.
+        /// </summary>
+        private static Task<JToken> GoHome(JToken payload)
+        {
+            string pid = (string)payload?["platformId"] ?? "", name = ((string)payload?["name"] ?? "").Trim().ToLower();
+            var home = HomePoints.Get(pid, name);
+            ClientInfo client = null;
+            if (home != null) MainThread.Run(() => client = PlayerResolve.Online(pid));
+            int delaySec = AdventureConfig.TpDelaySeconds > 0 ? AdventureConfig.TpDelaySeconds : 5;
+            if (client != null) DelayedPlayerTeleport.HomeAsync(client, home.X, home.Y, home.Z, delaySec * 1000);
+            return Task.FromResult(JToken.FromObject(new { ok = client != null, error = home == null ? "no home with that name" : client == null ? "player not online" : null }));
         }
 
         /// <summary>

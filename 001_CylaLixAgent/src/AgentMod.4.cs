@@ -129,20 +129,20 @@ namespace CylaLix.Agent
                 // when all slots are used.
                 if (!nameExists && existing.Count >= cap)
                 {
-                    LocalPm(client.entityId, "agent.settp_slots_full", Args(("slots", cap)));
+                    LocalPm(client.entityId, "agent.settp_slots_full", V(("slots", cap)));
                     return;
                 }
                 if (nameExists && !confirm)
                 {
-                    LocalPm(client.entityId, "agent.settp_exists", Args(("name", name), ("x", existingSlot.X), ("y", existingSlot.Y), ("z", existingSlot.Z)));
-                    LocalPm(client.entityId, "agent.settp_overwrite_hint", Args(("name", name)));
-                    LocalPm(client.entityId, "agent.settp_pick_other", Args(("used", existing.Count), ("slots", cap)));
+                    LocalPm(client.entityId, "agent.settp_exists", V(("name", name), ("x", existingSlot.X), ("y", existingSlot.Y), ("z", existingSlot.Z)));
+                    LocalPm(client.entityId, "agent.settp_overwrite_hint", V(("name", name)));
+                    LocalPm(client.entityId, "agent.settp_pick_other", V(("used", existing.Count), ("slots", cap)));
                     return;
                 }
                 // Coordinates are truncated toward zero by the int cast. For example, -12.7
                 // becomes -12, not -13.
                 HomePoints.Set(msgFrom, name, (int)pos.x, (int)pos.y, (int)pos.z);
-                LocalPm(client.entityId, nameExists ? "agent.settp_overwritten" : "agent.settp_saved", Args(("name", name), ("x", (int)pos.x), ("y", (int)pos.y), ("z", (int)pos.z)));
+                LocalPm(client.entityId, nameExists ? "agent.settp_overwritten" : "agent.settp_saved", V(("name", name), ("x", (int)pos.x), ("y", (int)pos.y), ("z", (int)pos.z)));
                 return;
             }
 
@@ -154,12 +154,12 @@ namespace CylaLix.Agent
                 var list = HomePoints.List(msgFrom);
                 if (list.Count == 0)
                 {
-                    LocalPm(client.entityId, "agent.tplist_empty", Args(("slots", cap)));
+                    LocalPm(client.entityId, "agent.tplist_empty", V(("slots", cap)));
                     return;
                 }
-                LocalPm(client.entityId, "agent.tplist_header", Args(("count", list.Count), ("slots", cap)));
+                LocalPm(client.entityId, "agent.tplist_header", V(("count", list.Count), ("slots", cap)));
                 foreach (var h in list)
-                    LocalPm(client.entityId, "agent.tplist_row", Args(("name", h.Name), ("x", h.X), ("y", h.Y), ("z", h.Z)));
+                    LocalPm(client.entityId, "agent.tplist_row", V(("name", h.Name), ("x", h.X), ("y", h.Y), ("z", h.Z)));
                 LocalPm(client.entityId, "agent.tplist_hint");
                 return;
             }
@@ -176,7 +176,7 @@ namespace CylaLix.Agent
                 var name = msg.Substring(prefix.Length).Trim().ToLower();
                 if (string.IsNullOrEmpty(name)) { LocalPm(client.entityId, "agent.deletetp_usage"); return; }
                 bool removed = HomePoints.Remove(msgFrom, name);
-                LocalPm(client.entityId, removed ? "agent.deletetp_deleted" : "agent.deletetp_not_found", Args(("name", name)));
+                LocalPm(client.entityId, removed ? "agent.deletetp_deleted" : "agent.deletetp_not_found", V(("name", name)));
                 return;
             }
 
@@ -188,13 +188,13 @@ namespace CylaLix.Agent
                 var name = (msg.Length > 3 ? msg.Substring(3).Trim() : "").ToLower();
                 if (string.IsNullOrEmpty(name)) { LocalPm(client.entityId, "agent.tp_usage"); return; }
                 var home = HomePoints.Get(msgFrom, name);
-                if (home == null) { LocalPm(client.entityId, "agent.tp_not_found", Args(("name", name))); return; }
+                if (home == null) { LocalPm(client.entityId, "agent.tp_not_found", V(("name", name))); return; }
                 // The budget is charged before the delay starts, so a teleport that later fails or
                 // is interrupted has still used its slot. limit == 0 selects the "no teleports
                 // left" message over the cooldown one.
                 if (!TeleportPolicy.TryConsume(client, msgFrom, out int waitSec, out int limit))
-                { LocalPm(client.entityId, limit == 0 ? "agent.teleport_limit" : "agent.teleport_cooldown", Args(("wait", waitSec))); return; }
-                LocalPm(client.entityId, "agent.tp_teleporting", Args(("name", home.Name), ("delay", tpSec0)));
+                { LocalPm(client.entityId, limit == 0 ? "agent.teleport_limit" : "agent.teleport_cooldown", V(("wait", waitSec))); return; }
+                LocalPm(client.entityId, "agent.tp_teleporting", V(("name", home.Name), ("delay", tpSec0)));
                 int eid = client.entityId;
                 int destX = home.X, destY = home.Y, destZ = home.Z;
                 try
@@ -222,7 +222,7 @@ namespace CylaLix.Agent
                 // The teleport budget is charged only after the confirm word is given. Bare
                 // /adventure only prints the warning and costs nothing.
                 if (!TeleportPolicy.TryConsume(client, msgFrom, out int waitSec, out int limit))
-                { LocalPm(client.entityId, limit == 0 ? "agent.teleport_limit" : "agent.teleport_cooldown", Args(("wait", waitSec))); return; }
+                { LocalPm(client.entityId, limit == 0 ? "agent.teleport_limit" : "agent.teleport_cooldown", V(("wait", waitSec))); return; }
                 int xMin = AdventureConfig.XMin, xMax = AdventureConfig.XMax;
                 int zMin = AdventureConfig.ZMin, zMax = AdventureConfig.ZMax;
                 try
@@ -264,10 +264,10 @@ namespace CylaLix.Agent
                 int tx = rng.Next(xMin, xMax);
                 int tz = rng.Next(zMin, zMax);
                 int tySec = tpSec0;
-                LocalPm(client.entityId, "agent.adventure_launching", Args(("delay", tySec)));
+                LocalPm(client.entityId, "agent.adventure_launching", V(("delay", tySec)));
                 DelayedPlayerTeleport.AdventureAsync(client, tx, tz, tySec * 1000, (eid, landedX, landedZ) =>
                 {
-                    LocalPm(eid, "agent.adventure_landed", Args(("x", landedX), ("z", landedZ)));
+                    LocalPm(eid, "agent.adventure_landed", V(("x", landedX), ("z", landedZ)));
                 });
                 return;
             }
@@ -286,7 +286,7 @@ namespace CylaLix.Agent
                 var (healOk, healWait) = EconomyRoleStore.CheckHeal(msgFrom);
                 if (!healOk)
                 {
-                    LocalPm(client.entityId, "agent.heal_cooldown", Args(("wait", healWait)));
+                    LocalPm(client.entityId, "agent.heal_cooldown", V(("wait", healWait)));
                     return;
                 }
 
@@ -319,7 +319,7 @@ namespace CylaLix.Agent
                 // The cooldown is marked right after scheduling, independent of whether the
                 // main-thread heal found the entity or added anything.
                 EconomyRoleStore.MarkHealUsed(msgFrom);
-                LocalPm(client.entityId, "agent.heal_done", Args(("label", role.Label), ("amount", role.HealAmount), ("cooldown", role.HealCooldownSec)));
+                LocalPm(client.entityId, "agent.heal_done", V(("label", role.Label), ("amount", role.HealAmount), ("cooldown", role.HealCooldownSec)));
                 return;
             }
 
@@ -335,7 +335,7 @@ namespace CylaLix.Agent
                 var (repairOk, repairWait) = EconomyRoleStore.CheckRepair(msgFrom);
                 if (!repairOk)
                 {
-                    LocalPm(client.entityId, "agent.repair_cooldown", Args(("wait", repairWait)));
+                    LocalPm(client.entityId, "agent.repair_cooldown", V(("wait", repairWait)));
                     return;
                 }
 
@@ -376,7 +376,7 @@ namespace CylaLix.Agent
                 if (fixedItem)
                 {
                     EconomyRoleStore.MarkRepairUsed(msgFrom);
-                    LocalPm(client.entityId, "agent.repair_done", Args(("label", role.Label), ("percent", role.RepairPercent), ("cooldown", role.RepairCooldownSec)));
+                    LocalPm(client.entityId, "agent.repair_done", V(("label", role.Label), ("percent", role.RepairPercent), ("cooldown", role.RepairCooldownSec)));
                     return;
                 }
 
@@ -515,12 +515,12 @@ namespace CylaLix.Agent
                     if (mod == null || string.IsNullOrWhiteSpace(mod.Path)) continue;
                     // Each mod contributes two roots: its Config folder, tagged with the mod
                     // folder name, and its Buffs folder, tagged with a fixed source label.
-                    roots.Add(new PlayerCVarDefinitionCatalog.SourceRoot(
-                        new[] { Path.GetFileName(mod.Path) },
-                        Path.Combine(mod.Path, "Config")));
-                    roots.Add(new PlayerCVarDefinitionCatalog.SourceRoot(
-                        new[] { "buffsSimpleTweaks" },
-                        Path.Combine(mod.Path, "Buffs")));
+                    roots.Add(new PlayerCVarDefinitionCatalog.SourceRoot {
+                        Source = "mod:" + Path.GetFileName(mod.Path),
+                        ConfigRoot = Path.Combine(mod.Path, "Config") });
+                    roots.Add(new PlayerCVarDefinitionCatalog.SourceRoot {
+                        Source = "buffsSimpleTweaks",
+                        ConfigRoot = Path.Combine(mod.Path, "Buffs") });
                 }
             });
             // The same mod folder must not be scanned twice, so roots are de-duplicated by full

@@ -20,29 +20,29 @@ namespace CylaLix.Agent
                 // applies a configuration rather than failing.
                 SyncGhostReaperRequest req = payload?.ToObject<SyncGhostReaperRequest>() ?? new SyncGhostReaperRequest();
                 GhostPlayerReaper.SetEnabled(req.Enabled, req.GraceSeconds);
-                return Task.FromResult(JToken.FromObject(new ad<bool, bool, int>(true, req.Enabled, req.GraceSeconds)));
+                return Task.FromResult(JToken.FromObject(new { ok = true, enabled = req.Enabled, graceSeconds = req.GraceSeconds }));
             }
             internal Task<JToken> apx(JToken payload)
             {
                 SyncVehicleCleanupRequest req = payload?.ToObject<SyncVehicleCleanupRequest>() ?? new SyncVehicleCleanupRequest();
                 VehicleCleanup.Set(req.VehiclesRemoveOnRestart, req.DronesRemoveOnRestart);
                 AutoSorter.AutoSorterSettings.Apply(req);
-                return Task.FromResult(JToken.FromObject(new ae<bool, bool, bool, bool, bool>(true, req.VehiclesRemoveOnRestart, req.DronesRemoveOnRestart, AutoSorter.AutoSorterSettings.Current.Enabled, LegacySorterMigration.ExternalRuntimePresent)));
+                return Task.FromResult(JToken.FromObject(new { ok = true, vehiclesRemoveOnRestart = req.VehiclesRemoveOnRestart, dronesRemoveOnRestart = req.DronesRemoveOnRestart, autoSorterEnabled = AutoSorter.AutoSorterSettings.Current.Enabled, externalSorterPresent = LegacySorterMigration.ExternalRuntimePresent }));
             }
             internal Task<JToken> apy(JToken payload)
             {
                 AntiCheatGuard.SetConfig(payload?.ToObject<SyncAntiCheatRequest>() ?? new SyncAntiCheatRequest());
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> apz(JToken payload)
             {
                 BloodMoonSpawnerConfig.Set(payload?.ToObject<SyncBloodMoonSpawnerRequest>() ?? new SyncBloodMoonSpawnerRequest());
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqa(JToken payload)
             {
                 ChatModConfig.ApplyJson((payload?.ToObject<SyncChatModRequest>() ?? new SyncChatModRequest()).ConfigJson);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqb(JToken payload)
             {
@@ -51,37 +51,37 @@ namespace CylaLix.Agent
                 // JSON null literal also falls back to a new Config.
                 EventMessages.Config cfg = JsonConvert.DeserializeObject<EventMessages.Config>(string.IsNullOrWhiteSpace(req.ConfigJson) ? "{}" : req.ConfigJson) ?? new EventMessages.Config();
                 EventMessages.Apply(cfg);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqc(JToken payload)
             {
                 WorldProtectionConfig.Set(payload?.ToObject<SyncWorldProtectionRequest>() ?? new SyncWorldProtectionRequest());
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqd(JToken payload)
             {
                 ReservedSlots.ApplyJson((payload?.ToObject<SyncReservedSlotsRequest>() ?? new SyncReservedSlotsRequest()).ConfigJson);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqe(JToken payload)
             {
                 SyncLocTrackRequest req = payload?.ToObject<SyncLocTrackRequest>() ?? new SyncLocTrackRequest();
                 LocTrackConfig.Set(req.Enabled, req.RecordingIntervalSeconds, req.MaximumDataAgeHours, req.NearDistance, req.ChatCommand, req.ChatCommandEnabled, req.ResponseColor, req.PermLevel);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqf(JToken payload)
             {
                 SyncSafetyPolicyRequest request = payload?.ToObject<SyncSafetyPolicyRequest>() ?? new SyncSafetyPolicyRequest();
                 // The policy is applied on the main thread. The reply is always Ok=true.
                 MainThread.Run(() => SafetyMonitor.Apply(request));
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqg(JToken payload)
             {
                 SyncPlayerProtectionRequest req = payload?.ToObject<SyncPlayerProtectionRequest>() ?? new SyncPlayerProtectionRequest();
                 PlayerProtectionGuard.Apply(req);
                 // The reply carries the number of leases sent, or 0 when Leases is null.
-                return Task.FromResult(JToken.FromObject(new af<bool, int>(true, req.Leases?.Length ?? 0)));
+                return Task.FromResult(JToken.FromObject(new { ok = true, leases = req.Leases?.Length ?? 0 }));
             }
             internal Task<JToken> aqh(JToken payload)
             {
@@ -89,7 +89,7 @@ namespace CylaLix.Agent
                 // Same rule as the event messages sync: blank JSON yields a default Config.
                 BannedItems.Config cfg = JsonConvert.DeserializeObject<BannedItems.Config>(string.IsNullOrWhiteSpace(req.ConfigJson) ? "{}" : req.ConfigJson) ?? new BannedItems.Config();
                 BannedItems.Apply(cfg);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqi(JToken payload)
             {
@@ -99,14 +99,14 @@ namespace CylaLix.Agent
             {
                 SyncNetworkBansRequest req = payload?.ToObject<SyncNetworkBansRequest>() ?? new SyncNetworkBansRequest();
                 NetworkBans.Apply(req);
-                return Task.FromResult(JToken.FromObject(new j<bool>(true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
             internal Task<JToken> aqk(JToken payload)
             {
                 SyncPrismaCompatRequest req = payload?.ToObject<SyncPrismaCompatRequest>() ?? new SyncPrismaCompatRequest();
                 PrismaCompat.Set(req.Enabled, req.CommandPrefix);
                 // Reports true twice whatever Enabled holds.
-                return Task.FromResult(JToken.FromObject(new ag<bool, bool>(true, true)));
+                return Task.FromResult(JToken.FromObject(new { ok = true, applied = true }));
             }
             internal Task<JToken> aql(JToken _) => Task.FromResult(JToken.FromObject(MapUncoverFullState.Snapshot()));
             /// <summary>
@@ -294,7 +294,7 @@ namespace CylaLix.Agent
             // ---- show_url_prompt ----
             internal Task<JToken> aqu(JToken payload)
             {
-                fs state = new fs();
+                ShowUrlPromptState state = new ShowUrlPromptState();
                 state.req = payload?.ToObject<ShowUrlPromptRequest>() ?? new ShowUrlPromptRequest();
                 HashSet<string> knownGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 {
@@ -324,12 +324,12 @@ namespace CylaLix.Agent
                 // The close step reads these copies of the entity id and group.
                 state.entityIdForClose = state.req.EntityId;
                 state.groupForClose = state.grp;
-                MainThread.Run(state.bck);
+                MainThread.Run(state.Send);
                 // The close step is started in the background only when the link is not opened in
                 // the OS browser.
                 if (!state.req.OsBrowser)
                 {
-                    Task.Run(() => state.bcl());
+                    Task.Run(() => state.CloseLaterAsync());
                 }
                 // Returns whatever ok and err the main-thread step has set on state.
                 return Task.FromResult(JToken.FromObject(new ShowUrlPromptResponse { Ok = state.ok, Error = state.err }));

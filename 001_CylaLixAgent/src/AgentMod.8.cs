@@ -360,6 +360,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(resp));
             }
 
+#if WIPE_INVENTORY_LIVE_CLIENT_COMMANDS // left out of the build: body B (WipeInventoryLiveState) is built, see README
             internal async Task<JToken> HandleWipeInventoryLive(JToken payload)
             {
                 var req = payload?.ToObject<WipeInventoryLiveRequest>() ?? new WipeInventoryLiveRequest();
@@ -531,6 +532,7 @@ namespace CylaLix.Agent
                 resp.Error = "client did not confirm the inventory wipe within 20 seconds";
                 return JToken.FromObject(resp);
             }
+#endif
 
             internal Task<JToken> HandleReadCrate(JToken payload)
             {

@@ -220,7 +220,7 @@ namespace CylaLix.Agent
             }
         }
 
-        private sealed class cm
+        private sealed class RemoveItemState
         {
             public RemoveItemRequest req;
             public string err;
@@ -241,7 +241,7 @@ namespace CylaLix.Agent
             /// true and verifyClientRemoval tells the caller to confirm removal from a later sync.
             /// Any exception becomes err as "TypeName: message".
             /// </summary>
-            internal void ayr()
+            internal void RemoveOnMainThread()
                         {
                             try
                             {
@@ -355,7 +355,7 @@ namespace CylaLix.Agent
                                 if (!WorldStaticDataHook.Enabled)
                                 { err = "remove_item disabled: " + (WorldStaticDataHook.FailureReason ?? "hook not initialized"); return; }
 
-                                var probe = new co { samples = new StringBuilder() };
+                                var probe = new SamplesScope { samples = new StringBuilder() };
                                 int beltCount = CountMatching(inventory.Belt, "belt", ref probe);
                                 int bagCount = CountMatching(inventory.Bag, "bag", ref probe);
                                 available = beltCount + bagCount;
@@ -420,7 +420,7 @@ namespace CylaLix.Agent
             /// but shows every hit. A null section logs "label=null;" and counts 0.
             /// </summary>
             internal int CountMatching(IEnumerable<InventorySlot> stacks, string label,
-            ref co probe)
+            ref SamplesScope probe)
             {
                 int total = 0; int seen = 0;
                 if (stacks == null) { probe.samples.Append(label + "=null;"); return 0; }
@@ -443,31 +443,31 @@ namespace CylaLix.Agent
             internal bool MatchesSectionSlot(InventorySlot s) => s.Index == slotIndex;
         }
 
-        private sealed class cq
+        private sealed class RemoveItemCheck
         {
             public int remaining;
             public bool newerAuthoritativeSync;
-            public cm aza;
-            internal void azb()
+            public RemoveItemState State;
+            internal void CheckOnMainThread()
                             {
                                     // Re-reads inventory after the removal action; it must still
                                     // come from the live entity, otherwise remaining counts could
                                     // come from stale data.
-                                    var inv = InventoryReader.Read(aza.req.PlatformId, null);
+                                    var inv = InventoryReader.Read(State.req.PlatformId, null);
                                     if (!inv.Found || !inv.PlayerOnline ||
                                         inv.Source != "live_entity")
-                                    { aza.err = "player disconnected before item removal was verified"; return; }
+                                    { State.err = "player disconnected before item removal was verified"; return; }
                                     // Any section other than belt, bag or equipment, including
                                     // "carried", is verified against belt and bag together,
                                     // matching how the carried path counted.
-                                    var stacks = aza.verifySection == "belt" ? inv.Belt
-                                        : aza.verifySection == "bag" ? inv.Bag
-                                        : aza.verifySection == "equipment" ? inv.Equipment
+                                    var stacks = State.verifySection == "belt" ? inv.Belt
+                                        : State.verifySection == "bag" ? inv.Bag
+                                        : State.verifySection == "equipment" ? inv.Equipment
                                         : inv.Belt.Concat(inv.Bag);
                                     // The name matcher is cached on the shared request state, so
                                     // repeated verification passes reuse one delegate.
-                                    var nameMatcher = aza.remainingNameMatcher ?? (aza.remainingNameMatcher = s =>
-                                        string.Equals(s.ItemName, aza.req.ItemName, StringComparison.OrdinalIgnoreCase));
+                                    var nameMatcher = State.remainingNameMatcher ?? (State.remainingNameMatcher = s =>
+                                        string.Equals(s.ItemName, State.req.ItemName, StringComparison.OrdinalIgnoreCase));
                                     // Negative counts are clamped to zero so a bad slot cannot
                                     // offset real copies. Example: counts 3, -1 and 2 give 5, not
                                     // 4.
@@ -476,13 +476,13 @@ namespace CylaLix.Agent
                                     // removal counts as proof; an unchanged revision means the
                                     // counted stacks may predate the removal. For "carried",
                                     // either belt or bag advancing is enough.
-                                    newerAuthoritativeSync = aza.verifySection == "belt"
-                                            ? inv.BeltSyncRevision > aza.baselineBeltRevision
-                                            : aza.verifySection == "bag" ? inv.BagSyncRevision > aza.baselineBagRevision
-                                            : aza.verifySection == "equipment"
-                                                ? inv.EquipmentSyncRevision > aza.baselineEquipmentRevision
-                                            : inv.BeltSyncRevision > aza.baselineBeltRevision ||
-                                            inv.BagSyncRevision > aza.baselineBagRevision;
+                                    newerAuthoritativeSync = State.verifySection == "belt"
+                                            ? inv.BeltSyncRevision > State.baselineBeltRevision
+                                            : State.verifySection == "bag" ? inv.BagSyncRevision > State.baselineBagRevision
+                                            : State.verifySection == "equipment"
+                                                ? inv.EquipmentSyncRevision > State.baselineEquipmentRevision
+                                            : inv.BeltSyncRevision > State.baselineBeltRevision ||
+                                            inv.BagSyncRevision > State.baselineBagRevision;
             }
         }
 
@@ -558,7 +558,7 @@ namespace CylaLix.Agent
                     }
         }
 
-        private sealed partial class dq
+        private sealed partial class WipeInventoryLiveState
         {
             public string section;
             public WipeInventoryLiveRequest req;
@@ -576,7 +576,7 @@ namespace CylaLix.Agent
             /// Totals counts for the chosen section, or all three for "all"; any other section
             /// yields 0. Negative counts are clamped to zero.
             /// </summary>
-            internal int baa(PlayerInventoryResponse inventory)
+            internal int CountItems(PlayerInventoryResponse inventory)
                             {
                                 int n = 0;
                                 if (section == "belt" || section == "all")

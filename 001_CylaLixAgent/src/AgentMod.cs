@@ -522,6 +522,7 @@ namespace CylaLix.Agent
                     // A failure while patching is logged and skipped, and the Install calls below
                     // still run.
                     harmony.PatchAll(typeof(AgentMod).Assembly);
+                    QuestLogErrorGuardInstall.Install();
                     logAgent("Harmony patches applied (ChatPatch, SpawnPatch, QuestLogNoisePatch, PoiProtectionPatch, + auto-discovered).");
                     QuestLogNoisePatch.RunSelfTestIfEnabled(modFolder);
                 }

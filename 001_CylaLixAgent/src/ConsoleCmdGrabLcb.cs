@@ -66,15 +66,15 @@ public class ConsoleCmdGrabLcb : ConsoleCmdAbstract
                 // block is given back.
                 persistentPlayers.RemoveLandProtectionBlock(pos);
                 // Changes are gathered and sent in one RPC after the loop.
-                var change = V3Compat.MakeBlockChange(0, pos, BlockValue.Air, true);
+                var change = V3Compat.MakeBlockChange(0, pos, BlockValue.Air, true, false);
                 if (change != null) changes.Add(change);
                 // One land-claim block per claim; queued sums accepted quantities, so it can fall
                 // short of the claims removed.
-                var delivery = ItemGiver.GiveDetailed(player, "landClaimBlock", 1);
+                var delivery = ItemGiver.GiveDetailed(player, "landClaimBlock", 1, null, null);
                 queued += delivery.AcceptedQuantity;
                 if (delivery.Outcome == ItemDeliveryOutcome.Rejected)
                     rejected++;
-                else if (delivery.Outcome == ItemDeliveryOutcome.Unconfirmed)
+                else if (delivery.Outcome == ItemDeliveryOutcome.Uncertain)
                     unconfirmed++;
             }
             catch { }

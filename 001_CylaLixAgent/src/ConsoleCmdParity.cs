@@ -67,7 +67,7 @@ namespace CylaLix.Agent
 
     public class ConsoleCmdRbStubMisc : ConsoleCmdAbstract
     {
-        public override string[] getCommands() { return PrismaCompat.Cmds("stubmisc", null, "playsound", "protect", "protectplayer", "ds", "donorslot", "pc-rendermap"); }
+        public override string[] getCommands() { return PrismaCompat.Cmds("stubmisc", null, "playsound", "protect", "protectplayer", "pc-rendermap"); }
         public override string getDescription() { return "(PrismaCore) miscellaneous commands — not implemented by CylaLix."; }
         public override string getHelp() { return "Not implemented. Map tiles are rendered by TFP_MapRendering (no pc-rendermap needed); playsound/protect/repairtrees/donorslot are out of scope or handled elsewhere in CylaLix. Waypoints are 'wpc'; move-a-player is 'mvw'."; }
         public override int DefaultPermissionLevel { get { return 0; } }

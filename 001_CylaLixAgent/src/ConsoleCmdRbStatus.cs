@@ -83,7 +83,7 @@ namespace CylaLix.Agent
                 int horde = GameStats.GetInt(EnumGameStats.BloodMoonDay);
                 int daysTo = horde - day;
                 if (daysTo < 0) return "passed";
-                int dusk = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.TimeOfDayIncPerHour)).Item1;
+                int dusk = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.DayLightLength)).Item1;
                 // Game minutes until dusk on horde day: for example 2 days ahead, dusk 22, now
                 // 10:30 gives 2*1440 + 1320 - 630 = 3570.
                 long gmins = (long)(horde - day) * 1440 + (long)dusk * 60 - (hour * 60 + min);
@@ -122,7 +122,7 @@ namespace CylaLix.Agent
         {
             try
             {
-                var d = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.TimeOfDayIncPerHour));
+                var d = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.DayLightLength));
                 int dusk = d.Item1, dawn = d.Item2;
                 // Night wraps past midnight: dusk 22 and dawn 4 make hours 22, 23 and 0 to 3
                 // night.

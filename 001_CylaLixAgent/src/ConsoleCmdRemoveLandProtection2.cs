@@ -284,7 +284,7 @@ public static class PrismaCompat
     /// <summary>
     /// Pick the CylaLix console token list based on the Prisma-compat flag.
     /// </summary>
-    public static string[] Cmds(string suppressKey, string[] rbNative, string[] prismaClassic)
+    public static string[] Cmds(string suppressKey, string[] rbNative, params string[] prismaClassic)
     {
         // Registration reads the flag when each command asks for its names, so a later change does
         // not re-register commands already set up.

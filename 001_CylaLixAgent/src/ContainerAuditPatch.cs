@@ -75,7 +75,7 @@ namespace CylaLix.Agent
                 // Any binding or patch failure removes every patch under this id, so no prefix
                 // runs without its matching postfix or finalizer.
                 Ready = false;
-                try { harmony.UnpatchSelf(); }
+                try { harmony.UnpatchAll(harmony.Id); }
                 catch (Exception cleanup) { Log.Warning("[CylaLix] Container audit cleanup failed: " + cleanup); }
                 Log.Warning("[CylaLix] Container audit unavailable: " + error);
             }

@@ -73,6 +73,7 @@ namespace CylaLix.Agent
         Uncertain,
         Rejected,
         Accepted,
+        Failed,
     }
 
     internal enum ProtectedPlacementKind

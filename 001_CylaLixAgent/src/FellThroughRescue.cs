@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 
-using CylaLix.Direct;
 using UnityEngine;
 
 namespace CylaLix.Agent

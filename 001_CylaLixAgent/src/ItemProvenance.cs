@@ -63,7 +63,7 @@ namespace CylaLix.Agent
                 // On any failure every patch made so far is removed, so no partial set of hooks
                 // stays active. Initialization completes in both cases with the final Ready value.
                 Ready = false;
-                try { harmony.UnpatchSelf(); }
+                try { harmony.UnpatchAll(harmony.Id); }
                 catch (Exception cleanup) { Log.Warning("[CylaLix] Item provenance cleanup failed: " + cleanup); }
                 Log.Warning("[CylaLix] Item provenance unavailable: " + ex);
             }

@@ -18,6 +18,7 @@ namespace CylaLix.Agent
         private static string _clusterId = "";
         private static string _message = "Your character is still online on another server in this cluster. Leave that server, wait a moment, then reconnect.";
         private static bool _enabled;
+        internal static bool Enabled { get { lock (Gate) return _enabled; } }
 
         /// <summary>
         /// The new blocked set is built outside the lock and swapped in whole, so RejectReason

@@ -174,7 +174,7 @@ namespace CylaLix.Agent
             try
             {
                 // Use game-provided search paths (includes mods)
-                List<PathAbstractions.AbstractedLocation> gamePrefabsList = V3Compat.GetAvailablePaths(PathAbstractions.PrefabsSearchPaths);
+                List<PathAbstractions.AbstractedLocation> gamePrefabsList = V3Compat.GetAvailablePaths(PathAbstractions.PrefabsSearchPaths).Cast<PathAbstractions.AbstractedLocation>().ToList();
                 foreach (var prefabLoc in gamePrefabsList)
                 {
                     string prefabName = prefabLoc.Name;

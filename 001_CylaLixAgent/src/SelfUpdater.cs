@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace CylaLix.Agent;
@@ -116,10 +122,25 @@ internal static class SelfUpdater
             bool candHasPre = !string.IsNullOrEmpty(candPre);
             bool curHasPre = !string.IsNullOrEmpty(curPre);
             if (candHasPre != curHasPre) return !candHasPre;
-            if (candHasPre && curHasPre) return string.CompareOrdinal(candPre, curPre) > 0;
+            if (candHasPre && curHasPre) return ComparePrerelease(candPre, curPre) > 0;
             return false;
         }
         catch { return false; }
+    }
+
+    /// <summary>Compares pre-release tags part by part on '.': numeric parts by value (so
+    /// "beta.10" is newer than "beta.9"), a numeric part below a word, words ordinally, and a
+    /// tag that runs out first is the older one.</summary>
+    private static int ComparePrerelease(string a, string b)
+    {
+        string[] pa = a.Split('.'), pb = b.Split('.');
+        for (int i = 0; i < Math.Min(pa.Length, pb.Length); i++)
+        {
+            bool na = long.TryParse(pa[i], out long va), nb = long.TryParse(pb[i], out long vb);
+            int c = na && nb ? va.CompareTo(vb) : na ? -1 : nb ? 1 : string.CompareOrdinal(pa[i], pb[i]);
+            if (c != 0) return c;
+        }
+        return pa.Length.CompareTo(pb.Length);
     }
 
     private static (int Major, int Minor, int Patch, string Prerelease) Parse(string v)

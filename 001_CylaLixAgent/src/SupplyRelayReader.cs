@@ -234,13 +234,13 @@ namespace CylaLix.Agent
 
             // A slot may appear only once. Two lines on the same slot would each check the
             // original count and could together remove more than the stack holds.
-            var selected = new HashSet<string>(StringComparer.Ordinal);
+            var selectedSlots = new HashSet<string>(StringComparer.Ordinal);
             foreach (CylaLix.Protocol.SupplyRelayTakeLine line in lines)
             {
                 // The key is built from coordinates and slot only, so the same slot with different
                 // item names still counts as a duplicate.
                 string key = line.X + ":" + line.Y + ":" + line.Z + ":" + line.Slot;
-                if (!selected.Add(key))
+                if (!selectedSlots.Add(key))
                 {
                     response.Error = "a storage slot was selected more than once; scan again";
                     return response;

@@ -1191,7 +1191,7 @@ internal static class V3Compat {
 
             int seed;
             object seedVal = GetMember(itemValue, "Seed");
-            if (seedVal is int i) seed = i; else seed = Environment.TickCount;
+            if (seedVal is ushort u) seed = u; else if (seedVal is int i) seed = i; else seed = Environment.TickCount;
             MethodInfo createSeeded = rmType.GetMethod("CreateGameRandom", BindingFlags.Public | BindingFlags.Instance, null,
                 new Type[] { typeof(int) }, null);
             MethodInfo freeRandom = rmType.GetMethod("FreeGameRandom", BindingFlags.Public | BindingFlags.Instance);

@@ -378,6 +378,7 @@ namespace CylaLix.Agent
             }
         }
 
+#if CYLALIX_LOADED_MOD_ROOTS_B // second copy of SnapshotLoadedModCVarRoots (AgentMod.4.cs), which is built instead
         // Adds the Config folder of every loaded mod as a CVar definition source.
         private sealed class LoadedModRootsState
         {
@@ -427,6 +428,7 @@ namespace CylaLix.Agent
                 }
             }
         }
+#endif
 
         private struct SamplesScope
         {

@@ -116,7 +116,7 @@ namespace CylaLix.Protocol
             if (claim.AccessAllowAllies && ownerIds.Any(owner => ids.Any(id => subject.IsAllyOf(owner, id)))) return new ClaimAccessDecision(true, "ally");
             // Level is only invoked here, after the list, party and ally checks have failed, which
             // keeps the lazy lookup off other claim types.
-            if (claim.Type == "leveled")
+            if (ClaimProtectionPolicy.Behavior(claim, DateTime.Now) == "leveled")
             {
                 if (subject.Level() < claim.AccessLevel) return new ClaimAccessDecision(false, "level_too_low");
                 return new ClaimAccessDecision(true, "level_ok");

@@ -17,6 +17,9 @@ public sealed class RemoveItemResponse
     [JsonProperty("availableCount")]
     public int AvailableCount { get; set; }
 
+    [JsonProperty("outcomeUncertain")]
+    public bool OutcomeUncertain { get; set; }
+
     [JsonProperty("error")]
     public string? Error { get; set; }
 }
@@ -53,6 +56,12 @@ public sealed class WipeInventoryLiveResponse
 
     [JsonProperty("remainingCount")]
     public int RemainingCount { get; set; }
+
+    [JsonProperty("deferred")]
+    public bool Deferred { get; set; }
+
+    [JsonProperty("countedItemType")]
+    public bool CountedItemType { get; set; }
 
     [JsonProperty("error")]
     public string? Error { get; set; }

@@ -407,5 +407,8 @@ namespace CylaLix.Protocol
         public int? Quality { get; set; }
         [JsonProperty("note")]
         public string Note { get; set; }
+        [JsonProperty("operationId", NullValueHandling = NullValueHandling.Ignore)] public string? OperationId { get; set; }
+        [JsonProperty("notAfterUtc", NullValueHandling = NullValueHandling.Ignore)] public System.DateTime? NotAfterUtc { get; set; }
+        [JsonProperty("receiptOnly")] public bool ReceiptOnly { get; set; }
     }
 }

@@ -172,7 +172,7 @@ namespace AutoSorter
 
         public override string[] getCommands() { return Commands; }
         public override string getDescription() { return "Show or reload AutoSorter server settings."; }
-        public override string GetHelp()
+        public override string getHelp()
         {
             return "Usage:\n  autosorter status\n  autosorter reload";
         }

@@ -1,0 +1,343 @@
+// Stand-in of the game server program: the host that makes the stand-in world in a data folder, loads the agent
+// as the game loads a mod, runs the main loop on its main thread, runs console lines and acts as a few players.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
+using UnityEngine;
+
+namespace CylaLix.ServerStandIn
+{
+    /// <summary>
+    /// The game server's part, callable from the program's stdin loop and from tests. Call every member on the
+    /// thread that called <see cref="Boot"/>: that thread is the server's main thread. The game loads a mod once
+    /// per process, so one host boots per process.
+    /// </summary>
+    public sealed class ServerHost
+    {
+        /// <summary>The mod folder's name under Mods/.</summary>
+        public const string ModName = "CylaLix";
+        /// <summary>The agent build files the mod folder gets.</summary>
+        public static readonly string[] AgentFiles = { "CylaLix.dll", "CylaLix.Protocol.dll", "ModInfo.xml", "0Harmony.dll", "Newtonsoft.Json.dll" };
+        /// <summary>Time between two ticks of the main loop.</summary>
+        public const int TickMilliseconds = 50;
+
+        private static ServerHost booted;
+        /// <summary>The host booted in this process, or null.</summary>
+        public static ServerHost Current => booted;
+
+        public string DataFolder { get; private set; }
+        public string UserDataFolder { get; private set; }
+        public string SaveFolder { get; private set; }
+        public string ModFolder { get; private set; }
+        /// <summary>The loaded mods' IModApi instances, in load order.</summary>
+        public readonly List<IModApi> Mods = new List<IModApi>();
+        public bool IsShutDown { get; private set; }
+
+        private readonly Stopwatch clock = new Stopwatch();
+        private readonly Dictionary<ClientInfo, int> seenPackages = new Dictionary<ClientInfo, int>();
+
+        /// <summary>
+        /// Starts the server in <paramref name="dataFolder"/>: folders, the game prefs from the server config file
+        /// (when given), the mod folder with the agent build from <paramref name="agentBuildDir"/> (default: the
+        /// <c>Agent</c> folder beside this program, else this program's own folder), the mods' InitMod, the world
+        /// and its saves, the console's commands, then GameStartDone.
+        /// </summary>
+        public void Boot(string dataFolder, string agentBuildDir = null, string serverConfigFile = null)
+        {
+            if (booted != null) throw new InvalidOperationException("A server already booted in this process.");
+            booted = this;
+            ThreadManager.MainThreadId = Thread.CurrentThread.ManagedThreadId;
+
+            if (!string.IsNullOrEmpty(serverConfigFile)) LoadServerConfig(serverConfigFile);
+
+            DataFolder = Path.GetFullPath(dataFolder);
+            UserDataFolder = Path.Combine(DataFolder, "UserData");
+            GameIO.UserDataDir = UserDataFolder;
+            GameIO.SaveGameRoot = Path.Combine(UserDataFolder, "Saves");
+            GamePrefs.Set(EnumGamePrefs.UserDataFolder, UserDataFolder);
+            GamePrefs.Set(EnumGamePrefs.SaveGameFolder, GameIO.SaveGameRoot);
+            SaveFolder = GameIO.GetSaveGameDir();
+            Directory.CreateDirectory(SaveFolder);
+            Directory.CreateDirectory(GameIO.GetPlayerDataDir());
+
+            ModFolder = Path.Combine(DataFolder, "Mods", ModName);
+            Directory.CreateDirectory(ModFolder);
+            string source = AgentBuildDir(agentBuildDir);
+            foreach (var f in AgentFiles)
+            {
+                string from = Path.Combine(source, f), to = Path.Combine(ModFolder, f);
+                if (!string.Equals(Path.GetFullPath(from), Path.GetFullPath(to), StringComparison.Ordinal)) File.Copy(from, to, true);
+            }
+            Log.Out("Data folder: " + DataFolder + ", agent build: " + source);
+
+            // The game objects that exist before the world loads.
+            ConnectionManager.Instance = new ConnectionManager();
+            SdtdConsole.Instance = new SdtdConsole();
+            GameManager.Instance = new GameManager(null);
+
+            LoadMods(Path.Combine(DataFolder, "Mods"));
+
+            // The world and its saves.
+            var gm = GameManager.Instance;
+            gm.World = new World(GamePrefs.GetString(EnumGamePrefs.GameWorld));
+            gm.persistentPlayers = PersistentPlayerList.Read(Path.Combine(SaveFolder, "players.txt"));
+            WorldStore.Load(gm.World, Path.Combine(SaveFolder, "blocks.txt"));
+            SdtdConsole.Instance.ScanAssemblies();
+            gm.gameStateManagerStarted = true;
+            Log.Out("World " + GamePrefs.GetString(EnumGamePrefs.GameWorld) + " / " + GamePrefs.GetString(EnumGamePrefs.GameName) + " loaded, saves in " + SaveFolder);
+
+            var start = new ModEvents.SGameStartDoneData();
+            ModEvents.GameStartDone.Invoke(ref start);
+            Log.Out("GameServer.Init successful");
+            clock.Start();
+        }
+
+        /// <summary>The folder holding the agent build files.</summary>
+        private static string AgentBuildDir(string given)
+        {
+            if (!string.IsNullOrEmpty(given)) return Path.GetFullPath(given);
+            string beside = Path.Combine(AppContext.BaseDirectory, "Agent");
+            if (File.Exists(Path.Combine(beside, AgentFiles[0]))) return beside;
+            if (File.Exists(Path.Combine(AppContext.BaseDirectory, AgentFiles[0]))) return AppContext.BaseDirectory;
+            throw new FileNotFoundException("No agent build found (give its folder with --agent <dir>).", Path.Combine(beside, AgentFiles[0]));
+        }
+
+        /// <summary>Reads the &lt;property name value&gt; lines of a server config file into the game prefs.</summary>
+        private static void LoadServerConfig(string path)
+        {
+            foreach (var e in XDocument.Load(path).Descendants("property"))
+            {
+                if (!Enum.TryParse((string)e.Attribute("name"), out EnumGamePrefs pref)) continue;
+                string value = (string)e.Attribute("value") ?? "";
+                object old = GamePrefs.GetObject(pref);
+                if (old is int) { if (int.TryParse(value, out int i)) GamePrefs.Set(pref, i); }
+                else if (old is bool) { if (bool.TryParse(value, out bool b)) GamePrefs.Set(pref, b); }
+                else GamePrefs.Set(pref, value);
+            }
+            Log.Out("Server config loaded: " + path);
+        }
+
+        /// <summary>
+        /// Loads each mod folder with a ModInfo.xml: every dll in it, then each IModApi implementation's
+        /// InitMod(mod) on this (the main) thread.
+        /// </summary>
+        private void LoadMods(string modsFolder)
+        {
+            foreach (var dir in Directory.GetDirectories(modsFolder).OrderBy(d => d, StringComparer.Ordinal))
+            {
+                string info = Path.Combine(dir, "ModInfo.xml");
+                if (!File.Exists(info)) continue;
+                var doc = XDocument.Load(info);
+                string Value(string name) => (string)doc.Descendants(name).FirstOrDefault()?.Attribute("value");
+                var mod = new Mod { Path = dir, Name = Value("Name"), DisplayName = Value("DisplayName"), Version = Value("Version"), Description = Value("Description"), Author = Value("Author") };
+                Log.Out("[MODS] Loading mod " + mod.Name + " " + mod.Version + " from " + dir);
+                var assemblies = new List<Assembly>();
+                foreach (var dll in Directory.GetFiles(dir, "*.dll").OrderBy(d => d, StringComparer.Ordinal))
+                    assemblies.Add(Assembly.LoadFrom(dll));
+                ModManager.AddLoadedMod(mod);
+                foreach (var asm in assemblies)
+                {
+                    Type[] types;
+                    try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                    foreach (var t in types.Where(t => typeof(IModApi).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+                    {
+                        var api = (IModApi)Activator.CreateInstance(t);
+                        // The main thread has no synchronization context, as on a plain server main loop:
+                        // work sent to it goes through the main-thread task queue that Tick drains.
+                        var context = SynchronizationContext.Current;
+                        SynchronizationContext.SetSynchronizationContext(null);
+                        try { api.InitMod(mod); }
+                        catch (Exception e) { Log.Error("[MODS] Failed initializing mod " + mod.Name + ": " + e.Message); Log.Exception(e); }
+                        finally { SynchronizationContext.SetSynchronizationContext(context); }
+                        Mods.Add(api);
+                        Log.Out("[MODS] Initialized code in mod '" + mod.Name + "' from " + t.FullName);
+                    }
+                }
+            }
+        }
+
+        // ---- main loop ----
+
+        /// <summary>One frame of the main loop: GameUpdate, then the main-thread tasks.</summary>
+        public void Tick()
+        {
+            if (IsShutDown) return;
+            float dt = (float)clock.Elapsed.TotalSeconds;
+            clock.Restart();
+            GameManager.Instance.Tick(Math.Max(dt, 0.001f));
+            if (GameManager.Instance.IsQuitting || SdtdConsole.Instance.ShutdownRequested) IsShutDown = true;
+        }
+
+        /// <summary>Ticks the main loop (one frame each <see cref="TickMilliseconds"/>) until the condition holds or
+        /// the time is up; returns whether it held.</summary>
+        public bool RunUntil(Func<bool> done, TimeSpan timeout)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                Tick();
+                if (done()) return true;
+                if (watch.Elapsed >= timeout || IsShutDown) return false;
+                Thread.Sleep(TickMilliseconds);
+            }
+        }
+
+        /// <summary>Server shutdown: WorldShuttingDown, saves, players disconnected, GameShutdown.</summary>
+        public void Shutdown()
+        {
+            if (!GameManager.Instance.IsQuitting) GameManager.Instance.OnApplicationQuit();
+            IsShutDown = true;
+        }
+
+        // ---- console ----
+
+        /// <summary>Runs a line through the server console; returns what the command printed.</summary>
+        public List<string> Console(string line) => SdtdConsole.Instance.ExecuteSync(line, null);
+
+        // ---- stand-in players ----
+
+        /// <summary>The online client of that player name, or null.</summary>
+        public ClientInfo Client(string name)
+            => ConnectionManager.Instance.Clients.List.FirstOrDefault(c => string.Equals(c.playerName, name, StringComparison.OrdinalIgnoreCase));
+
+        public EntityPlayer Player(string name)
+        {
+            var ci = Client(name);
+            return ci == null ? null : GameManager.Instance.World.GetEntity(ci.entityId) as EntityPlayer;
+        }
+
+        /// <summary>The player's client connects: login (the handlers may refuse), joined, spawned. Returns the
+        /// client, or null with the refusal reason. The same name always has the same user ids.</summary>
+        public ClientInfo Join(string name, out string rejectReason)
+        {
+            uint h = 2166136261;
+            foreach (char c in name.ToLowerInvariant()) { h ^= c; h *= 16777619; }
+            var platformId = new PlatformUserIdentifierAbs("Steam", "7656119" + (8000000000L + h).ToString("D10"));
+            var crossId = new PlatformUserIdentifierAbs("EOS", "0002" + h.ToString("x8") + (h * 2654435761u).ToString("x8") + (h ^ 0x5bd1e995u).ToString("x8") + "0000");
+            var world = GameManager.Instance.World;
+            var spawn = new Vector3(0f, world.GetHeight(0, 0) + 1, 0f);
+            return GameManager.Instance.PlayerLogin(name, platformId, crossId, spawn, out rejectReason);
+        }
+
+        public ClientInfo Join(string name) => Join(name, out _);
+
+        /// <summary>The player types a chat line: its client sends it to the server's chat path.</summary>
+        public void Chat(string name, string text)
+        {
+            var ci = Need(name);
+            var package = NetPackageManager.GetPackage<NetPackageChat>().Setup(EChatType.Global, ci.entityId, text, null, EMessageSender.SenderIdAsPlayer, GeneratedTextManager.BbCodeSupportMode.Supported);
+            package.Sender = ci;
+            package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+        }
+
+        public void Move(string name, float x, float y, float z) => GameManager.Instance.MovePlayer(Need(name), new Vector3(x, y, z));
+
+        /// <summary>The player takes a fatal hit through the game's damage path; returns whether it died.</summary>
+        public bool Die(string name)
+        {
+            var p = Player(name) ?? throw new ArgumentException("No player entity for " + name);
+            p.DamageEntity(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), Math.Max(1, p.Health), false);
+            return p.IsDead();
+        }
+
+        /// <summary>A dead player's client asks to respawn where it is.</summary>
+        public void Respawn(string name)
+        {
+            var p = Player(name) ?? throw new ArgumentException("No player entity for " + name);
+            GameManager.Instance.RespawnPlayer(Need(name), p.position, RespawnType.Died);
+        }
+
+        /// <summary>The player's client disconnects.</summary>
+        public void Leave(string name) => ConnectionManager.Instance.DisconnectClient(Need(name), false, true);
+
+        /// <summary>What the server sent the player's client since the last call.</summary>
+        public List<NetPackage> Received(string name) => Received(Need(name));
+
+        public List<NetPackage> Received(ClientInfo ci)
+        {
+            lock (ci.network.Sent)
+            {
+                seenPackages.TryGetValue(ci, out int seen);
+                var fresh = ci.network.Sent.Skip(seen).ToList();
+                seenPackages[ci] = ci.network.Sent.Count;
+                return fresh;
+            }
+        }
+
+        private ClientInfo Need(string name) => Client(name) ?? throw new ArgumentException("No player online named " + name);
+
+        // ---- input lines ----
+
+        /// <summary>
+        /// One input line: <c>join|chat|move|die|respawn|leave</c> act as a player, <c>quit</c> shuts down, any
+        /// other line runs through the console. Returns the lines to show.
+        /// </summary>
+        public List<string> HandleLine(string line)
+        {
+            var output = new List<string>();
+            string trimmed = (line ?? "").Trim();
+            if (trimmed.Length == 0) return output;
+            var parts = trimmed.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string verb = parts[0].ToLowerInvariant();
+            try
+            {
+                switch (verb)
+                {
+                    case "quit":
+                        Shutdown();
+                        return output;
+                    case "join" when parts.Length == 2:
+                        var ci = Join(parts[1], out string reason);
+                        output.Add(ci != null ? parts[1] + " joined as entity " + ci.entityId + " (" + ci.PlatformId + ", " + ci.CrossplatformId + ")" : parts[1] + " was refused: " + reason);
+                        return output;
+                    case "chat" when parts.Length == 3:
+                        Chat(parts[1], parts[2]);
+                        return output;
+                    case "move" when parts.Length == 3:
+                        var xyz = parts[2].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (xyz.Length != 3) break;
+                        Move(parts[1], float.Parse(xyz[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xyz[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xyz[2], System.Globalization.CultureInfo.InvariantCulture));
+                        output.Add(parts[1] + " is at " + Player(parts[1])?.position);
+                        return output;
+                    case "die" when parts.Length == 2:
+                        output.Add(Die(parts[1]) ? parts[1] + " died" : parts[1] + " did not die");
+                        return output;
+                    case "respawn" when parts.Length == 2:
+                        Respawn(parts[1]);
+                        return output;
+                    case "leave" when parts.Length == 2:
+                        Leave(parts[1]);
+                        output.Add(parts[1] + " left");
+                        return output;
+                }
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException)
+            {
+                output.Add("*** " + e.Message);
+                return output;
+            }
+            output.AddRange(Console(trimmed));
+            return output;
+        }
+
+        /// <summary>The chat lines, kick notices and toolbelt messages each online player's client got since the
+        /// last call, as lines to show.</summary>
+        public List<string> ReceivedLines()
+        {
+            var lines = new List<string>();
+            foreach (var ci in ConnectionManager.Instance.Clients.List.ToList())
+                foreach (var p in Received(ci))
+                {
+                    if (p is NetPackageChat chat) lines.Add("[" + ci.playerName + " <- " + chat.chatType + "] " + chat.msg);
+                    else if (p is NetPackagePlayerDenied denied) lines.Add("[" + ci.playerName + " <- denied] " + denied.kickData);
+                    else if (p is NetPackageShowToolbeltMessage tip) lines.Add("[" + ci.playerName + " <- tooltip] " + tip.text);
+                }
+            return lines;
+        }
+    }
+}
