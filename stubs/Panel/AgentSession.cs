@@ -12,12 +12,16 @@ using Newtonsoft.Json.Linq;
 
 namespace CylaLix.PanelStandIn
 {
-    internal sealed class AgentSession
+    public sealed class AgentSession
     {
         private readonly WebSocket _socket;
         private readonly string _remote;
         private readonly SemaphoreSlim _sendGate = new SemaphoreSlim(1, 1);
         private readonly ConcurrentDictionary<string, string> _pending = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+        private readonly ConcurrentDictionary<string, TaskCompletionSource<Envelope>> _results = new ConcurrentDictionary<string, TaskCompletionSource<Envelope>>(StringComparer.Ordinal);
+
+        /// <summary>The agent's Hello.</summary>
+        public HelloPayload Hello { get; private set; }
 
         internal AgentSession(WebSocket socket, string remote)
         {
@@ -39,7 +43,7 @@ namespace CylaLix.PanelStandIn
                 await CloseAsync().ConfigureAwait(false);
                 return;
             }
-            var info = hello.Payload.ToObject<HelloPayload>();
+            var info = Hello = hello.Payload.ToObject<HelloPayload>();
             Program.Print("hello from " + _remote + ": host=" + info.Hostname + " agent=" + info.AgentVersion
                 + " game=" + info.GameVersion + " boot=" + info.BootId + " config=" + info.ConfigLocation
                 + " key=" + Mask(info.AgentKey));
@@ -70,6 +74,7 @@ namespace CylaLix.PanelStandIn
                 switch (env.Kind)
                 {
                     case EnvelopeKind.Event:
+                        Program.Events.Enqueue(env);
                         Program.Print("event " + env.Name
                             + (env.EventInfo != null ? " [" + env.EventInfo.Lane + "#" + env.EventInfo.Sequence + "]" : "")
                             + " " + Json(env.Payload));
@@ -80,6 +85,7 @@ namespace CylaLix.PanelStandIn
                         break;
                     case EnvelopeKind.RpcResult:
                         _pending.TryRemove(env.Id ?? "", out _);
+                        if (_results.TryRemove(env.Id ?? "", out var waiter)) waiter.TrySetResult(env);
                         if (env.Error != null)
                             Program.Print("result " + env.Name + " error " + env.Error.Code + ": " + env.Error.Message);
                         else
@@ -94,12 +100,24 @@ namespace CylaLix.PanelStandIn
             await CloseAsync().ConfigureAwait(false);
         }
 
-        internal Task SendRpcAsync(string name, JToken payload)
+        /// <summary>Sends an RPC and completes with the agent's result envelope.</summary>
+        public async Task<Envelope> CallAsync(string name, JToken payload)
+        {
+            var waiter = new TaskCompletionSource<Envelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+            string id = await SendRpcAsync(name, payload, waiter).ConfigureAwait(false);
+            return await waiter.Task.ConfigureAwait(false);
+        }
+
+        internal Task SendRpcAsync(string name, JToken payload) => SendRpcAsync(name, payload, null);
+
+        private async Task<string> SendRpcAsync(string name, JToken payload, TaskCompletionSource<Envelope> waiter)
         {
             string id = Guid.NewGuid().ToString("N");
+            if (waiter != null) _results[id] = waiter;
             _pending[id] = name;
             Program.Print("rpc " + name + " sent (id " + id + ")");
-            return SendAsync(new Envelope { Kind = EnvelopeKind.Rpc, Id = id, Name = name, Payload = payload });
+            await SendAsync(new Envelope { Kind = EnvelopeKind.Rpc, Id = id, Name = name, Payload = payload }).ConfigureAwait(false);
+            return id;
         }
 
         /// <summary>One text frame per envelope, one sender at a time.</summary>

@@ -22,10 +22,16 @@ using Newtonsoft.Json.Linq;
 
 namespace CylaLix.PanelStandIn
 {
-    internal static class Program
+    public static class Program
     {
         private static readonly object OutputGate = new object();
         private static AgentSession _current;
+
+        /// <summary>The welcomed agent's session, or null while none is connected.</summary>
+        public static AgentSession Current => Volatile.Read(ref _current);
+
+        /// <summary>Every event envelope the agent has sent, in arrival order.</summary>
+        public static readonly System.Collections.Concurrent.ConcurrentQueue<Envelope> Events = new System.Collections.Concurrent.ConcurrentQueue<Envelope>();
 
         private static async Task<int> Main(string[] args)
         {
@@ -42,17 +48,22 @@ namespace CylaLix.PanelStandIn
                 }
             }
 
+            Start(port, downloads);
+            await ReadCommands().ConfigureAwait(false);
+            // With stdin closed (e.g. run in the background) the stand-in keeps serving until killed.
+            await Task.Delay(Timeout.Infinite).ConfigureAwait(false);
+            return 0;
+        }
+
+        /// <summary>Serves the agent WebSocket and the downloads folder on 127.0.0.1:<paramref name="port"/>.</summary>
+        public static void Start(int port, string downloads)
+        {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             Print("listening on http://127.0.0.1:" + port + "/ (agent: ws://127.0.0.1:" + port + "/agent/ws"
                 + (downloads != null ? ", downloads: " + downloads : "") + ")");
-
             _ = Task.Run(() => AcceptLoop(listener, downloads));
-            await ReadCommands().ConfigureAwait(false);
-            // With stdin closed (e.g. run in the background) the stand-in keeps serving until killed.
-            await Task.Delay(Timeout.Infinite).ConfigureAwait(false);
-            return 0;
         }
 
         internal static void Print(string line)

@@ -36,7 +36,8 @@ namespace CylaLix.ServerStandIn
         public string ModFolder { get; private set; }
         /// <summary>The loaded mods' IModApi instances, in load order.</summary>
         public readonly List<IModApi> Mods = new List<IModApi>();
-        public bool IsShutDown { get; private set; }
+        /// <summary>The server has shut down (quit line, Shutdown, or the console's shutdown command).</summary>
+        public bool IsShutDown => GameManager.Instance?.IsQuitting == true || SdtdConsole.Instance?.ShutdownRequested == true;
 
         private readonly Stopwatch clock = new Stopwatch();
         private readonly Dictionary<ClientInfo, int> seenPackages = new Dictionary<ClientInfo, int>();
@@ -59,8 +60,6 @@ namespace CylaLix.ServerStandIn
             UserDataFolder = Path.Combine(DataFolder, "UserData");
             GameIO.UserDataDir = UserDataFolder;
             GameIO.SaveGameRoot = Path.Combine(UserDataFolder, "Saves");
-            GamePrefs.Set(EnumGamePrefs.UserDataFolder, UserDataFolder);
-            GamePrefs.Set(EnumGamePrefs.SaveGameFolder, GameIO.SaveGameRoot);
             SaveFolder = GameIO.GetSaveGameDir();
             Directory.CreateDirectory(SaveFolder);
             Directory.CreateDirectory(GameIO.GetPlayerDataDir());
@@ -170,7 +169,6 @@ namespace CylaLix.ServerStandIn
             float dt = (float)clock.Elapsed.TotalSeconds;
             clock.Restart();
             GameManager.Instance.Tick(Math.Max(dt, 0.001f));
-            if (GameManager.Instance.IsQuitting || SdtdConsole.Instance.ShutdownRequested) IsShutDown = true;
         }
 
         /// <summary>Ticks the main loop (one frame each <see cref="TickMilliseconds"/>) until the condition holds or
@@ -190,8 +188,7 @@ namespace CylaLix.ServerStandIn
         /// <summary>Server shutdown: WorldShuttingDown, saves, players disconnected, GameShutdown.</summary>
         public void Shutdown()
         {
-            if (!GameManager.Instance.IsQuitting) GameManager.Instance.OnApplicationQuit();
-            IsShutDown = true;
+            GameManager.Instance.OnApplicationQuit();
         }
 
         // ---- console ----
@@ -217,7 +214,7 @@ namespace CylaLix.ServerStandIn
         {
             uint h = 2166136261;
             foreach (char c in name.ToLowerInvariant()) { h ^= c; h *= 16777619; }
-            var platformId = new PlatformUserIdentifierAbs("Steam", "7656119" + (8000000000L + h).ToString("D10"));
+            var platformId = new PlatformUserIdentifierAbs("Steam", "76561198" + (h % 1000000000u).ToString("D9"));
             var crossId = new PlatformUserIdentifierAbs("EOS", "0002" + h.ToString("x8") + (h * 2654435761u).ToString("x8") + (h ^ 0x5bd1e995u).ToString("x8") + "0000");
             var world = GameManager.Instance.World;
             var spawn = new Vector3(0f, world.GetHeight(0, 0) + 1, 0f);
@@ -230,7 +227,7 @@ namespace CylaLix.ServerStandIn
         public void Chat(string name, string text)
         {
             var ci = Need(name);
-            var package = NetPackageManager.GetPackage<NetPackageChat>().Setup(EChatType.Global, ci.entityId, text, null, EMessageSender.SenderIdAsPlayer, GeneratedTextManager.BbCodeSupportMode.Supported);
+            var package = NetPackageManager.GetPackage<NetPackageChat>().Setup(EChatType.Global, ci.entityId, text, null, EMessageSender.Player, GeneratedTextManager.BbCodeSupportMode.Supported);
             package.Sender = ci;
             package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
         }
@@ -241,7 +238,7 @@ namespace CylaLix.ServerStandIn
         public bool Die(string name)
         {
             var p = Player(name) ?? throw new ArgumentException("No player entity for " + name);
-            p.DamageEntity(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), Math.Max(1, p.Health), false);
+            p.DamageEntity(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.None), Math.Max(1, p.Health), false);
             return p.IsDead();
         }
 
