@@ -521,7 +521,7 @@ namespace CylaLix.Agent
                     var harmony = new Harmony("com.dorvodex.cylalix.agent");
                     // A failure while patching is logged and skipped, and the Install calls below
                     // still run.
-                    harmony.PatchAll(typeof(AgentMod).Assembly);
+                    foreach (var patchType in AccessTools.GetTypesFromAssembly(typeof(AgentMod).Assembly)) { try { harmony.CreateClassProcessor(patchType).Patch(); } catch (Exception pex) { Log.Warning("[CylaLix] Harmony patch " + patchType.FullName + " skipped: " + pex.Message); } }
                     QuestLogErrorGuardInstall.Install();
                     logAgent("Harmony patches applied (ChatPatch, SpawnPatch, QuestLogNoisePatch, PoiProtectionPatch, + auto-discovered).");
                     QuestLogNoisePatch.RunSelfTestIfEnabled(modFolder);

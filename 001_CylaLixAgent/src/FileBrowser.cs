@@ -216,7 +216,7 @@ namespace CylaLix.Agent
                 {
                     // Copying a folder into its own subtree would recurse into the copy as it
                     // grows.
-                    if (sourceIsDirectory && SafeFilePath.Contains(destination.Path, source.Path)) throw new IOException("Cannot copy a folder into itself");
+                    if (sourceIsDirectory && SafeFilePath.Contains(source.Path, destination.Path)) throw new IOException("Cannot copy a folder into itself");
                     string destinationName = UniqueCopyName(destination.Directory, Path.GetFileName(source.Path), sourceIsDirectory);
                     // The payload is built in a hidden staging folder and moved into place, so a
                     // failed copy never leaves a partial entry under the final name.

@@ -145,7 +145,7 @@ namespace CylaLix.Agent
         /// </summary>
         public static void QueueLogoutSnapshot(ClientInfo client, bool gameShuttingDown)
         {
-            string platformId = client?.PlatformId?.CombinedString;
+            string platformId = PlayerResolve.SaveFileToken(client);
             if (string.IsNullOrEmpty(platformId)) return;
             lock (_sync) if (_restoring.Contains(platformId)) return;
             if (gameShuttingDown) { CaptureLogged(platformId, "logout"); return; }

@@ -637,7 +637,7 @@ internal static class V3Compat {
             }
             if (name == "bPlayerStorage" && container is TEFeatureStorage) {
                 object parent = GetMember(container, "Parent");
-                object grid = GetMember(container, "ItemGrid");
+                object grid = GetMember(container, "ItemGrid") ?? GetMember(container, "itemGrid");
                 bool parentKnown, gridKnown;
                 bool parentValue = ContainerBool(parent, "PlayerPlaced", out parentKnown);
                 bool gridValue = ContainerBool(grid, "PlayerOwned", out gridKnown);

@@ -64,6 +64,7 @@ public class SdtdConsole : SingletonMonoBehaviour<SdtdConsole>
         Add(new GameCmd(new[] { "listplayers", "lp" }, "List online players", 1000, CmdListPlayers));
         Add(new GameCmd(new[] { "say" }, "Send a chat line as the server", 0, (p, s) => GameManager.Instance.ChatMessageServer(null, EChatType.Global, -1, string.Join(" ", p), null, EMessageSender.Server)));
         Add(new GameCmd(new[] { "prefab" }, "prefab place <name> <x> <y> <z> <rotation>", 0, CmdPrefab));
+        Add(new GameCmd(new[] { "chunkreset", "cr" }, "chunkreset <x1> <z1> <x2> <z2>: regenerate the chunks of a block area", 0, CmdChunkReset));
         Add(new GameCmd(new[] { "help" }, "List commands", 1000, (p, s) => { foreach (var c in m_Commands) Output(string.Join(", ", c.GetCommands()) + " => " + c.GetDescription()); }));
     }
 
@@ -183,8 +184,19 @@ public class SdtdConsole : SingletonMonoBehaviour<SdtdConsole>
             if (y == -1) y = gm.World.GetHeight(x, z) + 1;
             dest = new Vector3(x, y, z);
         }
+        // A successful teleport prints nothing, as the callers expect (any output is read as a failure).
         gm.RespawnPlayer(ci, dest, RespawnType.Teleport);
-        Output("Teleported " + ci.playerName + " to " + dest);
+    }
+
+    private void CmdChunkReset(List<string> p, CommandSenderInfo s)
+    {
+        if (p.Count != 4 || !int.TryParse(p[0], out int x1) || !int.TryParse(p[1], out int z1) || !int.TryParse(p[2], out int x2) || !int.TryParse(p[3], out int z2)) { Output("Invalid arguments"); return; }
+        int cx1 = World.toChunkXZ(Math.Min(x1, x2)), cz1 = World.toChunkXZ(Math.Min(z1, z2)), cx2 = World.toChunkXZ(Math.Max(x1, x2)), cz2 = World.toChunkXZ(Math.Max(z1, z2));
+        if ((long)(cx2 - cx1 + 1) * (cz2 - cz1 + 1) > 65536) { Output("area too big"); return; }
+        var world = GameManager.Instance.World;
+        for (int cx = cx1; cx <= cx2; cx++)
+            for (int cz = cz1; cz <= cz2; cz++) world.GetChunkSync(cx, cz)?.Regenerate();
+        Output("Reset chunks covering area " + x1 + "/" + z1 + " to " + x2 + "/" + z2 + " (chunk coordinates " + cx1 + "/" + cz1 + " to " + cx2 + "/" + cz2 + ")");
     }
 
     private void CmdKick(List<string> p, CommandSenderInfo s)

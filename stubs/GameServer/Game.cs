@@ -647,12 +647,59 @@ namespace MapRendering
     {
         public static bool HasInstance => true;
         public static readonly HashSet<long> RenderedChunks = new HashSet<long>();
-        /// <summary>Renders the chunk's map tile (stand-in: reads its colours and records it).</summary>
+        /// <summary>
+        /// Renders the chunk's map tile: a 16x16 PNG of its column colours at the deepest zoom level,
+        /// written to &lt;save&gt;/map/&lt;zoom&gt;/&lt;chunk x&gt;/&lt;chunk z&gt;.png (stand-in: one tile per chunk).
+        /// </summary>
         public static void RenderSingleChunk(Chunk _chunk)
         {
             if (_chunk == null) return;
-            _chunk.GetMapColors();
+            ushort[] colors = _chunk.GetMapColors();
             lock (RenderedChunks) RenderedChunks.Add(_chunk.Key);
+            var rgb = new byte[Chunk.Size * Chunk.Size * 3];
+            for (int i = 0; i < colors.Length; i++)
+            {
+                rgb[i * 3] = (byte)(((colors[i] >> 10) & 31) << 3);
+                rgb[i * 3 + 1] = (byte)(((colors[i] >> 5) & 31) << 3);
+                rgb[i * 3 + 2] = (byte)((colors[i] & 31) << 3);
+            }
+            string dir = Path.Combine(GameIO.GetSaveGameDir(), Constants.MapDirectory, (Constants.Zoomlevels - 1).ToString(), _chunk.X.ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, _chunk.Z + ".png"), Png(rgb, Chunk.Size, Chunk.Size));
+        }
+
+        /// <summary>A plain RGB PNG: signature, IHDR, one zlib IDAT of filter-0 rows, IEND.</summary>
+        private static byte[] Png(byte[] rgb, int w, int h)
+        {
+            var raw = new MemoryStream();
+            for (int y = 0; y < h; y++) { raw.WriteByte(0); raw.Write(rgb, y * w * 3, w * 3); }
+            var z = new MemoryStream();
+            using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) raw.WriteTo(zs);
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var ihdr = new byte[13];
+            BigEndian(ihdr, 0, w); BigEndian(ihdr, 4, h); ihdr[8] = 8; ihdr[9] = 2;
+            PngChunk(png, "IHDR", ihdr); PngChunk(png, "IDAT", z.ToArray()); PngChunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void BigEndian(byte[] b, int at, int v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
+
+        private static void PngChunk(Stream s, string type, byte[] data)
+        {
+            var head = new byte[8];
+            BigEndian(head, 0, data.Length);
+            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+            s.Write(head, 0, 8); s.Write(data, 0, data.Length);
+            uint crc = 0xFFFFFFFF;
+            for (int i = 4; i < 8 + data.Length; i++)
+            {
+                crc ^= i < 8 ? head[i] : data[i - 8];
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            var tail = new byte[4];
+            BigEndian(tail, 0, (int)~crc);
+            s.Write(tail, 0, 4);
         }
     }
 }
@@ -685,5 +732,63 @@ public class MapVisitor
                 if (visited % 64 == 0) yield return null;
             }
         OnVisitMapDone?.Invoke(visited, (float)sw.Elapsed.TotalSeconds);
+    }
+}
+
+/// <summary>The game's data files; ReplaceXml swaps one of them at run time (the stand-in knows "gameevents").</summary>
+public static class WorldStaticData
+{
+    /// <summary>
+    /// "gameevents": &lt;sequences&gt;&lt;sequence name="…"&gt;&lt;remove item="name or *" sections="belt,bag,equipment"/&gt;&lt;/sequence&gt;…
+    /// Each sequence replaces the one of the same name in GameEventManager.GameEventSequences.
+    /// </summary>
+    public static void ReplaceXml(string _name, string _xml)
+    {
+        if (_name != "gameevents") { Log.Warning("WorldStaticData: no data file named " + _name); return; }
+        var root = System.Xml.Linq.XDocument.Parse(_xml).Root;
+        foreach (var seq in root.Elements("sequence"))
+        {
+            string name = (string)seq.Attribute("name");
+            if (string.IsNullOrEmpty(name)) continue;
+            var steps = new List<Action<EntityPlayer>>();
+            foreach (var rm in seq.Elements("remove"))
+            {
+                string item = (string)rm.Attribute("item") ?? "*";
+                string[] sections = ((string)rm.Attribute("sections") ?? "").Split(',');
+                steps.Add(p => RemoveItems(p, item, sections));
+            }
+            GameEventManager.GameEventSequences[name] = new GameEventActionSequence { Name = name, Action = p => { foreach (var s in steps) s(p); } };
+        }
+    }
+
+    private static bool Matches(ItemValue _v, string _item) => _v != null && !_v.IsEmpty() && (_item == "*" || _v.ItemClass?.Name == _item);
+
+    /// <summary>Empties every slot holding the item ("*" = any) in the named sections of the player.</summary>
+    private static void RemoveItems(EntityPlayer _p, string _item, string[] _sections)
+    {
+        if (_p == null) return;
+        foreach (var section in _sections)
+        {
+            switch (section.Trim())
+            {
+                case "belt":
+                {
+                    var slots = _p.inventory.GetSlots();
+                    for (int i = 0; i < slots.Length; i++) if (slots[i] != null && Matches(slots[i].itemValue, _item)) slots[i] = ItemStack.Empty;
+                    _p.inventory.SetSlots(slots);
+                    break;
+                }
+                case "bag":
+                {
+                    var slots = _p.bag.GetSlots();
+                    for (int i = 0; i < slots.Length; i++) if (slots[i] != null && Matches(slots[i].itemValue, _item)) slots[i] = ItemStack.Empty;
+                    _p.bag.SetSlots(slots);
+                    break;
+                }
+                case "equipment":
+                    for (int i = 0; i < _p.equipment.GetSlotCount(); i++) if (Matches(_p.equipment.GetSlotItem(i), _item)) _p.equipment.SetSlotItem(i, new ItemValue());
+                    break;
+            }
+        }
     }
 }

@@ -58,6 +58,8 @@ public class Chunk : IChunk
     public bool InProgressUnloading;
 
     public Chunk(int _x, int _z) { X = _x; Z = _z; for (int i = 0; i < entityLists.Length; i++) entityLists[i] = new List<Entity>(); }
+    /// <summary>Back to the generated terrain: changed blocks, densities and tile entities dropped.</summary>
+    public void Regenerate() { blocks.Clear(); densities.Clear(); tileEntities.Clear(); NeedsSaving = true; }
     public long Key => World.ChunkKey(X, Z);
     private static int Index(int x, int y, int z) => (y << 8) | (z << 4) | x;
 
@@ -278,6 +280,18 @@ public class World : WorldBase
         return true;
     }
     public bool IsRemote() => false;
+
+    /// <summary>The POI whose bounding box holds the position, or null.</summary>
+    public PrefabInstance GetPOIAtPosition(Vector3 _position, bool _checkTags = true)
+    {
+        int x = Utils.Fastfloor(_position.x), y = Utils.Fastfloor(_position.y), z = Utils.Fastfloor(_position.z);
+        foreach (var pi in GameManager.Instance.GetDynamicPrefabDecorator().GetPOIPrefabs())
+        {
+            Vector3i p = pi.boundingBoxPosition, s = pi.boundingBoxSize;
+            if (x >= p.x && x < p.x + s.x && y >= p.y && y < p.y + s.y && z >= p.z && z < p.z + s.z) return pi;
+        }
+        return null;
+    }
 
     // ---- entities ----
     public override Entity GetEntity(int _entityId) => Entities.dict.TryGetValue(_entityId, out var e) ? e : null;
