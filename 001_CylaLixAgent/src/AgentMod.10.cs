@@ -56,8 +56,12 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(PanelGenerator.Apply(req)));
             }
 
-            internal Task<JToken> SyncPlayerClusterPresence(JToken payload) =>
-                Task.FromResult(JToken.FromObject(PlayerClusterAdmission.Apply(payload?.ToObject<SyncPlayerClusterPresenceRequest>() ?? new SyncPlayerClusterPresenceRequest())));
+            internal Task<JToken> SyncPlayerClusterPresence(JToken payload)
+            {
+                var applied = PlayerClusterAdmission.Apply(payload?.ToObject<SyncPlayerClusterPresenceRequest>() ?? new SyncPlayerClusterPresenceRequest());
+                PlayerClusterItemTranslator.OnPresenceSyncApplied();
+                return Task.FromResult(JToken.FromObject(applied));
+            }
 
             internal Task<JToken> EconomyHeal(JToken payload)
             {

@@ -255,6 +255,13 @@ namespace CylaLix.Agent
                 return ModEvents.EModEventResult.StopHandlersAndVanilla;
             }
 
+            string itemRejection = PlayerClusterItemTranslator.LoginTranslateRejectReason(data.ClientInfo);
+            if (itemRejection != null)
+            {
+                data.CustomMessage = itemRejection;
+                return ModEvents.EModEventResult.StopHandlersAndVanilla;
+            }
+
             try
             {
                 string banRejection = NetworkBans.EvaluateLogin(data.ClientInfo);
@@ -270,6 +277,7 @@ namespace CylaLix.Agent
                 data.CustomMessage = "Your player save is being restored by an administrator. Please reconnect in a moment.";
                 return ModEvents.EModEventResult.StopHandlersAndVanilla;
             }
+            PlayerClusterItemTranslator.MarkSessionAdmitted(data.ClientInfo);
             RequestXuiLiveCvarPublish();
             return ModEvents.EModEventResult.Continue;
         }
@@ -348,6 +356,7 @@ namespace CylaLix.Agent
             if (client == null) return;
             PlayerOwnershipGate.OnDisconnected(client);
             PlayerSnapshotManager.CompleteLoginAdmission(client);
+            PlayerClusterItemTranslator.StampMarkerForLogout(client, PlayerResolve.SaveFileToken(client));
             try { SafetyMonitor.PlayerLeft(client); }
             catch { }
             // The entity is marked departing and its cached row dropped before asking for a
@@ -616,6 +625,7 @@ namespace CylaLix.Agent
                 // Startup maintenance is queued only when a world exists, while the world-ready
                 // flag is always set from the same check.
                 if (GameManager.Instance?.World != null) PlayerSnapshotManager.QueueStartupMaintenance();
+                PlayerClusterItemTranslator.OnStartupMaintenance();
                 RequestXuiLiveCvarPublish();
                 try { RenteTia.Garage.GarageService.Initialize(); }
                 catch (Exception ex) { Log.Warning("[CylaLix] Vehicle Vault init: " + ex.Message); }

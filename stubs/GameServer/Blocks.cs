@@ -108,6 +108,8 @@ public class Block
         Register(new Block { blockName = "concrete", MaxDamage = 5000 });
         Register(new Block { blockName = "landClaim", IsLandClaim = true, MaxDamage = 30000 });
         Register(new Block { blockName = "chest", HasTileEntity = true, MaxDamage = 300 });
+        Register(new Block { blockName = "cntRgMarketCrate", HasTileEntity = true, MaxDamage = 300 });
+        Register(new Block { blockName = "sorterChest", HasTileEntity = true, MaxDamage = 300, Tags = FastTags<TagGroup.Global>.Parse("autosorter") });
     }
 
     /// <summary>Adds a block type at the next free id (or at blockID when set).</summary>

@@ -201,7 +201,7 @@ public class GameManager : MonoBehaviour
         var pdf = new PlayerDataFile();
         string dir = GameIO.GetPlayerDataDir();
         pdf.Load(dir, (_crossId ?? _platformId).CombinedString);
-        if (pdf.bLoaded) pdf.ToPlayer(player);
+        pdf.ToPlayer(player);
         ci.latestPlayerData = pdf;
         Log.Out("PlayerLogin: " + _playerName + " " + ci);
         var joined = new ModEvents.SPlayerJoinedGameData(ci);
@@ -586,6 +586,16 @@ public class GameEventManager
         if (!GameEventSequences.TryGetValue(_name ?? "", out var seq)) return false;
         lock (HandledActions) HandledActions.Add(_name + " -> " + _entity?.entityId);
         seq.Action?.Invoke(_entity as EntityPlayer);
+        // The sequence runs on the player's client, which then sends its changed inventory and player data.
+        var p = _entity as EntityPlayer;
+        var ci = p != null ? ConnectionManager.Instance?.Clients.ForEntityId(p.entityId) : null;
+        if (ci != null)
+        {
+            var sync = NetPackageManager.GetPackage<NetPackagePlayerInventory>().Setup(p, true, true, true);
+            sync.Sender = ci;
+            sync.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+            ci.latestPlayerData?.FromPlayer(p);
+        }
         return true;
     }
 }

@@ -128,6 +128,7 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
         var player = gm?.World?.GetEntity(_cInfo.entityId) as EntityPlayer;
         if (player != null)
         {
+            gm.SavePlayerData(_cInfo);
             var ppd = gm.persistentPlayers?.GetPlayerDataFromEntityID(_cInfo.entityId);
             if (ppd != null) { ppd.LastLogin = DateTime.Now; ppd.Position = player.GetBlockPosition(); }
             gm.World.RemoveEntity(player.entityId, EnumRemoveEntityReason.Unloaded);

@@ -95,6 +95,7 @@ namespace CylaLix.Tests.Agent
                 return back.bag.GetSlots().Where(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "resourceWood").Sum(s => s.count);
             });
             Assert.Equal(50, wood);
+            AgentServer.OnMain(() => AgentServer.Host.Leave("GarageStoreAlice"));
         }
 
         [Fact]
@@ -118,6 +119,7 @@ namespace CylaLix.Tests.Agent
             Assert.Equal("invalid_slot", (string)badSlot["resultCode"]);
             var badAction = AgentServer.Rpc("garage_action", new { platformId = pid, action = "sell", slot = 1, capacity = 2 });
             Assert.Equal("invalid_action", (string)badAction["resultCode"]);
+            AgentServer.OnMain(() => AgentServer.Host.Leave("GarageRefuseBob"));
         }
     }
 }
