@@ -37,31 +37,9 @@ namespace CylaLix.Tests.Agent
             });
         }
 
-        private static int Count(string name, string item)
-        {
-            return AgentServer.OnMain(() =>
-            {
-                var p = AgentServer.Host.Player(name);
-                return p.inventory.GetSlots().Concat(p.bag.GetSlots())
-                    .Where(s => s != null && !s.IsEmpty() && s.itemValue.ItemClass.Name == item).Sum(s => s.count);
-            });
-        }
+        private static int Count(string name, string item) => ItemsTests.Count(name, item);
 
-        private static Vector3i PlaceCrate(int x, int z, params (string item, int count)[] stacks)
-        {
-            return AgentServer.OnMain(() =>
-            {
-                var world = GameManager.Instance.World;
-                var pos = new Vector3i(x, world.GetHeight(x, z) + 1, z);
-                var bv = Block.GetBlockValue("chest");
-                world.SetBlock(pos, bv);
-                var te = TileEntityComposite.CreateStorage(pos, bv, new PlatformUserIdentifierAbs("Steam", "76561190000000001"));
-                world.AddTileEntity(pos, te);
-                var storage = te.GetFeature<TEFeatureStorage>();
-                for (int i = 0; i < stacks.Length; i++) storage.UpdateSlot(i, new ItemStack(ItemClass.GetItem(stacks[i].item), stacks[i].count));
-                return pos;
-            });
-        }
+        private static Vector3i PlaceCrate(int x, int z, params (string item, int count)[] stacks) => ItemsTests.PlaceCrate(x, z, stacks);
 
         private static List<string> Whispers(string name)
             => AgentServer.OnMain(() => AgentServer.Host.Received(name)).OfType<NetPackageChat>().Select(c => c.msg).ToList();

@@ -35,7 +35,7 @@ namespace CylaLix.Tests.Agent
             });
         }
 
-        private static int Count(string name, string item)
+        internal static int Count(string name, string item)
         {
             return AgentServer.OnMain(() =>
             {
@@ -46,7 +46,7 @@ namespace CylaLix.Tests.Agent
         }
 
         /// <summary>A player-placed storage chest with the given stacks.</summary>
-        private static Vector3i PlaceCrate(int x, int z, params (string item, int count)[] stacks)
+        internal static Vector3i PlaceCrate(int x, int z, params (string item, int count)[] stacks)
         {
             return AgentServer.OnMain(() =>
             {

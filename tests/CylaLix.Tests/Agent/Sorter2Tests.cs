@@ -7,20 +7,10 @@ namespace CylaLix.Tests.Agent
 {
     public class Sorter2Tests
     {
-        private static TileEntityComposite Crate(Vector3i pos, string block, PlatformUserIdentifierAbs owner, params (string item, int count)[] stacks)
-        {
-            var world = GameManager.Instance.World;
-            var bv = Block.GetBlockValue(block);
-            world.SetBlock(pos, bv);
-            var te = TileEntityComposite.CreateStorage(pos, bv, owner);
-            world.AddTileEntity(pos, te);
-            for (int i = 0; i < stacks.Length; i++)
-                te.GetFeature<TEFeatureStorage>().UpdateSlot(i, new ItemStack(ItemClass.GetItem(stacks[i].item), stacks[i].count));
-            return te;
-        }
+        private static TileEntityComposite Crate(Vector3i pos, string block, PlatformUserIdentifierAbs owner, params (string item, int count)[] stacks) =>
+            SorterTests.Crate(pos, block, owner, stacks);
 
-        private static int Count(TileEntityComposite te, string item) => AgentServer.OnMain(() => te.GetFeature<TEFeatureStorage>().GetSlots()
-            .Where(s => s != null && !s.IsEmpty() && s.itemValue.ItemClass.Name == item).Sum(s => s.count));
+        private static int Count(TileEntityComposite te, string item) => SorterTests.Count(te, item);
 
         private static void Settings(bool preventCrossClaim) => AgentServer.Rpc("sync_vehicle_cleanup", new
         {

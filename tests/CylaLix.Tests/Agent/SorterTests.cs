@@ -51,7 +51,7 @@ namespace CylaLix.Tests.Agent
             Assert.Contains("enabled=False, range=20x20", string.Join("\n", AgentServer.Console("autosorter")));
         }
 
-        private static TileEntityComposite Crate(Vector3i pos, string block, PlatformUserIdentifierAbs owner, params (string item, int count)[] stacks)
+        internal static TileEntityComposite Crate(Vector3i pos, string block, PlatformUserIdentifierAbs owner, params (string item, int count)[] stacks)
         {
             var world = GameManager.Instance.World;
             var bv = Block.GetBlockValue(block);
@@ -63,7 +63,7 @@ namespace CylaLix.Tests.Agent
             return te;
         }
 
-        private static int Count(TileEntityComposite te, string item) => AgentServer.OnMain(() => te.GetFeature<TEFeatureStorage>().GetSlots()
+        internal static int Count(TileEntityComposite te, string item) => AgentServer.OnMain(() => te.GetFeature<TEFeatureStorage>().GetSlots()
             .Where(s => s != null && !s.IsEmpty() && s.itemValue.ItemClass.Name == item).Sum(s => s.count));
 
         [Fact]
