@@ -21,7 +21,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void PlayerDataResetHoldsMaintenanceOverRpcsAndLoginsUntilReleased()
         {
-            using var run = new OwnServer();
+            using var run = new OwnServer(OwnServer.Config("gate2-key"));
             run.Welcomed();
             run.Host.Send("join ResetAl");
             run.Host.WaitLine(l => l.StartsWith("ResetAl joined", StringComparison.Ordinal));
@@ -60,7 +60,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void SnapshotStartupMaintenanceFailsInterruptedRestoresAndPrunesOldSnapshots()
         {
-            string data = OwnServer.NewDataFolder();
+            string data = OwnServer.NewDataFolder(null);
             string store = Path.Combine(data, "UserData", "Saves", "CylaLixData");
             string receipts = Path.Combine(store, "player-snapshot-receipts");
             Directory.CreateDirectory(receipts);
@@ -69,7 +69,7 @@ namespace CylaLix.Tests.Agent
             string player = Path.Combine(store, "player-snapshots", "Steam_1");
             for (int i = 0; i < 22; i++) Directory.CreateDirectory(Path.Combine(player, "2026010" + (i / 10) + "-" + (i % 10).ToString("00")));
 
-            using var run = new OwnServer(data);
+            using var run = new OwnServer(OwnServer.Config("gate2-key"), data);
             run.Welcomed();
             AgentServer.WaitFor(() => Directory.GetDirectories(player).Length == 20, TimeSpan.FromSeconds(30), "the snapshot pruning");
             // The newest 20 stay; the two oldest go.
@@ -88,7 +88,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void SharedCharacterLoginIsRefusedWhileAnotherServerHoldsItsLock()
         {
-            using var run = new OwnServer();
+            using var run = new OwnServer(OwnServer.Config("gate2-key"));
             run.Welcomed();
             string player = Path.Combine(Regex.Match(run.Host.WaitLine(l => l.Contains(" loaded, saves in ")), @" loaded, saves in (.+)$").Groups[1].Value, "Player");
             // In an unshared player folder no lock is taken.
@@ -119,118 +119,5 @@ namespace CylaLix.Tests.Agent
         }
 
         private static string Field(JToken result, string name) => (string)((JObject)result).GetValue(name, StringComparison.OrdinalIgnoreCase);
-
-        // ---- a host and panel process of their own ----
-
-        private sealed class OwnServer : IDisposable
-        {
-            public readonly Proc Panel, Host;
-            private readonly string _data;
-
-            public static string NewDataFolder()
-            {
-                string data = Path.Combine(Path.GetTempPath(), "cylalix-gate2-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(Path.Combine(data, "UserData", "Saves"));
-                return data;
-            }
-
-            public OwnServer(string data = null)
-            {
-                _data = data ?? NewDataFolder();
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                File.WriteAllText(Path.Combine(_data, "UserData", "Saves", "cylalix.json"),
-                    new JObject { ["serviceUrl"] = "http://127.0.0.1:" + port, ["agentKey"] = "gate2-key" }.ToString());
-                Panel = new Proc("CylaLix.PanelStandIn.dll", "--port " + port);
-                Panel.WaitLine(x => x.Contains("listening on"));
-                Host = new Proc("CylaLix.ServerStandIn.dll", "\"" + _data + "\" --agent \"" + AppContext.BaseDirectory.TrimEnd('/') + "\"");
-            }
-
-            public void Welcomed() => Panel.WaitLine(l => l.Contains("welcome sent"));
-
-            /// <summary>Sends an RPC line to the panel stand-in and returns the text after "result name ".</summary>
-            private string Send(string name, JObject payload)
-            {
-                int from = Panel.Lines.Count;
-                Panel.Send(name + (payload != null ? " " + payload.ToString(Newtonsoft.Json.Formatting.None) : ""));
-                string prefix = "[panel] result " + name + " ";
-                string line = Panel.WaitLine(x => x.StartsWith(prefix, StringComparison.Ordinal), from: from);
-                return line.Substring(prefix.Length);
-            }
-
-            public JToken Rpc(string name, JObject payload = null)
-            {
-                string rest = Send(name, payload);
-                Assert.False(rest.StartsWith("error ", StringComparison.Ordinal), rest);
-                return JToken.Parse(rest);
-            }
-
-            public string RpcError(string name, JObject payload = null)
-            {
-                string rest = Send(name, payload);
-                Assert.True(rest.StartsWith("error ", StringComparison.Ordinal), rest);
-                return rest.Substring(6, rest.IndexOf(':') - 6);
-            }
-
-            public void Dispose()
-            {
-                Host.Dispose();
-                Panel.Dispose();
-                try { Directory.Delete(_data, true); } catch { }
-            }
-        }
-
-        /// <summary>One stand-in program run with dotnet; its output lines are kept in order.</summary>
-        private sealed class Proc : IDisposable
-        {
-            private readonly Process _process;
-            private readonly List<string> _lines = new List<string>();
-
-            public Proc(string dll, string args)
-            {
-                var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                    "\"" + Path.Combine(AppContext.BaseDirectory, dll) + "\" " + args)
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                };
-                _process = new Process { StartInfo = psi };
-                _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-                _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-                _process.Start();
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-            }
-
-            public IReadOnlyList<string> Lines { get { lock (_lines) return _lines.ToArray(); } }
-
-            public void Send(string line)
-            {
-                _process.StandardInput.WriteLine(line);
-                _process.StandardInput.Flush();
-            }
-
-            /// <summary>Waits for an output line at or after index <paramref name="from"/> that matches.</summary>
-            public string WaitLine(Func<string, bool> match, int seconds = 30, int from = 0)
-            {
-                var until = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < until)
-                {
-                    var found = Lines.Skip(from).FirstOrDefault(match);
-                    if (found != null) return found;
-                    Thread.Sleep(50);
-                }
-                throw new TimeoutException("no matching line; output:\n" + string.Join("\n", Lines.TakeLast(60)));
-            }
-
-            public bool WaitExit(int seconds) => _process.WaitForExit(seconds * 1000);
-
-            public void Dispose()
-            {
-                try { if (!_process.HasExited) _process.Kill(true); } catch { }
-                _process.Dispose();
-            }
-        }
     }
 }

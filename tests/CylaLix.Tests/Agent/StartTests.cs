@@ -202,7 +202,7 @@ namespace CylaLix.Tests.Agent
                 .Where(f => f.IsLiteral && f.FieldType == typeof(string)).Select(f => (string)f.GetRawConstantValue()).Distinct().ToList();
             // Every handler runs with an empty payload, so this walk gets a server of its own, kept off the network.
             var offline = new Dictionary<string, string> { ["HTTPS_PROXY"] = "http://127.0.0.1:1", ["HTTP_PROXY"] = "http://127.0.0.1:1", ["NO_PROXY"] = "127.0.0.1,localhost" };
-            using var run = new SecondServer(Config("walk-key"), env: offline);
+            using var run = new OwnServer(OwnServer.Config("walk-key"), env: offline);
             run.Welcomed();
             foreach (var name in names) run.Panel.Send(name);
             var results = new Dictionary<string, string>();
@@ -224,7 +224,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void HostProcessBootsCleanlyAndRunsTheShutdownHooks()
         {
-            using var run = new SecondServer(Config("boot-key"));
+            using var run = new OwnServer(OwnServer.Config("boot-key"));
             run.Host.WaitLine(l => l.Contains("GameServer.Init successful"));
             Assert.Contains(run.Host.Lines, l => l.Contains("[MODS] Initialized code in mod 'CylaLix'"));
             Assert.Contains(run.Host.Lines, l => l.Contains("[CylaLix] GameStartDone fired"));
@@ -244,7 +244,7 @@ namespace CylaLix.Tests.Agent
         public void BootRecoveryRollsBackAnInterruptedSwap()
         {
             // No panel listens at the config's port: the link only keeps dialing.
-            string data = NewDataFolder(Config("recover-key")(FreePort()));
+            string data = OwnServer.NewDataFolder(OwnServer.Config("recover-key")(OwnServer.FreePort()));
             string mod = Path.Combine(data, "Mods", "CylaLix");
             Directory.CreateDirectory(mod);
             var info = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "ModInfo.xml"));
@@ -255,7 +255,7 @@ namespace CylaLix.Tests.Agent
             File.WriteAllText(Path.Combine(mod, "Added.txt.rbabsent"), "absent-before-update\n");
             File.WriteAllText(Path.Combine(mod, ".update.pending"), "version=0.0.2\nutc=x\nfiles=2\n");
 
-            using var run = new SecondServer(data: data, panel: false);
+            using var run = new OwnServer(data: data, panel: false);
             run.Host.WaitLine(l => l.Contains("GameServer.Init successful"));
             Assert.Contains(run.Host.Lines, l => l.Contains("update: rolled back to the previous version"));
             Assert.Equal(before, File.ReadAllText(Path.Combine(mod, "ModInfo.xml")));
@@ -269,11 +269,11 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void SetupPageRefusesAWrongCodeThenSavesTheConfigAndTheLinkStarts()
         {
-            string data = NewDataFolder(null);
-            int setupPort = FreePort();
+            string data = OwnServer.NewDataFolder(null);
+            int setupPort = OwnServer.FreePort();
             string serverConfig = Path.Combine(data, "serverconfig.xml");
             File.WriteAllText(serverConfig, "<ServerSettings><property name=\"WebDashboardPort\" value=\"" + setupPort + "\"/></ServerSettings>");
-            using var run = new SecondServer(data: data, hostArgs: "-configfile=" + serverConfig);
+            using var run = new OwnServer(data: data, hostArgs: "-configfile=" + serverConfig);
             string codeLine = run.Host.WaitLine(l => l.Contains("Setup code (shown only here):"));
             string code = Regex.Match(codeLine, @"shown only here\): (\S+)").Groups[1].Value;
             int port = int.Parse(Regex.Match(run.Host.WaitLine(l => l.Contains("http://localhost:")), @"localhost:(\d+)/").Groups[1].Value);
@@ -310,7 +310,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void SelfUpdateAppliesANewerPackageFromTheDownloads()
         {
-            string data = NewDataFolder(null);
+            string data = OwnServer.NewDataFolder(null);
             string downloads = Path.Combine(data, "downloads");
             Directory.CreateDirectory(downloads);
             var info = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "ModInfo.xml"));
@@ -327,7 +327,7 @@ namespace CylaLix.Tests.Agent
             string sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant();
             File.WriteAllText(Path.Combine(downloads, "latest.json"), new JObject { ["version"] = "99.0.0", ["url"] = "/downloads/agent.zip", ["sha256"] = sha }.ToString());
 
-            using var run = new SecondServer(data: data, downloads: downloads, configFor: port => new JObject { ["serviceUrl"] = "http://127.0.0.1:" + port, ["agentKey"] = "update-key", ["autoUpdate"] = true });
+            using var run = new OwnServer(data: data, downloads: downloads, configFor: port => new JObject { ["serviceUrl"] = "http://127.0.0.1:" + port, ["agentKey"] = "update-key", ["autoUpdate"] = true });
             string outcome = run.Host.WaitLine(l => l.Contains("updated to 99.0.0") || l.Contains("auto-update check failed") || l.Contains("aborting"), 60);
             Assert.Contains("CylaLix updated to 99.0.0", outcome);
             string mod = Path.Combine(data, "Mods", "CylaLix");
@@ -337,109 +337,6 @@ namespace CylaLix.Tests.Agent
             Assert.False(File.Exists(Path.Combine(mod, ".update.pending")));
             run.Host.Send("quit");
             Assert.True(run.Host.WaitExit(30));
-        }
-
-        // ---- helpers: a host (and panel) process of its own ----
-
-        private static Func<int, JObject> Config(string key) => port => new JObject { ["serviceUrl"] = "http://127.0.0.1:" + port, ["agentKey"] = key };
-
-        private static string NewDataFolder(JObject config)
-        {
-            string data = Path.Combine(Path.GetTempPath(), "cylalix-start-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "UserData", "Saves"));
-            if (config != null) File.WriteAllText(Path.Combine(data, "UserData", "Saves", "cylalix.json"), config.ToString());
-            return data;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        /// <summary>A panel stand-in process and a host process pointed at it, in a data folder of their own.</summary>
-        private sealed class SecondServer : IDisposable
-        {
-            public readonly StandInProcess Panel, Host;
-            public readonly int PanelPort = FreePort();
-            private readonly string _data;
-
-            public SecondServer(Func<int, JObject> configFor = null, string data = null, bool panel = true, string downloads = null, string hostArgs = "", IDictionary<string, string> env = null)
-            {
-                _data = data ??= NewDataFolder(null);
-                string saved = Path.Combine(data, "UserData", "Saves", "cylalix.json");
-                if (configFor != null) File.WriteAllText(saved, configFor(PanelPort).ToString());
-                else if (!panel && !File.Exists(saved)) throw new ArgumentException("a host without a panel needs a config");
-                if (panel) Panel = new StandInProcess("CylaLix.PanelStandIn.dll", "--port " + PanelPort + (downloads != null ? " --downloads \"" + downloads + "\"" : ""), env);
-                if (panel) Panel.WaitLine(l => l.Contains("listening on"));
-                Host = new StandInProcess("CylaLix.ServerStandIn.dll", "\"" + data + "\" --agent \"" + AppContext.BaseDirectory.TrimEnd('/') + "\" " + hostArgs, env);
-            }
-
-            /// <summary>Waits until the panel stand-in has welcomed the agent.</summary>
-            public void Welcomed() => Panel.WaitLine(l => l.Contains("welcome sent"));
-
-            public void Dispose()
-            {
-                Host?.Dispose();
-                Panel?.Dispose();
-                try { Directory.Delete(_data, true); } catch { }
-            }
-        }
-
-        /// <summary>One stand-in program run with dotnet; its output lines are kept.</summary>
-        private sealed class StandInProcess : IDisposable
-        {
-            private readonly Process _process;
-            private readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
-
-            public StandInProcess(string dll, string args, IDictionary<string, string> env)
-            {
-                var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                    "\"" + Path.Combine(AppContext.BaseDirectory, dll) + "\" " + args)
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                };
-                foreach (var kv in env ?? new Dictionary<string, string>()) psi.Environment[kv.Key] = kv.Value;
-                _process = new Process { StartInfo = psi };
-                _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
-                _process.ErrorDataReceived += (s, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
-                _process.Start();
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-            }
-
-            public IReadOnlyList<string> Lines => _lines.ToArray();
-
-            public void Send(string line)
-            {
-                _process.StandardInput.WriteLine(line);
-                _process.StandardInput.Flush();
-            }
-
-            /// <summary>Waits for an output line that matches; returns it.</summary>
-            public string WaitLine(Func<string, bool> match, int seconds = 30)
-            {
-                var until = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < until)
-                {
-                    var found = _lines.FirstOrDefault(match);
-                    if (found != null) return found;
-                    Thread.Sleep(50);
-                }
-                throw new TimeoutException("no matching line; output:\n" + string.Join("\n", _lines.TakeLast(80)));
-            }
-
-            public bool WaitExit(int seconds) => _process.WaitForExit(seconds * 1000);
-            public int ExitCode => _process.ExitCode;
-
-            public void Dispose()
-            {
-                try { if (!_process.HasExited) _process.Kill(true); } catch { }
-                _process.Dispose();
-            }
         }
     }
 }
