@@ -60,6 +60,7 @@ namespace CylaLix.Agent
                 var result = Claim(client);
                 if (result.Admitted) return;
                 Log.Warning($"[CylaLix] Shared character {SaveToken(client)} reached RequestToEnterGame without ownership; disconnecting before its save loads.");
+                PlayerClusterItemTranslator.ForgetSession(client);
                 GameUtils.KickPlayerForClientInfo(client, new GameUtils.KickPlayerData(GameUtils.EKickReason.ManualKick, 0, default, Message(result)));
             }
             catch (Exception ex) { Log.Warning($"[CylaLix] Shared character ownership check at enter-game: {ex.Message}"); }
