@@ -437,7 +437,7 @@ namespace CylaLix.Agent
                 _modFolder = AgentInstallPaths.FromModDirectory(modFolder).ModDirectory;
                 modFolder = _modFolder;
                 Action<string> logAgent = msg => Log.Out("[CylaLix] " + msg);
-                LegacySorterMigration.Prepare(modFolder, logAgent);
+                LegacySorterMigration.PrepareAtBoot(modFolder, logAgent);
                 SorterLocalization.ReconcileOwnedRows(
                     modFolder,
                     !LegacySorterMigration.ExternalRuntimePresent,

@@ -1123,7 +1123,9 @@ namespace CylaLix.Agent
 
 		internal static bool ExternalRuntimePresent { get; private set; }
 
-		internal static void Prepare(string modFolder, Action<string> log = null)
+		// Not named Prepare: Harmony's class scan at boot calls a static Prepare on every type with
+		// null arguments, which cleared the flag again.
+		internal static void PrepareAtBoot(string modFolder, Action<string> log = null)
 		{
 			// Reset first so each call reflects the disk as it is now; an error leaves it false.
 			ExternalRuntimePresent = false;
