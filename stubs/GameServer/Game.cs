@@ -268,6 +268,7 @@ public class GameManager : MonoBehaviour
         worldTimeFraction += _deltaTime * 1000f / Math.Max(1, GamePrefs.GetInt(EnumGamePrefs.DayNightLength) * 60f / 24f);
         if (worldTimeFraction >= 1f) { ulong add = (ulong)worldTimeFraction; World.worldTime += add; worldTimeFraction -= add; }
         foreach (var p in World.Players.list) p.totalTimePlayed += _deltaTime;
+        World.aiDirector.BloodMoonComponent.Tick(World);
         var data = new ModEvents.SGameUpdateData();
         ModEvents.GameUpdate.Invoke(ref data);
         ThreadManager.RunMainThreadTasks();
@@ -368,7 +369,10 @@ public static class GameStats
             {
                 int freq = GamePrefs.GetInt(EnumGamePrefs.BloodMoonFrequency);
                 if (freq <= 0) return 0;
-                int day = GameUtils.WorldTimeToDays(GameManager.Instance?.World?.worldTime ?? 0);
+                // The horde night lasts until dawn of the next day, so the hours before dawn still count as the horde day.
+                ulong before = (ulong)GameUtils.CalcDuskDawnHours(GetInt(EnumGameStats.DayLightLength)).dawnHour * 1000UL;
+                ulong now = GameManager.Instance?.World?.worldTime ?? 0;
+                int day = GameUtils.WorldTimeToDays(now >= before ? now - before : 0);
                 return ((day - 1) / freq + 1) * freq;
             }
             case EnumGameStats.BloodMoonEnemyCount: return 8;

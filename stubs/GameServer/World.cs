@@ -154,6 +154,23 @@ public class AIDirectorBloodMoonComponent
 {
     public bool BloodMoonActive;
     public AIDirectorBloodMoonParty CurrentParty;
+    private bool wasNight;
+
+    /// <summary>Each frame: at the horde night's dusk a party of the players in the world is built (InitParty); at dawn it ends.</summary>
+    public void Tick(World _world)
+    {
+        bool night = GameUtils.IsBloodMoonTime(_world.worldTime, GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.DayLightLength)), GameStats.GetInt(EnumGameStats.BloodMoonDay));
+        if (night == wasNight) return;
+        wasNight = night;
+        BloodMoonActive = night;
+        CurrentParty = null;
+        if (!night) { Log.Out("Blood moon ended"); return; }
+        var party = new AIDirectorBloodMoonParty();
+        party.players.AddRange(_world.Players.list);
+        party.InitParty();
+        CurrentParty = party;
+        Log.Out("Blood moon party of " + party.players.Count + " player(s), enemyActiveMax " + party.enemyActiveMax);
+    }
 }
 
 public class AIDirector

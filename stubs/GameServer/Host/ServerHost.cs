@@ -249,6 +249,21 @@ namespace CylaLix.ServerStandIn
             GameManager.Instance.RespawnPlayer(Need(name), p.position, RespawnType.Died);
         }
 
+        /// <summary>The player kills a new entity of that class beside it with one melee hit; returns the entity.</summary>
+        public Entity Kill(string name, string entityClass)
+        {
+            var p = Player(name) ?? throw new ArgumentException("No player entity for " + name);
+            var e = EntityFactory.CreateEntity(EntityClass.FromString(entityClass), p.position + new Vector3(1f, 0f, 0f)) as EntityAlive
+                ?? throw new ArgumentException("No living entity class " + entityClass);
+            GameManager.Instance.World.SpawnEntityInWorld(e);
+            e.DamageEntity(new DamageSource(EnumDamageSource.External, EnumDamageTypes.Melee, p.entityId), Math.Max(1, e.Health), false);
+            return e;
+        }
+
+        /// <summary>Sets the world clock to that day, hour and minute, as an admin's settime does.</summary>
+        public void SetTime(int day, int hour, int minute)
+            => GameManager.Instance.World.worldTime = GameUtils.DaysToWorldTime(day) + (ulong)(hour * 1000 + minute * 1000 / 60);
+
         /// <summary>The player's client disconnects.</summary>
         public void Leave(string name) => ConnectionManager.Instance.DisconnectClient(Need(name), false, true);
 
@@ -271,7 +286,8 @@ namespace CylaLix.ServerStandIn
         // ---- input lines ----
 
         /// <summary>
-        /// One input line: <c>join|chat|move|die|respawn|leave</c> act as a player, <c>quit</c> shuts down, any
+        /// One input line: <c>join|chat|move|die|respawn|leave|kill</c> act as a player, <c>settime day hour minute</c>
+        /// sets the clock, <c>quit</c> shuts down, any
         /// other line runs through the console. Returns the lines to show.
         /// </summary>
         public List<string> HandleLine(string line)
@@ -306,6 +322,15 @@ namespace CylaLix.ServerStandIn
                         return output;
                     case "respawn" when parts.Length == 2:
                         Respawn(parts[1]);
+                        return output;
+                    case "kill" when parts.Length == 3:
+                        output.Add(parts[1] + " killed " + Kill(parts[1], parts[2]));
+                        return output;
+                    case "settime" when parts.Length == 3:
+                        var dhm = parts[2].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (dhm.Length != 2) break;
+                        SetTime(int.Parse(parts[1]), int.Parse(dhm[0]), int.Parse(dhm[1]));
+                        output.Add("World time is day " + GameUtils.WorldTimeToDays(GameManager.Instance.World.worldTime) + ", " + GameUtils.WorldTimeToHours(GameManager.Instance.World.worldTime) + ":" + GameUtils.WorldTimeToMinutes(GameManager.Instance.World.worldTime).ToString("D2"));
                         return output;
                     case "leave" when parts.Length == 2:
                         Leave(parts[1]);
