@@ -21,7 +21,7 @@ public enum EquipmentSlots { Head, Chest, Hands, Legs, Feet, Count }
 /// <summary>A configured value of an item class (null when the item does not define it).</summary>
 public class DataItem<T>
 {
-    public T Value;
+    public T Value { get; set; }
     public DataItem(T _value) { Value = _value; }
 }
 
