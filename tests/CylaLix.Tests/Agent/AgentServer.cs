@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using CylaLix.Protocol;
@@ -36,7 +34,7 @@ namespace CylaLix.Tests.Agent
             {
                 if (_host != null) return;
                 DataFolder = Path.Combine(Path.GetTempPath(), "cylalix-tests-" + Guid.NewGuid().ToString("N"));
-                Port = FreePort();
+                Port = OwnServer.FreePort();
                 Directory.CreateDirectory(Path.Combine(DataFolder, "downloads"));
                 Panel.Start(Port, Path.Combine(DataFolder, "downloads"));
                 string saves = Path.Combine(DataFolder, "UserData", "Saves");
@@ -116,15 +114,6 @@ namespace CylaLix.Tests.Agent
                 if (DateTime.UtcNow > until) throw new TimeoutException("timed out waiting for " + what);
                 Thread.Sleep(50);
             }
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }
