@@ -249,6 +249,8 @@ public class Quest
             Objectives.Clear();
             Log.Error("Loading player quests: Quest with ID " + ID + ": Failed loading objectives");
         }
+        // A quest under way in a POI restores its state there, which refreshes that POI's switches.
+        if (CurrentState == QuestState.InProgress) GameManager.Instance?.World?.GetPOIAtPosition(Position, false)?.RefreshSwitchesInContainingPoi(this);
     }
 }
 
