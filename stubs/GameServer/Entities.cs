@@ -277,10 +277,11 @@ public class EntityItem : Entity
 
 public class EntityLootContainer : Entity { }
 
-public class EntityVehicle : EntityAlive, ILockable
+/// <summary>Stand-in only: the lock and owner that vehicles and drones share.</summary>
+public abstract class OwnedLockableEntity : EntityAlive, ILockable
 {
     public PlatformUserIdentifierAbs OwnerID;
-    // A vehicle is locked and owned as a secure container is; its owner is OwnerID.
+    // A vehicle or drone is locked and owned as a secure container is; its owner is OwnerID.
     private bool locked; private string password = ""; private readonly List<PlatformUserIdentifierAbs> users = new List<PlatformUserIdentifierAbs>();
     public bool IsLocked() => locked;
     public void SetLocked(bool _isLocked) { locked = _isLocked; }
@@ -291,6 +292,10 @@ public class EntityVehicle : EntityAlive, ILockable
     public bool CheckPassword(string _password, PlatformUserIdentifierAbs _userIdentifier, out bool changed) { changed = false; if (_password != password) return false; if (_userIdentifier != null && !users.Contains(_userIdentifier)) { users.Add(_userIdentifier); changed = true; } return true; }
     public bool IsUserAllowed(PlatformUserIdentifierAbs _userIdentifier) => _userIdentifier != null && (_userIdentifier.Equals(OwnerID) || users.Contains(_userIdentifier));
     public List<PlatformUserIdentifierAbs> GetUsers() => users;
+}
+
+public class EntityVehicle : OwnedLockableEntity
+{
     public bool HasStorage = true;
     /// <summary>The vehicle's storage (cargo).</summary>
     public Bag bag = new Bag();
@@ -305,21 +310,7 @@ public class EntityVGyroCopter : EntityVehicle { }
 public class EntityVHelicopter : EntityVehicle { }
 public class EntityVBlimp : EntityVehicle { }
 
-public class EntityDrone : EntityAlive, ILockable
-{
-    public PlatformUserIdentifierAbs OwnerID;
-    // A drone is locked and owned as a vehicle is; its owner is OwnerID.
-    private bool locked; private string password = ""; private readonly List<PlatformUserIdentifierAbs> users = new List<PlatformUserIdentifierAbs>();
-    public bool IsLocked() => locked;
-    public void SetLocked(bool _isLocked) { locked = _isLocked; }
-    public PlatformUserIdentifierAbs GetOwner() => OwnerID;
-    public void SetOwner(PlatformUserIdentifierAbs _userIdentifier) { OwnerID = _userIdentifier; }
-    public bool HasPassword() => !string.IsNullOrEmpty(password);
-    public string GetPassword() => password;
-    public bool CheckPassword(string _password, PlatformUserIdentifierAbs _userIdentifier, out bool changed) { changed = false; if (_password != password) return false; if (_userIdentifier != null && !users.Contains(_userIdentifier)) { users.Add(_userIdentifier); changed = true; } return true; }
-    public bool IsUserAllowed(PlatformUserIdentifierAbs _userIdentifier) => _userIdentifier != null && (_userIdentifier.Equals(OwnerID) || users.Contains(_userIdentifier));
-    public List<PlatformUserIdentifierAbs> GetUsers() => users;
-}
+public class EntityDrone : OwnedLockableEntity { }
 
 public class VehicleManager
 {
