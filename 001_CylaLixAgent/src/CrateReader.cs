@@ -617,10 +617,94 @@ namespace CylaLix.Agent
             public bool Open { get; }
         }
 
-        // The shared storage-lock probe; a lock state it cannot read counts as open, never as closed.
+        // LockManager first, then the legacy lockedTileEntities field. A failed probe is reported as
+        // unknown, never as closed.
         private static LockProbeResult ProbeCrateLock(object tileEntity, object container)
         {
-            return new LockProbeResult(true, NativeStorageLock.IsBusy(container));
+            // The probe order matters: a working LockManager answer wins even if it says closed,
+            // and the legacy field is used only when LockManager cannot be queried.
+            if (TryLockManagerProbe(container, out bool open)) return new LockProbeResult(true, open);
+            if (TryLegacyLockField(tileEntity, container, out open)) return new LockProbeResult(true, open);
+            // IsUserAccessing only counts when it reports the crate as open.
+            if (TryUserAccessing(container, out open) && open) return new LockProbeResult(true, true);
+            return new LockProbeResult(false, false);
+        }
+
+        private static bool TryLockManagerProbe(object target, out bool open)
+        {
+            open = false;
+            try
+            {
+                Type lockManagerType = GameManager.Instance?.GetType().Assembly.GetType("LockManager");
+                if (lockManagerType == null) return false;
+                object manager = null;
+                var instance = lockManagerType.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
+                if (instance != null) manager = instance.GetValue(null, null);
+                if (manager == null) manager = lockManagerType.GetField("_instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+                if (manager == null) return false;
+
+                MethodInfo probe = null;
+                foreach (MethodInfo candidate in lockManagerType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                {
+                    if (!string.Equals(candidate.Name, "IsLockedServer", StringComparison.Ordinal)) continue;
+                    var parameters = candidate.GetParameters();
+                    // Only overloads whose first parameter accepts this container and whose second
+                    // has a known zero default are eligible.
+                    if (parameters.Length == 2 && parameters[0].ParameterType.IsInstanceOfType(target) && TryDefaultValue(parameters[1].ParameterType, out _)) { probe = candidate; break; }
+                }
+                if (probe == null) return false;
+                if (!TryDefaultValue(probe.GetParameters()[1].ParameterType, out object defaultState)) return false;
+                object value = probe.Invoke(manager, new[] { target, defaultState });
+                if (!(value is bool)) return false;
+                open = (bool)value;
+                return true;
+            }
+            catch { return false; }
+        }
+
+        private static bool TryDefaultValue(Type type, out object value)
+        {
+            if (type == typeof(ushort)) { value = (ushort)0; return true; }
+            if (type == typeof(short)) { value = (short)0; return true; }
+            if (type == typeof(uint)) { value = 0U; return true; }
+            if (type == typeof(int)) { value = 0; return true; }
+            if (type == typeof(byte)) { value = (byte)0; return true; }
+            if (type.IsEnum) { value = Enum.ToObject(type, 0); return true; }
+            value = null; return false;
+        }
+
+        private static bool TryLegacyLockField(object tileEntity, object container, out bool open)
+        {
+            open = false;
+            try
+            {
+                GameManager manager = GameManager.Instance;
+                if (manager == null) return false;
+                FieldInfo field = manager.GetType().GetField(
+                    "lockedTileEntities", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field == null) return false;
+                var dictionary = field.GetValue(manager) as IDictionary;
+                if (dictionary == null) return false;
+                // Presence as a key of either the tile entity or its container counts as open.
+                open = dictionary.Contains(tileEntity) || dictionary.Contains(container);
+                return true;
+            }
+            catch { return false; }
+        }
+
+        private static bool TryUserAccessing(object target, out bool open)
+        {
+            open = false;
+            try
+            {
+                var isUserAccessing = target.GetType().GetMethod("IsUserAccessing",
+                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                object value = isUserAccessing?.Invoke(target, null);
+                if (!(value is bool)) return false;
+                open = (bool)value;
+                return true;
+            }
+            catch { return false; }
         }
 
         // Fallback: scan a small cube around the predicted coordinate for a placed marketCrate, returning

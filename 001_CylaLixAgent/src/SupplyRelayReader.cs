@@ -778,10 +778,60 @@ namespace CylaLix.Agent
             return hasPlayerStorage && playerStorage && !hasBackpack;
         }
 
-        private static bool IsBusy(TileEntity entity, object container)
+        internal static bool IsBusy(TileEntity entity, object container)
         {
-            // An unreadable lock state counts as busy, so it blocks scanning and taking.
-            return NativeStorageLock.IsBusy(container);
+            try
+            {
+                Type lockManager = GameManager.Instance?.GetType().Assembly.GetType("LockManager");
+                if (lockManager != null)
+                {
+                    object manager = lockManager.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
+                                               ?.GetValue(null, null) ??
+                                     lockManager.GetField("_instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
+                                               ?.GetValue(null);
+                    if (manager != null)
+                    {
+                        foreach (MethodInfo candidate in lockManager.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                        {
+                            if (!string.Equals(candidate.Name, "IsLockedServer", StringComparison.Ordinal)) continue;
+                            ParameterInfo[] parameters = candidate.GetParameters();
+                            // Only an IsLockedServer overload with two parameters whose first
+                            // accepts this container is used. The second argument is a zero value
+                            // of whatever numeric or enum type it declares.
+                            if (parameters.Length != 2 || !parameters[0].ParameterType.IsInstanceOfType(container)) continue;
+                            if (!TryDefaultLockArgument(parameters[1].ParameterType, out object sessionId)) continue;
+                            object result = candidate.Invoke(manager, new[] { container, sessionId });
+                            if (result is bool locked) return locked;
+                        }
+                    }
+                }
+            }
+            catch { }
+
+            try
+            {
+                FieldInfo lockField = GameManager.Instance?.GetType().GetField("lockedTileEntities", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                // The fallback checks the game's locked-entity map for either the tile entity or
+                // the container object.
+                if (lockField?.GetValue(GameManager.Instance) is IDictionary locked)
+                    return (entity != null && locked.Contains(entity)) || locked.Contains(container);
+            }
+            catch { }
+            // If no lock source can be read, the box is treated as busy, so an unreadable lock
+            // state blocks scanning and taking instead of allowing them.
+            return true;
+        }
+
+        private static bool TryDefaultLockArgument(Type type, out object value)
+        {
+            if (type == typeof(ushort)) { value = (ushort)0; return true; }
+            if (type == typeof(short)) { value = (short)0; return true; }
+            if (type == typeof(uint)) { value = 0U; return true; }
+            if (type == typeof(int)) { value = 0; return true; }
+            if (type == typeof(byte)) { value = (byte)0; return true; }
+            if (type.IsEnum) { value = Enum.ToObject(type, 0); return true; }
+            value = null;
+            return false;
         }
 
         private static ItemStack[] ReadItems(object container, out bool exists)

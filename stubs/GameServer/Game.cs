@@ -26,7 +26,8 @@ public class GameManager : MonoBehaviour
     public World World;
     public PersistentPlayerList persistentPlayers = new PersistentPlayerList();
     public readonly AdminTools adminTools = new AdminTools();
-    public readonly Dictionary<ITileEntity, int> lockedTileEntities = new Dictionary<ITileEntity, int>();
+    /// <summary>Which player has which tile entity open; made with room up front, so every lookup hashes its key.</summary>
+    public readonly Dictionary<ITileEntity, int> lockedTileEntities = new Dictionary<ITileEntity, int>(16);
     private readonly DynamicPrefabDecorator prefabDecorator = new DynamicPrefabDecorator();
     private readonly List<ChunkManager.ChunkObserver> chunkObservers = new List<ChunkManager.ChunkObserver>();
     private int nextObserverId = 1;
@@ -541,7 +542,11 @@ public class LockManager
         var held = singleLocks.Find(_target, _channel);
         if (held != null && held.EntityId == _entityId) singleLocks.Remove(held);
     }
-    public bool IsLockedServer(object _target, int _channel) => singleLocks.Find(_target, _channel) != null;
+    public bool IsLockedServer(object _target, int _channel)
+    {
+        if ((_target as TEFeatureAbs)?.Parent?.LockStateUnreadable == true) throw new InvalidOperationException("lock state unreadable");
+        return singleLocks.Find(_target, _channel) != null;
+    }
     public void ForceUnlockByPlayer(int _entityId) { singleLocks.RemoveAll(_entityId); sharedLocks.RemoveAll(_entityId); }
 }
 

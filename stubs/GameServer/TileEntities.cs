@@ -59,8 +59,13 @@ public class TileEntityComposite : TileEntity
     public bool PlayerPlaced;
     public readonly List<TEFeatureAbs> Features = new List<TEFeatureAbs>();
     public readonly HashSet<int> UsersAccessing = new HashSet<int>();
+    /// <summary>Neither the lock manager nor the open-entity map can read this entity's lock state.</summary>
+    public bool LockStateUnreadable;
 
     public TileEntityComposite(Vector3i _worldPos) : base(_worldPos) { }
+
+    /// <summary>An entity whose lock state is unreadable cannot be looked up in the open-entity map.</summary>
+    public override int GetHashCode() { if (LockStateUnreadable) throw new InvalidOperationException("lock state unreadable"); return base.GetHashCode(); }
 
     public override TileEntityType GetTileEntityType() { return TileEntityType.Composite; }
 
