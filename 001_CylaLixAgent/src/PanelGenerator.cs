@@ -11,8 +11,9 @@ namespace CylaLix.Agent
 {
     /// <summary>
     /// Writes the in-game panel windows (Config/XUi/windows.xml in the mod folder) from the panel
-    /// settings of sync_panel: header, the welcome, commands and links tabs, and one
-    /// <c>customlink&lt;id&gt;</c> window per link command. The game reads the mod's XUi files
+    /// settings of sync_panel: header, the welcome, commands and links tabs, one
+    /// <c>customlink&lt;id&gt;</c> window per link command, and the XUi Studio window when the
+    /// studio is enabled (<see cref="XuiStudioGenerator.StudioWindow"/>). The game reads the mod's XUi files
     /// only at boot, so the custom link windows present then are the only ones a client can open
     /// (<see cref="BootLinkWindowIds"/>); new ones need a restart. Also applies the Bazaar crate
     /// policy of sync_market_policy.
@@ -49,7 +50,8 @@ namespace CylaLix.Agent
 
         /// <summary>
         /// Regenerates windows.xml. Status is "restart_required" when a link window is new since
-        /// boot, "disabled" when the panel is switched off (the file then holds no windows).
+        /// boot, "disabled" when the panel is switched off (the file then holds no panel or link
+        /// windows; the studio window is written whenever the studio is enabled).
         /// </summary>
         public static SyncPanelResponse Apply(SyncPanelRequest req)
         {
@@ -64,6 +66,7 @@ namespace CylaLix.Agent
                     foreach (PanelLinkCommandDto link in req.LinkCommands ?? Array.Empty<PanelLinkCommandDto>())
                         if (link != null) root.Add(LinkWindow(link));
                 }
+                if (req.XuiStudio?.Enabled == true) root.Add(XuiStudioGenerator.StudioWindow(req));
                 string xml = new XDocument(root).ToString();
                 lock (_sync)
                 {
@@ -77,6 +80,9 @@ namespace CylaLix.Agent
                     .Any(l => l != null && !BootLinkWindowIds.Contains(l.Id.ToString()));
                 resp.Ok = true;
                 resp.Status = !req.PanelEnabled ? "disabled" : newWindow ? "restart_required" : "ok";
+                resp.RestartRequired = resp.Status == "restart_required";
+                resp.StudioApplied = req.XuiStudio?.Enabled == true;
+                resp.ItemsWritten = root.Elements("window").Count();
                 Log.Out("[CylaLix] Panel XUi written: " + XuiPath + " (" + resp.Status + ")");
             }
             catch (Exception ex)
@@ -88,12 +94,12 @@ namespace CylaLix.Agent
             return resp;
         }
 
-        private static XElement Label(string name, string text, int x, int y, int width, int height, int font) =>
+        internal static XElement Label(string name, string text, int x, int y, int width, int height, int font) =>
             new XElement("label", new XAttribute("name", name), new XAttribute("depth", "3"), new XAttribute("pos", x + "," + y),
                 new XAttribute("width", width), new XAttribute("height", height), new XAttribute("font_size", font),
                 new XAttribute("text", text ?? ""), new XAttribute("color", "[white]"));
 
-        private static XElement Tab(string name, string title, string content, string contentRight, int index)
+        internal static XElement Tab(string name, string title, string content, string contentRight, int index)
         {
             var tab = new XElement("rect", new XAttribute("name", "content" + index), new XAttribute("tab_key", "btnTab" + index),
                 new XAttribute("pos", "0,-60"), new XAttribute("width", PanelWidth), new XAttribute("height", ContentHeight),
