@@ -32,41 +32,49 @@ namespace CylaLix.Tests.Agent
                 pdf.Save(GameIO.GetPlayerDataDir(), stem);
             });
 
-            var scanned = AgentServer.Rpc("ttp_scan");
-            Assert.True((bool)scanned["found"]);
-            var stat = scanned["stats"].Single(s => (string)s["platformId"] == stem);
-            Assert.Equal(("JobsTtpAl", 4, "EOS"), ((string)stat["name"], (int)stat["deaths"], (string)stat["platform"]));
+            try
+            {
+                var scanned = AgentServer.Rpc("ttp_scan");
+                Assert.True((bool)scanned["found"]);
+                var stat = scanned["stats"].Single(s => (string)s["platformId"] == stem);
+                Assert.Equal(("JobsTtpAl", 4, "EOS"), ((string)stat["name"], (int)stat["deaths"], (string)stat["platform"]));
 
-            var inspected = AgentServer.Rpc("ttp_inspect", new { platformId = stem });
-            Assert.True((bool)inspected["found"], (string)inspected["error"]);
-            Assert.Equal(("JobsTtpAl", 4), ((string)inspected["playerName"], (int)inspected["deaths"]));
-            Assert.Equal("platformId required", (string)AgentServer.Rpc("ttp_inspect", new { platformId = " " })["error"]);
+                var inspected = AgentServer.Rpc("ttp_inspect", new { platformId = stem });
+                Assert.True((bool)inspected["found"], (string)inspected["error"]);
+                Assert.Equal(("JobsTtpAl", 4), ((string)inspected["playerName"], (int)inspected["deaths"]));
+                Assert.Equal("platformId required", (string)AgentServer.Rpc("ttp_inspect", new { platformId = " " })["error"]);
 
-            Assert.Equal("confirmation phrase missing", (string)AgentServer.Rpc("ttp_edit", new { platformId = stem, field = "deaths", values = new[] { "9" } })["error"]);
-            var edited = AgentServer.Rpc("ttp_edit", new { confirmation = "EDIT OFFLINE TTP", platformId = stem, field = "Deaths", values = new[] { "9" } });
-            Assert.True((bool)edited["ok"], (string)edited["error"]);
-            Assert.Equal("9", (string)edited["value"]);
-            Assert.StartsWith(stem + "-", (string)edited["backupFileName"]);
-            Assert.Equal(9, (int)AgentServer.Rpc("ttp_inspect", new { platformId = stem })["deaths"]);
+                Assert.Equal("confirmation phrase missing", (string)AgentServer.Rpc("ttp_edit", new { platformId = stem, field = "deaths", values = new[] { "9" } })["error"]);
+                var edited = AgentServer.Rpc("ttp_edit", new { confirmation = "EDIT OFFLINE TTP", platformId = stem, field = "Deaths", values = new[] { "9" } });
+                Assert.True((bool)edited["ok"], (string)edited["error"]);
+                Assert.Equal("9", (string)edited["value"]);
+                Assert.StartsWith(stem + "-", (string)edited["backupFileName"]);
+                Assert.Equal(9, (int)AgentServer.Rpc("ttp_inspect", new { platformId = stem })["deaths"]);
 
-            var preview = AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = " Quests " });
-            Assert.True((bool)preview["ok"], (string)preview["error"]);
-            Assert.Equal(2, (int)preview["affectedCount"]);
-            Assert.Equal("unsupported_reset_kind", (string)AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = "bags" })["error"]);
+                var preview = AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = " Quests " });
+                Assert.True((bool)preview["ok"], (string)preview["error"]);
+                Assert.Equal(2, (int)preview["affectedCount"]);
+                Assert.Equal("unsupported_reset_kind", (string)AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = "bags" })["error"]);
 
-            var reset = new { confirmation = "RESET OFFLINE TTP", platformId = stem, kind = "quests", expectedFingerprint = (string)preview["fingerprint"] };
-            Assert.Equal("confirmation phrase missing", (string)AgentServer.Rpc("ttp_reset_execute", new { platformId = stem, kind = "quests" })["error"]);
-            var executed = AgentServer.Rpc("ttp_reset_execute", reset);
-            Assert.True((bool)executed["ok"], (string)executed["error"]);
-            Assert.Equal((2, 0), ((int)executed["beforeCount"], (int)executed["afterCount"]));
-            // The file changed, so the same preview no longer authorises a reset.
-            Assert.Equal("stale_preview", (string)AgentServer.Rpc("ttp_reset_execute", reset)["error"]);
+                var reset = new { confirmation = "RESET OFFLINE TTP", platformId = stem, kind = "quests", expectedFingerprint = (string)preview["fingerprint"] };
+                Assert.Equal("confirmation phrase missing", (string)AgentServer.Rpc("ttp_reset_execute", new { platformId = stem, kind = "quests" })["error"]);
+                var executed = AgentServer.Rpc("ttp_reset_execute", reset);
+                Assert.True((bool)executed["ok"], (string)executed["error"]);
+                Assert.Equal((2, 0), ((int)executed["beforeCount"], (int)executed["afterCount"]));
+                // The file changed, so the same preview no longer authorises a reset.
+                Assert.Equal("stale_preview", (string)AgentServer.Rpc("ttp_reset_execute", reset)["error"]);
 
-            var restore = new { confirmation = "RESTORE OFFLINE TTP", platformId = stem, backupFileName = (string)executed["backupFileName"] };
-            Assert.Equal("invalid_backup_reference", (string)AgentServer.Rpc("ttp_reset_restore", new { restore.confirmation, platformId = stem, backupFileName = "../x.ttp" })["error"]);
-            var restored = AgentServer.Rpc("ttp_reset_restore", restore);
-            Assert.True((bool)restored["ok"], (string)restored["error"]);
-            Assert.Equal(2, (int)AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = "quests" })["affectedCount"]);
+                var restore = new { confirmation = "RESTORE OFFLINE TTP", platformId = stem, backupFileName = (string)executed["backupFileName"] };
+                Assert.Equal("invalid_backup_reference", (string)AgentServer.Rpc("ttp_reset_restore", new { restore.confirmation, platformId = stem, backupFileName = "../x.ttp" })["error"]);
+                var restored = AgentServer.Rpc("ttp_reset_restore", restore);
+                Assert.True((bool)restored["ok"], (string)restored["error"]);
+                Assert.Equal(2, (int)AgentServer.Rpc("ttp_reset_preview", new { platformId = stem, kind = "quests" })["affectedCount"]);
+            }
+            finally
+            {
+                string dir = GameIO.GetPlayerDataDir(), backups = Path.Combine(dir, "..", "..", "..", "CylaLixData", "resets-backup");
+                foreach (var f in Directory.GetFiles(dir, stem + ".*").Concat(Directory.Exists(backups) ? Directory.GetFiles(backups, stem + "-*") : new string[0])) File.Delete(f);
+            }
         }
 
         [Fact]
