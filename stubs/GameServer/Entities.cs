@@ -1,6 +1,7 @@
 // Stand-in for the game server: entities (players, zombies, items, vehicles), their classes, damage and creation.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -248,7 +249,6 @@ public class EntityPlayer : EntityAlive
     public int gameStage = 1;
     public float totalTimePlayed;
     public PlayerProfile playerProfile = new PlayerProfile();
-    public readonly HashSet<int> friends = new HashSet<int>();
     public bool Spawned;
 
     public EntityPlayer()
@@ -263,7 +263,13 @@ public class EntityPlayer : EntityAlive
     public Vector3 getHeadPosition() => position + new Vector3(0f, 1.6f, 0f);
     public void InitLocation(Vector3 _pos, Vector3 _rot) { position = _pos; rotation = _rot; world?.UpdateEntityChunk(this); }
     public override bool IsSpawned() => Spawned && base.IsSpawned();
-    public bool IsFriendsWith(EntityPlayer _other) => _other != null && friends.Contains(_other.entityId);
+    /// <summary>Friends are the saved players' allies: the other player is in this player's ACL.</summary>
+    public bool IsFriendsWith(EntityPlayer _other)
+    {
+        var players = GameManager.Instance?.persistentPlayers;
+        var other = _other == null ? null : players?.GetPlayerDataFromEntityID(_other.entityId);
+        return other != null && players.GetPlayerDataFromEntityID(entityId)?.ACL.Contains(other.PrimaryId) == true;
+    }
 }
 
 public class EntityPlayerLocal : EntityPlayer { }
@@ -325,5 +331,25 @@ public class VehicleManager
             if (w != null) foreach (var e in w.Entities.list) if (e is EntityVehicle v) l.Add(v);
             return l;
         }
+    }
+
+    /// <summary>
+    /// Logs the vehicles as the game's vehicle manager does: on a world save "saving N", one "write #i" line each and
+    /// "saved N bytes"; when the world is read one "read #i" line each and "…, loaded N".
+    /// </summary>
+    public void LogVehicles(bool _read)
+    {
+        var vehicles = vehiclesActive;
+        if (!_read) Log.Out("VehicleManager saving " + vehicles.Count);
+        int bytes = 0;
+        for (int i = 0; i < vehicles.Count; i++)
+        {
+            var p = vehicles[i].position;
+            string line = "VehicleManager " + (_read ? "read" : "write") + " #" + i + ", id " + vehicles[i].entityId + ", " + EntityClass.GetEntityClassName(vehicles[i].entityClass)
+                + ", (" + string.Join(", ", p.x.ToString(CultureInfo.InvariantCulture), p.y.ToString(CultureInfo.InvariantCulture), p.z.ToString(CultureInfo.InvariantCulture)) + ")";
+            bytes += line.Length;
+            Log.Out(line);
+        }
+        Log.Out(_read ? "VehicleManager read vehicles, loaded " + vehicles.Count : "VehicleManager saved " + bytes + " bytes");
     }
 }

@@ -68,6 +68,13 @@ public class ClientInfo
     {
         if (_package == null || disconnecting) return;
         lock (network.Sent) network.Sent.Add(_package);
+        // The client collects an item it is told to collect: the item goes into its bag and the entity is removed.
+        var world = GameManager.Instance?.World;
+        if (_package is NetPackageEntityCollect collect && world?.GetEntity(collect.entityId) is EntityItem item && world.GetEntity(collect.playerId) is EntityPlayer player)
+        {
+            if (item.itemStack != null && !item.itemStack.IsEmpty()) player.bag?.AddItem(item.itemStack.Clone());
+            world.RemoveEntity(collect.entityId, EnumRemoveEntityReason.Killed);
+        }
     }
     public void ClearAndQueueEntityStatsSync() { statsSyncQueued = true; }
     public override string ToString() => "EntityID=" + entityId + ", PltfmId='" + PlatformId?.CombinedString + "', CrossId='" + CrossplatformId?.CombinedString + "', PlayerName='" + playerName + "', ClientNumber='" + ClientNumber + "'";

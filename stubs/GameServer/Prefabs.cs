@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using UnityEngine;
 
 public static class PathAbstractions
@@ -99,7 +100,7 @@ public static class PathAbstractions
     public static string GameDataWorldsDir;
 }
 
-/// <summary>A box of blocks with densities, saved as a text file: a "size x y z yOffset" line, then "x y z raw density" per cell.</summary>
+/// <summary>A box of blocks with densities, saved as a text file: a "size x y z yOffset" line, an optional "tags a,b" line, then "x y z raw density" per cell.</summary>
 public class Prefab
 {
     public Vector3i size;
@@ -223,6 +224,7 @@ public class Prefab
             Directory.CreateDirectory(_location.Folder);
             using var w = new StreamWriter(_location.FullPath);
             w.WriteLine("size " + size.x + " " + size.y + " " + size.z + " " + yOffset);
+            if (!Tags.IsEmpty) w.WriteLine("tags " + Tags);
             for (int x = 0; x < size.x; x++) for (int y = 0; y < size.y; y++) for (int z = 0; z < size.z; z++)
             {
                 var bv = GetBlock(x, y, z);
@@ -250,6 +252,8 @@ public class Prefab
             while (!_skipLoadingBlockData && (line = r.ReadLine()) != null)
             {
                 var f = line.Split(' ');
+                // An optional "tags a,b" line holds the prefab's tags.
+                if (f[0] == "tags") { Tags = FastTags<TagGroup.Global>.Parse(f.Length > 1 ? f[1] : ""); continue; }
                 if (f.Length < 5) continue;
                 int x = int.Parse(f[0]), y = int.Parse(f[1]), z = int.Parse(f[2]);
                 SetBlock(x, y, z, new BlockValue(uint.Parse(f[3])));
@@ -314,14 +318,34 @@ public class DynamicPrefabDecorator
         return result;
     }
 
-    /// <summary>Writes prefabs.txt in the folder: "id name x y z rotation sx sy sz poi".</summary>
+    /// <summary>Writes the world's POI list, prefabs.xml in the world folder, in the form <see cref="Load"/> reads.</summary>
     public void Save(string _path)
     {
         Directory.CreateDirectory(_path);
-        var lines = allPrefabs.Concat(poiPrefabs).Distinct().Select(p =>
-            p.id + " " + p.name + " " + p.boundingBoxPosition.x + " " + p.boundingBoxPosition.y + " " + p.boundingBoxPosition.z + " " + p.rotation
-            + " " + p.boundingBoxSize.x + " " + p.boundingBoxSize.y + " " + p.boundingBoxSize.z + " " + (poiPrefabs.Contains(p) ? 1 : 0));
-        File.WriteAllLines(Path.Combine(_path, "prefabs.txt"), lines);
+        new XDocument(new XElement("prefabs", allPrefabs.Concat(poiPrefabs).Distinct().Select(p => new XElement("decoration",
+            new XAttribute("name", p.name ?? ""), new XAttribute("position", p.boundingBoxPosition.x + "," + p.boundingBoxPosition.y + "," + p.boundingBoxPosition.z),
+            new XAttribute("rotation", p.rotation))))).Save(Path.Combine(_path, "prefabs.xml"));
+    }
+
+    /// <summary>
+    /// Reads the world's POI list, prefabs.xml in the world folder: one &lt;decoration name="prefab" position="x,y,z"
+    /// rotation="0..3"/&gt; per POI, each with the size, tags and blocks of its prefab file.
+    /// </summary>
+    public void Load(string _worldFolder)
+    {
+        string file = Path.Combine(_worldFolder, "prefabs.xml");
+        if (!File.Exists(file)) return;
+        foreach (var e in XDocument.Load(file).Descendants("decoration"))
+        {
+            string name = (string)e.Attribute("name");
+            var location = PathAbstractions.PrefabsSearchPaths.GetLocation(name);
+            var prefab = new Prefab();
+            if (location == null || !prefab.Load(location)) { Log.Warning("POI " + name + " skipped: no prefab file"); continue; }
+            byte rotation = byte.Parse((string)e.Attribute("rotation") ?? "0");
+            prefab.RotateY(false, rotation);
+            AddPrefab(new PrefabInstance(GetNextId(), location, Vector3i.Parse((string)e.Attribute("position")), rotation, prefab, 0), true);
+        }
+        Log.Out("POIs loaded: " + poiPrefabs.Count + " from " + file);
     }
 }
 

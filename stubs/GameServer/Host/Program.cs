@@ -2,6 +2,7 @@
 // Usage: <data folder> [--agent <agent build folder>] [-configfile=<serverconfig.xml>]
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Threading;
 
 namespace CylaLix.ServerStandIn
@@ -23,6 +24,10 @@ namespace CylaLix.ServerStandIn
                 return 2;
             }
 
+            // The data folder is the server's root folder for the process, as the game folder is for the game; the
+            // agent build is still taken from beside this program.
+            agentDir = ServerHost.AgentBuildDir(agentDir);
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
             var host = new ServerHost();
             host.Boot(dataFolder, agentDir, configFile);
 

@@ -46,7 +46,8 @@ namespace CylaLix.ServerStandIn
         /// Starts the server in <paramref name="dataFolder"/>: folders, the game prefs from the server config file
         /// (when given), the mod folder with the agent build from <paramref name="agentBuildDir"/> (default: the
         /// <c>Agent</c> folder beside this program, else this program's own folder), the mods' InitMod, the world
-        /// and its saves, the console's commands, then GameStartDone.
+        /// with its saves and POI list (<c>Data/Worlds/&lt;world&gt;/prefabs.xml</c>, prefab files in <c>Data/Prefabs</c>),
+        /// the console's commands, then GameStartDone.
         /// </summary>
         public void Boot(string dataFolder, string agentBuildDir = null, string serverConfigFile = null)
         {
@@ -63,6 +64,10 @@ namespace CylaLix.ServerStandIn
             SaveFolder = GameIO.GetSaveGameDir();
             Directory.CreateDirectory(SaveFolder);
             Directory.CreateDirectory(GameIO.GetPlayerDataDir());
+            // The game's own prefab and world folders; the world's folder holds its POI list.
+            PathAbstractions.GameDataPrefabsDir = Path.Combine(DataFolder, "Data", "Prefabs");
+            PathAbstractions.GameDataWorldsDir = Path.Combine(DataFolder, "Data", "Worlds");
+            Directory.CreateDirectory(Path.Combine(PathAbstractions.GameDataWorldsDir, GamePrefs.GetString(EnumGamePrefs.GameWorld)));
 
             ModFolder = Path.Combine(DataFolder, "Mods", ModName);
             Directory.CreateDirectory(ModFolder);
@@ -86,6 +91,8 @@ namespace CylaLix.ServerStandIn
             gm.World = new World(GamePrefs.GetString(EnumGamePrefs.GameWorld));
             gm.persistentPlayers = PersistentPlayerList.Read(Path.Combine(SaveFolder, "players.txt"));
             WorldStore.Load(gm.World, Path.Combine(SaveFolder, "blocks.txt"));
+            gm.GetDynamicPrefabDecorator().Load(PathAbstractions.WorldsSearchPaths.GetLocation(GamePrefs.GetString(EnumGamePrefs.GameWorld)).FullPath);
+            VehicleManager.Instance.LogVehicles(true);
             SdtdConsole.Instance.ScanAssemblies();
             gm.gameStateManagerStarted = true;
             Log.Out("World " + GamePrefs.GetString(EnumGamePrefs.GameWorld) + " / " + GamePrefs.GetString(EnumGamePrefs.GameName) + " loaded, saves in " + SaveFolder);
@@ -97,7 +104,7 @@ namespace CylaLix.ServerStandIn
         }
 
         /// <summary>The folder holding the agent build files.</summary>
-        private static string AgentBuildDir(string given)
+        internal static string AgentBuildDir(string given)
         {
             if (!string.IsNullOrEmpty(given)) return Path.GetFullPath(given);
             string beside = Path.Combine(AppContext.BaseDirectory, "Agent");
