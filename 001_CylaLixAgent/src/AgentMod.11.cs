@@ -49,7 +49,7 @@ namespace CylaLix.Agent
                                 {
                                     try
                                     {
-                                        var m = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(manifest));
+                                        var m = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(manifest), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                                         capturedAt = (string)m["captured_at"] ?? "";
                                         trigger = (string)m["trigger"] ?? "";
                                     }

@@ -385,6 +385,7 @@ namespace CylaLix.Agent
         }
         public static void RaiseChatMessageFromPatch(ChatMessageEvent ev)
         {
+            ev.TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             try { _client?.RaiseEvent("chat_message", ev); }
             catch (Exception ex) { Log.Warning("[CylaLix] RaiseChatMessageFromPatch: " + ex.Message); }
         }

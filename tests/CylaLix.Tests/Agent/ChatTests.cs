@@ -38,7 +38,8 @@ namespace CylaLix.Tests.Agent
                 int n = AgentServer.EventCount;
                 Chat("ModAlice", "you gronk there");
                 Assert.Contains("[FF8800]you *** there[-]", Heard("ModBob"));
-                AgentServer.WaitEvent("chat_message", n, p => (string)p["senderName"] == "ModAlice" && (string)p["moderationAction"] == "censored");
+                var said = AgentServer.WaitEvent("chat_message", n, p => (string)p["senderName"] == "ModAlice" && (string)p["moderationAction"] == "censored");
+                Assert.True((long)said.Payload["ts"] > 0);
 
                 n = AgentServer.EventCount;
                 Chat("ModAlice", new string('z', 50));

@@ -151,7 +151,8 @@ namespace CylaLix.Tests.Agent
                 Assert.True((bool)snap["ok"], (string)snap["error"]);
                 Assert.Equal(1, (int)snap["fileCount"]);
                 string folder = (string)snap["folder"];
-                Assert.Contains(AgentServer.Rpc("region_list_snapshots")["snapshots"], s => s.ToString().Contains(Path.GetFileName(folder)));
+                var listed = AgentServer.Rpc("region_list_snapshots")["snapshots"].Single(s => s.ToString().Contains(Path.GetFileName(folder)));
+                Assert.Matches(@"^\d{4}-\d\d-\d\dT", (string)listed["capturedAtUtc"]);
 
                 File.WriteAllBytes(good, new byte[] { 0x37, 0x72, 0x67, 0x01, 9, 9 });
                 var restored = AgentServer.Rpc("region_restore", new JObject { ["folder"] = folder });
