@@ -35,6 +35,12 @@ namespace CylaLix.Agent
         public static bool Prefix(ClientInfo _cInfo, EChatType _chatType, int _senderEntityId, ref string _msg,
                                   List<int> _recipientEntityIds, EMessageSender _msgSender)
         {
+            // Server-sent global chat goes out under the name set with `scn`, when one is set.
+            if (_cInfo == null && _msgSender == EMessageSender.Server && _chatType == EChatType.Global && !string.IsNullOrEmpty(ChatState.ServerChatName))
+            {
+                ChatNative.Broadcast(ChatState.ServerChatName, _msg);
+                return false;
+            }
             if (_cInfo == null || string.IsNullOrEmpty(_msg)) return true;
             // Only server-sent messages or messages from a real entity (id above zero) are
             // handled; anything else goes to vanilla untouched.

@@ -207,8 +207,12 @@ namespace CylaLix.Tests.Agent
                 Assert.Equal("scn: server chat name set to 'The Keep'", Run("scn The Keep"));
                 string state = File.ReadAllText(Path.Combine(AgentServer.DataFolder, "Mods", "CylaLix", "chatState.json"));
                 Assert.Contains("The Keep", state);
+                Run("say gates shut");
+                Assert.Contains("The Keep: gates shut", ChatLines("ConChatSam"));
             }
             finally { Run("scn clear"); }
+            Run("say gates ajar");
+            Assert.Contains("gates ajar", ChatLines("ConChatSam"));
 
             Run("say2 Herald gates open");
             Assert.Contains("Herald: gates open", ChatLines("ConChatSam"));
