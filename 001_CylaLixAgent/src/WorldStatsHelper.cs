@@ -145,8 +145,8 @@ namespace CylaLix.Agent
                     s.EntityTotal++;
                     if (e is EntityVehicle) s.VehicleCount++;
                     else if (e is EntityZombie) s.ZombieCount++;
-                    // Every other living creature that is not a player counts as an animal.
-                    else if (e is EntityAlive && !(e is EntityPlayer)) s.AnimalCount++;
+                    // Animals, tame or hostile (an enemy that is not a zombie, such as a wolf); drones and players are not.
+                    else if (e is EntityAnimal || e is EntityEnemy) s.AnimalCount++;
                 }
             }
             catch (Exception ex) { Log.Warning("[CylaLix] world stats entities: " + ex.Message); }
