@@ -69,8 +69,10 @@ namespace CylaLix.Tests.Agent
             Assert.Contains(snap["nearby"], v => (int)v["entityId"] == vehicle);
             Assert.Equal(vehicle, (int)snap["current"]["entityId"]);
 
+            AgentServer.OnMain(() => { var v = (EntityVehicle)GameManager.Instance.World.GetEntity(vehicle); v.EntityName = ""; v.Health = 40; });
             var stored = AgentServer.Rpc("garage_action", new { platformId = pid, action = "store", slot = 2, vehicleEntityId = vehicle, capacity = 3 });
             Assert.Equal("stored", (string)stored["resultCode"]);
+            Assert.Equal(("minibike", 40), ((string)stored["slots"][1]["name"], (int)stored["slots"][1]["durabilityPercent"]));
             Assert.True((bool)stored["ok"]);
             Assert.Null(AgentServer.OnMain(() => GameManager.Instance.World.GetEntity(vehicle)));
             Assert.Equal(50, (int)stored["slots"][1]["contents"][0]["count"]);

@@ -51,6 +51,7 @@ namespace RenteTia.Garage
         {
             [JsonProperty("entityClass")] public string EntityClassName = "";
             [JsonProperty("name")] public string Name = "";
+            [JsonProperty("durabilityPercent")] public int DurabilityPercent = 100;
             [JsonProperty("storedUtc")] public string StoredUtc = "";
             [JsonProperty("transactionId")] public string TransactionId = "";
             [JsonProperty("cargoSlots")] public int CargoSlots;
@@ -307,7 +308,8 @@ namespace RenteTia.Garage
             return new SlotRecord
             {
                 EntityClassName = vehicle.EntityClass?.entityClassName ?? "",
-                Name = vehicle.EntityName ?? vehicle.EntityClass?.entityClassName ?? "Vehicle",
+                Name = string.IsNullOrEmpty(vehicle.EntityName) ? vehicle.EntityClass?.entityClassName ?? "Vehicle" : vehicle.EntityName,
+                DurabilityPercent = vehicle.GetMaxHealth() > 0 ? (int)Math.Round(100.0 * vehicle.Health / vehicle.GetMaxHealth()) : 100,
                 StoredUtc = DateTime.UtcNow.ToString("o"),
                 TransactionId = Guid.NewGuid().ToString("N"),
                 CargoSlots = stacks.Length,
@@ -358,7 +360,7 @@ namespace RenteTia.Garage
         {
             return new VehicleSummary
             {
-                Present = true, Name = record.Name, ItemName = record.EntityClassName, Icon = record.EntityClassName,
+                Present = true, Name = record.Name, ItemName = record.EntityClassName, Icon = record.EntityClassName, DurabilityPercent = record.DurabilityPercent,
                 CargoSlots = record.CargoSlots, CargoStacks = record.Cargo.Count, CargoItems = record.Cargo.Sum(c => (long)c.Count),
                 Contents = record.Cargo.Select(c => new CargoItemSummary { Slot = c.Slot, ItemName = c.ItemName, Name = c.ItemName, Count = c.Count, Quality = c.Quality }).ToArray()
             };
