@@ -136,7 +136,7 @@ namespace CylaLix.Agent
         {
             MarketCratePolicy.Set(req);
             Log.Out("[CylaLix] Market policy: claim=" + MarketCratePolicy.ClaimMode + " access=" + MarketCratePolicy.AccessMode);
-            return new { Ok = true, ClaimMode = MarketCratePolicy.ClaimMode, AccessMode = MarketCratePolicy.AccessMode };
+            return new { ok = true, claimMode = MarketCratePolicy.ClaimMode, accessMode = MarketCratePolicy.AccessMode };
         }
     }
 }

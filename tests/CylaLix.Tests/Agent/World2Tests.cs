@@ -131,7 +131,7 @@ namespace CylaLix.Tests.Agent
             Log.LogCallback listen = (msg, trace, type) => { if (msg.Contains("Bazaar Box auto-setup")) labels.Enqueue(msg); };
             Log.LogCallbacks += listen;
             var policy = AgentServer.Rpc("sync_market_policy", new JObject { ["claimMode"] = "anywhere", ["itemName"] = "W2 Stall" });
-            Assert.True((bool)(policy["Ok"] ?? policy["ok"]));
+            Assert.Equal((true, "anywhere", "owner"), ((bool?)policy["ok"], (string)policy["claimMode"], (string)policy["accessMode"]));
             var ci = AgentServer.OnMain(() => { var c = AgentServer.Host.Join("World2CrateDee"); AgentServer.Host.Move("World2CrateDee", 1400f, 62f, 1400f); return c; });
             string pid = ci.PlatformId.ReadablePlatformUserIdentifier;
             try
