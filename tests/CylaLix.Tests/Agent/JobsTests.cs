@@ -98,7 +98,7 @@ namespace CylaLix.Tests.Agent
             var pois = AgentServer.OnMain(() =>
             {
                 var deco = GameManager.Instance.GetDynamicPrefabDecorator();
-                var quest = new PrefabInstance(deco.GetNextId(), null, new Vector3i(5200, 0, 5200), 0, new Prefab(new Vector3i(16, 200, 24)) { Tags = QuestEventManager.manualResetTag }, 0) { name = "poi_jobs_quest" };
+                var quest = new PrefabInstance(deco.GetNextId(), null, new Vector3i(5200, 0, 5200), 0, new Prefab(new Vector3i(16, 200, 24)) { Tags = QuestEventManager.manualResetTag /* a quest POI */ }, 0) { name = "poi_jobs_quest" };
                 deco.AddPrefab(quest, true);
                 var plain = new PrefabInstance(deco.GetNextId(), null, new Vector3i(5300, 0, 5200), 0, new Prefab(new Vector3i(16, 200, 16)), 0) { name = "poi_jobs_plain" };
                 deco.AddPrefab(plain, true);
