@@ -270,7 +270,7 @@ public class SdtdConsole : SingletonMonoBehaviour<SdtdConsole>
         int rot = p.Count > 5 && int.TryParse(p[5], out int r) ? r : 0;
         var prefab = new Prefab();
         var loc = PathAbstractions.PrefabsSearchPaths.GetLocation(p[1]);
-        if (loc.Type == PathAbstractions.EAbstractedLocationType.None || !prefab.Load(loc, true, true, false, false)) { Output("Prefab not found: " + p[1]); return; }
+        if (loc == null || loc.Type == PathAbstractions.EAbstractedLocationType.None || !prefab.Load(loc, true, true, false, false)) { Output("Prefab not found: " + p[1]); return; }
         if (rot != 0) prefab.RotateY(false, rot);
         prefab.CopyBlocksIntoWorld(GameManager.Instance.World, new Vector3i(x, y, z));
         Output("Placed prefab " + p[1] + " at " + x + " " + y + " " + z);

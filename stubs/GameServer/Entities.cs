@@ -227,8 +227,9 @@ public class EntityAlive : Entity
         if (this is EntityPlayer)
         {
             var ci = ConnectionManager.Instance?.Clients.ForEntityId(entityId);
-            var msg = new ModEvents.SGameMessageData(ci, EnumGameMessages.EntityWasKilled, EntityName, (killer as EntityAlive)?.EntityName ?? killer?.LocalizedEntityName);
-            ModEvents.GameMessage.Invoke(ref msg);
+            // The player drops its backpack where it died; the player's data keeps its position under the backpack's entity id.
+            GameManager.Instance?.persistentPlayers?.GetPlayerDataFromEntityID(entityId)?.AddDroppedBackpack(EntityFactory.nextEntityID++, GetBlockPosition());
+            GameManager.Instance?.GameMessageServer(ci, EnumGameMessages.EntityWasKilled, EntityName, (killer as EntityAlive)?.EntityName ?? killer?.LocalizedEntityName);
         }
     }
 }

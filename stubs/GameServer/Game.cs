@@ -94,6 +94,20 @@ public class GameManager : MonoBehaviour
         }
     }
 
+    /// <summary>A join, leave or death: mods see it first; unless one stops the game's own handling, its plain line goes to every client's chat.</summary>
+    public void GameMessageServer(ClientInfo _cInfo, EnumGameMessages _type, string _mainName, string _secondaryName)
+    {
+        var data = new ModEvents.SGameMessageData(_cInfo, _type, _mainName, _secondaryName);
+        if (ModEvents.GameMessage.Invoke(ref data) == ModEvents.EModEventResult.StopHandlersAndVanilla) return;
+        string msg = data.MessageType == EnumGameMessages.JoinedGame ? "Player '" + data.MainName + "' joined the game"
+            : data.MessageType == EnumGameMessages.LeftGame ? "Player '" + data.MainName + "' left the game"
+            : string.IsNullOrEmpty(data.SecondaryName) ? "Player '" + data.MainName + "' died" : "Player '" + data.MainName + "' was killed by " + data.SecondaryName;
+        Log.Out("GMSG: " + msg);
+        lock (ChatHistory) ChatHistory.Add(new ChatLine { ChatType = EChatType.Global, SenderEntityId = -1, Message = msg, Sender = EMessageSender.Server });
+        foreach (var ci in ConnectionManager.Instance.Clients.List)
+            ci.SendPackage(NetPackageManager.GetPackage<NetPackageChat>().Setup(EChatType.Global, -1, msg, null, EMessageSender.Server, GeneratedTextManager.BbCodeSupportMode.Supported));
+    }
+
     /// <summary>Shows a chat line locally (on a dedicated server: the log).</summary>
     public void ChatMessageClient(EChatType _chatType, int _senderId, string _msg, List<int> _recipientEntityIds, EMessageSender _msgSender, GeneratedTextManager.BbCodeSupportMode _bbMode = GeneratedTextManager.BbCodeSupportMode.Supported)
     {
@@ -211,8 +225,7 @@ public class GameManager : MonoBehaviour
         ci.Position = player.position;
         var spawned = new ModEvents.SPlayerSpawnedInWorldData(ci, false, player.entityId, pdf.bLoaded ? RespawnType.LoadedGame : RespawnType.NewGame, player.GetBlockPosition());
         ModEvents.PlayerSpawnedInWorld.Invoke(ref spawned);
-        var msg = new ModEvents.SGameMessageData(ci, EnumGameMessages.JoinedGame, _playerName, null);
-        ModEvents.GameMessage.Invoke(ref msg);
+        GameMessageServer(ci, EnumGameMessages.JoinedGame, _playerName, null);
         return ci;
     }
 

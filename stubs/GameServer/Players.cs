@@ -122,9 +122,8 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
         _cInfo.disconnecting = true;
         var data = new ModEvents.SPlayerDisconnectedData(_cInfo, _bShutdown);
         ModEvents.PlayerDisconnected.Invoke(ref data);
-        var msg = new ModEvents.SGameMessageData(_cInfo, EnumGameMessages.LeftGame, _cInfo.playerName, null);
-        ModEvents.GameMessage.Invoke(ref msg);
         var gm = GameManager.Instance;
+        gm?.GameMessageServer(_cInfo, EnumGameMessages.LeftGame, _cInfo.playerName, null);
         var player = gm?.World?.GetEntity(_cInfo.entityId) as EntityPlayer;
         if (player != null)
         {

@@ -120,7 +120,7 @@ namespace CylaLix.Tests.Agent
                 // Turned off again: no announcement and the game's lines pass.
                 AgentServer.Rpc("sync_event_messages", new JObject { ["configJson"] = "" });
                 AgentServer.OnMain(() => AgentServer.Host.Join("EvtQuiet"));
-                Assert.DoesNotContain(AgentServer.OnMain(() => AgentServer.Host.Received("EvtWatch")).OfType<NetPackageChat>(), c => c.msg.Contains("EvtQuiet"));
+                Assert.DoesNotContain(AgentServer.OnMain(() => AgentServer.Host.Received("EvtWatch")).OfType<NetPackageChat>(), c => c.msg.Contains("EvtQuiet") && c.msgSender != EMessageSender.Server);
                 Assert.True(Passes(EnumGameMessages.JoinedGame, null));
             }
             finally { AgentServer.Rpc("sync_event_messages", new JObject { ["configJson"] = "" }); }
