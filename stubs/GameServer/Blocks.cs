@@ -106,7 +106,7 @@ public class Block
         Register(new Block { blockName = "grass", IsTerrainDecoration = true, MaxDamage = 1 });
         Register(new Block { blockName = "wood", MaxDamage = 500 });
         Register(new Block { blockName = "concrete", MaxDamage = 5000 });
-        Register(new Block { blockName = "landClaimBlock", IsLandClaim = true, MaxDamage = 30000 });
+        Register(new Block { blockName = "keystoneBlock", IsLandClaim = true, MaxDamage = 30000 });
         Register(new Block { blockName = "chest", HasTileEntity = true, MaxDamage = 300 });
         Register(new Block { blockName = "cntRgMarketCrate", HasTileEntity = true, MaxDamage = 300 });
         Register(new Block { blockName = "sorterChest", HasTileEntity = true, MaxDamage = 300, Tags = FastTags<TagGroup.Global>.Parse("autosorter") });

@@ -39,7 +39,7 @@ namespace CylaLix.Tests.Agent
             try
             {
                 AgentServer.OnMain(() => AgentServer.Host.Move("ResetClaimer", -500, 61, -500));
-                AgentServer.OnMain(() => GameManager.Instance.World.SetBlock(new Vector3i(810, 61, 810), Block.GetBlockValue("landClaimBlock"), AgentServer.Host.Client("ResetClaimer").InternalId));
+                AgentServer.OnMain(() => GameManager.Instance.World.SetBlock(new Vector3i(810, 61, 810), Block.GetBlockValue("keystoneBlock"), AgentServer.Host.Client("ResetClaimer").InternalId));
                 var claimed = AgentServer.Rpc("chunk_reset_preview", Area(800, 800, 815, 815));
                 Assert.Contains(claimed["claimConflicts"], c => (int)c["x"] == 810 && (bool)c["active"] && (string)c["playerName"] == "ResetClaimer");
                 var refused = AgentServer.Rpc("chunk_reset_execute", Area(800, 800, 815, 815, (string)claimed["confirmationPhrase"]));

@@ -88,8 +88,8 @@ namespace CylaLix.Tests.Agent
             var at2 = new Vector3i(560, 40, 500);
             AgentServer.OnMain(() => GameManager.Instance.ChangeBlocks(a.CrossplatformId, new List<BlockChangeInfo>
             {
-                new BlockChangeInfo(at1, Block.GetBlockValue("landClaimBlock")),
-                new BlockChangeInfo(at2, Block.GetBlockValue("landClaimBlock")),
+                new BlockChangeInfo(at1, Block.GetBlockValue("keystoneBlock")),
+                new BlockChangeInfo(at2, Block.GetBlockValue("keystoneBlock")),
             }));
             Assert.Equal(2, AgentServer.OnMain(() => GameManager.Instance.persistentPlayers.GetPlayerData(a.CrossplatformId).LPBlocks.Count));
             string list = Run("llp ConClaimAnn");

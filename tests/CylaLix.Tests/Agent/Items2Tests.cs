@@ -103,7 +103,7 @@ namespace CylaLix.Tests.Agent
             {
                 var p = AgentServer.Host.Player("Items2RelayCy");
                 GameManager.Instance.ChangeBlocks(AgentServer.Host.Client("Items2RelayCy").CrossplatformId, new List<BlockChangeInfo>
-                    { new BlockChangeInfo(p.GetBlockPosition(), Block.GetBlockValue("landClaimBlock")) });
+                    { new BlockChangeInfo(p.GetBlockPosition(), Block.GetBlockValue("keystoneBlock")) });
             });
             var pos = PlaceCrate(2310, 2311, ("resourceWood", 30));
             var scan = AgentServer.Rpc("supply_relay_scan", new { platformId = pid, horizontalRange = 5, verticalRange = 20 });

@@ -131,7 +131,7 @@ namespace CylaLix.Tests.Agent
                 Assert.Equal("air", BlockAt(anti));
 
                 var lcbfree = Air(7305, 7305);
-                Place("PoiPlacer", lcbfree, "landClaimBlock");
+                Place("PoiPlacer", lcbfree, "keystoneBlock");
                 Assert.Equal("air", BlockAt(lcbfree));
                 Place("PoiPlacer", lcbfree, "stone");
                 Assert.Equal("stone", BlockAt(lcbfree));

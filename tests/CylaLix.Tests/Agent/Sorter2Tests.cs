@@ -40,8 +40,8 @@ namespace CylaLix.Tests.Agent
                     var world = GameManager.Instance.World;
                     int y = world.GetHeight(9400, 9400) + 1;
                     // Claim size 41: Sue's claim covers x 9360..9400, Otto's x 9405..9445.
-                    GameManager.Instance.ChangeBlocks(owner, new List<BlockChangeInfo> { new BlockChangeInfo(new Vector3i(9380, y, 9400), Block.GetBlockValue("landClaimBlock")) });
-                    GameManager.Instance.ChangeBlocks(otto.CrossplatformId ?? otto.PlatformId, new List<BlockChangeInfo> { new BlockChangeInfo(new Vector3i(9425, y, 9400), Block.GetBlockValue("landClaimBlock")) });
+                    GameManager.Instance.ChangeBlocks(owner, new List<BlockChangeInfo> { new BlockChangeInfo(new Vector3i(9380, y, 9400), Block.GetBlockValue("keystoneBlock")) });
+                    GameManager.Instance.ChangeBlocks(otto.CrossplatformId ?? otto.PlatformId, new List<BlockChangeInfo> { new BlockChangeInfo(new Vector3i(9425, y, 9400), Block.GetBlockValue("keystoneBlock")) });
                     return (Crate(new Vector3i(9400, y, 9400), "sorterChest", owner, ("resourceWood", 10)),
                         Crate(new Vector3i(9405, y, 9400), "chest", owner, ("resourceWood", 1)));
                 });

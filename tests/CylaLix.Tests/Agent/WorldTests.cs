@@ -120,7 +120,7 @@ namespace CylaLix.Tests.Agent
                 Assert.Equal(310, (double)bob["z"], 1);
 
                 var pos = new Vector3i(320, 61, 330);
-                AgentServer.OnMain(() => GameManager.Instance.World.SetBlock(pos, Block.GetBlockValue("landClaimBlock"), AgentServer.Host.Client("MapBob").InternalId));
+                AgentServer.OnMain(() => GameManager.Instance.World.SetBlock(pos, Block.GetBlockValue("keystoneBlock"), AgentServer.Host.Client("MapBob").InternalId));
                 var claims = AgentServer.Rpc("map_claims");
                 Assert.Contains(claims["claims"], c => (int)c["x"] == 320 && (int)c["z"] == 330 && (string)c["ownerName"] == "MapBob");
 
