@@ -147,6 +147,7 @@ namespace CylaLix.Tests.Agent
                 AgentServer.Host.Move("NearA", 3000, y, 3000);
                 AgentServer.Host.Move("NearB", 3030, y + 50, 3040);
                 AgentServer.Host.Move("NearFar", 3300, y, 3000);
+                AgentServer.Host.Received("NearA"); // the game's lines of the later joins
             });
             try
             {
