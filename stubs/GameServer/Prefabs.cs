@@ -347,7 +347,7 @@ public class SleeperVolume
     }
 }
 
-/// <summary>Finds placed blocks that have nothing under them down to the ground and lets them fall.</summary>
+/// <summary>Finds placed blocks with air right under them (no support) and lets them fall.</summary>
 public class StabilityCalculator
 {
     private World world;
@@ -359,11 +359,7 @@ public class StabilityCalculator
         if (_isForceFall) { unstable.Add(_pos); return; }
         var bv = world.GetBlock(_pos);
         if (bv.isair || bv.Block?.shape.IsTerrain() == true || _pos.y <= 0) return;
-        for (int y = _pos.y - 1; y >= 0; y--)
-        {
-            var below = world.GetBlock(new Vector3i(_pos.x, y, _pos.z));
-            if (!below.isair) return;
-        }
+        if (!world.GetBlock(new Vector3i(_pos.x, _pos.y - 1, _pos.z)).isair) return;
         unstable.Add(_pos);
     }
     public void Cleanup()

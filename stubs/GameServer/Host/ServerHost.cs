@@ -267,6 +267,151 @@ namespace CylaLix.ServerStandIn
         /// <summary>The player's client disconnects.</summary>
         public void Leave(string name) => ConnectionManager.Instance.DisconnectClient(Need(name), false, true);
 
+        /// <summary>The player's client places a block through the server's block change path (the claim and placement
+        /// hooks may refuse it); a placed block with a tile entity gets its storage, owned by the placer, as a placed
+        /// crate does. Returns whether the block is there.</summary>
+        public bool Place(string name, Vector3i pos, string block)
+        {
+            var ci = Need(name);
+            var bv = Block.GetBlockValue(block);
+            if (bv.isair) throw new ArgumentException("No block named " + block);
+            var package = NetPackageManager.GetPackage<NetPackageSetBlock>().Setup(new List<BlockChangeInfo> { new BlockChangeInfo(pos, bv) { changedByEntityId = ci.entityId } }, ci.InternalId);
+            package.Sender = ci;
+            var world = GameManager.Instance.World;
+            package.ProcessPackage(world, GameManager.Instance);
+            if (world.GetBlock(pos).type != bv.type) return false;
+            if (bv.Block.HasTileEntity && world.GetTileEntity(pos) == null) world.AddTileEntity(pos, TileEntityComposite.CreateStorage(pos, bv, ci.InternalId));
+            return true;
+        }
+
+        /// <summary>The player hits the block at the position; returns the damage dealt.</summary>
+        public int DamageBlock(string name, Vector3i pos, int points)
+        {
+            int by = NeedPlayer(name).entityId;
+            var world = GameManager.Instance.World;
+            var bv = world.GetBlock(pos);
+            if (bv.isair) throw new ArgumentException("No block at " + pos);
+            return bv.Block.DamageBlock(world, 0, pos, bv, points, by);
+        }
+
+        /// <summary>The player hits a player (by name) or a living entity (by id) through the game's damage path;
+        /// returns the damage dealt.</summary>
+        public int Hit(string name, string target, int points)
+        {
+            int by = NeedPlayer(name).entityId;
+            var victim = ((Entity)Player(target) ?? (int.TryParse(target, out int id) ? GameManager.Instance.World.GetEntity(id) : null)) as EntityAlive
+                ?? throw new ArgumentException("No player or living entity " + target);
+            return victim.DamageEntity(new DamageSource(EnumDamageSource.External, EnumDamageTypes.Melee, by), points, false);
+        }
+
+        /// <summary>An explosion at the position, set off by the player or (name null) by no one, damages the blocks in its radius.</summary>
+        public void Explode(Vector3i pos, float radius, int damage, string name = null)
+        {
+            int by = name == null ? -1 : NeedPlayer(name).entityId;
+            new Explosion(GameManager.Instance.World, new Vector3(pos.x, pos.y, pos.z), radius, damage).AttackBlocks(by, null);
+        }
+
+        /// <summary>The player places a storage chest at the position holding the stacks; returns whether it was placed.</summary>
+        public bool PlaceCrate(string name, Vector3i pos, IList<(string item, int count)> stacks)
+        {
+            if (!Place(name, pos, "chest")) return false;
+            var storage = Storage(pos).GetFeature<TEFeatureStorage>();
+            for (int i = 0; i < stacks.Count; i++) storage.UpdateSlot(i, new ItemStack(Item(stacks[i].item), stacks[i].count));
+            return true;
+        }
+
+        /// <summary>The player opens the storage at the position (the server's lock request); returns whether it opened.</summary>
+        public bool Open(string name, Vector3i pos) => Storage(pos).TryLockServer(NeedPlayer(name).entityId, null);
+
+        /// <summary>The player closes the storage at the position.</summary>
+        public void Close(string name, Vector3i pos) => Storage(pos).UnlockServer(NeedPlayer(name).entityId);
+
+        /// <summary>The player's client, with the storage open, sends it back with the slot holding the stack (count 0 empties it).</summary>
+        public void Store(string name, Vector3i pos, int slot, string item, int count)
+        {
+            var ci = Need(name);
+            var te = Storage(pos);
+            var slots = ItemStack.Clone(te.GetFeature<TEFeatureStorage>().GetSlots());
+            var copy = TileEntityComposite.CreateStorage(pos, te.blockValue, null, slots.Length);
+            copy.GetFeature<TEFeatureStorage>().SetSlots(slots);
+            copy.GetFeature<TEFeatureStorage>().UpdateSlot(slot, count > 0 ? new ItemStack(Item(item), count) : ItemStack.Empty);
+            using var ms = new MemoryStream();
+            var bw = new PooledBinaryWriter();
+            bw.SetBaseStream(ms);
+            copy.write(bw, StreamModeWrite.ToServer);
+            bw.Flush();
+            var package = NetPackageManager.GetPackage<NetPackageTileEntity>().Setup(te, ms.ToArray());
+            package.Sender = ci;
+            package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+        }
+
+        /// <summary>The player's client drops the stack at the player's feet; returns the item entity's id.</summary>
+        public int Drop(string name, string item, int count)
+        {
+            var ci = Need(name);
+            var world = GameManager.Instance.World;
+            var package = NetPackageManager.GetPackage<NetPackageItemDrop>().Setup(new ItemStack(Item(item), count), NeedPlayer(name).position, Vector3.zero, ci.entityId, 60f);
+            package.Sender = ci;
+            package.ProcessPackage(world, GameManager.Instance);
+            return world.Entities.list.OfType<EntityItem>().Last(e => e.belongsPlayerId == ci.entityId).entityId;
+        }
+
+        /// <summary>The player's client collects the item entity.</summary>
+        public void Pickup(string name, int itemEntityId)
+        {
+            var ci = Need(name);
+            var package = NetPackageManager.GetPackage<NetPackageEntityCollect>().Setup(itemEntityId, ci.entityId);
+            package.Sender = ci;
+            package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+        }
+
+        /// <summary>The player's client puts the stack (of that quality and wear, when given) into the first free bag
+        /// slot, or into belt slot 0 held in hand, and sends its inventory.</summary>
+        public void GiveItem(string name, string item, int count, bool hold, int? quality = null, float? wear = null)
+        {
+            var ci = Need(name);
+            var p = NeedPlayer(name);
+            var value = Item(item);
+            if (quality.HasValue) value.Quality = (ushort)quality.Value;
+            if (wear.HasValue) value.UseTimes = wear.Value;
+            var package = NetPackageManager.GetPackage<NetPackagePlayerInventory>();
+            var slots = ItemStack.Clone(hold ? p.inventory.GetSlots() : p.bag.GetSlots());
+            int slot = hold ? 0 : Array.FindIndex(slots, s => s == null || s.IsEmpty());
+            if (slot < 0) throw new ArgumentException(name + "'s bag is full");
+            slots[slot] = new ItemStack(value, count);
+            if (hold) package.toolbelt = slots; else package.bag = slots;
+            package.Sender = ci;
+            package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+            if (hold) p.inventory.SetHoldingItemIdx(0);
+        }
+
+        /// <summary>The player's client reports its ping.</summary>
+        public void Ping(string name, int milliseconds) => Need(name).ping = milliseconds;
+
+        /// <summary>Sets the player's permission level in the game's admin list; a negative level takes the player off it.</summary>
+        public void SetPermission(string name, int level)
+        {
+            var id = Need(name).PlatformId;
+            if (level < 0) GameManager.Instance.adminTools.Users.RemoveUser(id);
+            else GameManager.Instance.adminTools.Users.AddUser(id, level);
+        }
+
+        /// <summary>The game checks the support of the blocks in the box, as after a change there: those left without
+        /// support fall. Returns how many fell.</summary>
+        public int Fall(Vector3i from, Vector3i to)
+        {
+            var world = GameManager.Instance.World;
+            int before = world.FallingBlocks.Count;
+            var calculator = new StabilityCalculator();
+            calculator.Init(world);
+            for (int x = Math.Min(from.x, to.x); x <= Math.Max(from.x, to.x); x++)
+                for (int y = Math.Min(from.y, to.y); y <= Math.Max(from.y, to.y); y++)
+                    for (int z = Math.Min(from.z, to.z); z <= Math.Max(from.z, to.z); z++)
+                        if (!world.GetBlock(new Vector3i(x, y, z)).isair) calculator.BlockPlacedAt(new Vector3i(x, y, z), false);
+            calculator.Cleanup();
+            return world.FallingBlocks.Count - before;
+        }
+
         /// <summary>What the server sent the player's client since the last call.</summary>
         public List<NetPackage> Received(string name) => Received(Need(name));
 
@@ -283,10 +428,22 @@ namespace CylaLix.ServerStandIn
 
         private ClientInfo Need(string name) => Client(name) ?? throw new ArgumentException("No player online named " + name);
 
+        private EntityPlayer NeedPlayer(string name) => Player(name) ?? throw new ArgumentException("No player entity for " + name);
+
+        private static TileEntityComposite Storage(Vector3i pos)
+            => GameManager.Instance.World.GetTileEntity(pos) as TileEntityComposite ?? throw new ArgumentException("No storage at " + pos);
+
+        private static ItemValue Item(string name)
+        {
+            var value = ItemClass.GetItem(name);
+            return value.IsEmpty() ? throw new ArgumentException("No item named " + name) : value;
+        }
+
         // ---- input lines ----
 
         /// <summary>
-        /// One input line: <c>join|chat|move|die|respawn|leave|kill</c> act as a player, <c>settime day hour minute</c>
+        /// One input line: <c>join|chat|move|die|respawn|leave|kill</c> act as a player, <c>place|damage|hit|crate|open|close|store|drop|pickup|bag|hold|ping|admin</c>
+        /// act as a player in the world, <c>explode</c> and <c>fall</c> act on blocks, <c>settime day hour minute</c>
         /// sets the clock, <c>quit</c> shuts down, any
         /// other line runs through the console. Returns the lines to show.
         /// </summary>
@@ -297,6 +454,10 @@ namespace CylaLix.ServerStandIn
             if (trimmed.Length == 0) return output;
             var parts = trimmed.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             string verb = parts[0].ToLowerInvariant();
+            var args = trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int Int(int i) => int.Parse(args[i], System.Globalization.CultureInfo.InvariantCulture);
+            float Float(int i) => float.Parse(args[i], System.Globalization.CultureInfo.InvariantCulture);
+            Vector3i At(int i) => new Vector3i(Int(i), Int(i + 1), Int(i + 2));
             try
             {
                 switch (verb)
@@ -335,6 +496,56 @@ namespace CylaLix.ServerStandIn
                     case "leave" when parts.Length == 2:
                         Leave(parts[1]);
                         output.Add(parts[1] + " left");
+                        return output;
+                    case "place" when args.Length == 6:
+                        output.Add(args[1] + (Place(args[1], At(2), args[5]) ? " placed " : " was refused ") + args[5] + " at " + At(2));
+                        return output;
+                    case "damage" when args.Length == 6:
+                        int dealt = DamageBlock(args[1], At(2), Int(5));
+                        output.Add(args[1] + " dealt " + dealt + " to the block at " + At(2) + ", now " + (GameManager.Instance.World.GetBlock(At(2)).Block?.GetBlockName() ?? "air"));
+                        return output;
+                    case "hit" when args.Length == 4:
+                        output.Add(args[1] + " dealt " + Hit(args[1], args[2], Int(3)) + " to " + args[2]);
+                        return output;
+                    case "explode" when args.Length == 6 || args.Length == 7:
+                        Explode(At(1), Float(4), Int(5), args.Length == 7 ? args[6] : null);
+                        output.Add("Explosion at " + At(1));
+                        return output;
+                    case "crate" when args.Length >= 5 && args.Length % 2 == 1:
+                        var stacks = new List<(string item, int count)>();
+                        for (int i = 5; i < args.Length; i += 2) stacks.Add((args[i], Int(i + 1)));
+                        output.Add(args[1] + (PlaceCrate(args[1], At(2), stacks) ? " placed a crate at " : " was refused a crate at ") + At(2));
+                        return output;
+                    case "open" when args.Length == 5:
+                        output.Add(args[1] + (Open(args[1], At(2)) ? " opened " : " could not open ") + At(2));
+                        return output;
+                    case "close" when args.Length == 5:
+                        Close(args[1], At(2));
+                        output.Add(args[1] + " closed " + At(2));
+                        return output;
+                    case "store" when args.Length == 8:
+                        Store(args[1], At(2), Int(5), args[6], Int(7));
+                        return output;
+                    case "drop" when args.Length == 4:
+                        output.Add(args[1] + " dropped " + args[2] + " x" + args[3] + " as entity " + Drop(args[1], args[2], Int(3)));
+                        return output;
+                    case "pickup" when args.Length == 3:
+                        Pickup(args[1], Int(2));
+                        return output;
+                    case "bag" when args.Length >= 4 && args.Length <= 6:
+                        GiveItem(args[1], args[2], Int(3), false, args.Length > 4 ? Int(4) : (int?)null, args.Length > 5 ? Float(5) : (float?)null);
+                        return output;
+                    case "hold" when args.Length >= 3 && args.Length <= 5:
+                        GiveItem(args[1], args[2], 1, true, args.Length > 3 ? Int(3) : (int?)null, args.Length > 4 ? Float(4) : (float?)null);
+                        return output;
+                    case "ping" when args.Length == 3:
+                        Ping(args[1], Int(2));
+                        return output;
+                    case "admin" when args.Length == 3:
+                        SetPermission(args[1], args[2] == "none" ? -1 : Int(2));
+                        return output;
+                    case "fall" when args.Length == 4 || args.Length == 7:
+                        output.Add(Fall(At(1), args.Length == 7 ? At(4) : At(1)) + " blocks fell");
                         return output;
                 }
             }
