@@ -366,7 +366,7 @@ namespace CylaLix.ServerStandIn
         }
 
         /// <summary>The player's client puts the stack (of that quality and wear, when given) into the first free bag
-        /// slot, or into belt slot 0 held in hand, and sends its inventory.</summary>
+        /// slot, or into belt slot 0 held in hand, and sends its inventory and player data.</summary>
         public void GiveItem(string name, string item, int count, bool hold, int? quality = null, float? wear = null)
         {
             var ci = Need(name);
@@ -383,6 +383,7 @@ namespace CylaLix.ServerStandIn
             package.Sender = ci;
             package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
             if (hold) p.inventory.SetHoldingItemIdx(0);
+            ci.latestPlayerData?.FromPlayer(p);
         }
 
         /// <summary>The player's client reports its ping.</summary>
