@@ -134,7 +134,7 @@ namespace CylaLix.Tests.Agent
             {
                 AgentServer.OnMain(() =>
                 {
-                    foreach (var c in new[] { claimA, claimB }) GameManager.Instance.World.SetBlock(c, Block.GetBlockValue("landClaim"), ci.InternalId);
+                    foreach (var c in new[] { claimA, claimB }) GameManager.Instance.World.SetBlock(c, Block.GetBlockValue("keystoneBlock"), ci.InternalId);
                     AgentServer.Host.Move("JobsBaseAl", -945, 61, 702);
                 });
                 SetBlocks("wood", walls[0], walls[1]);
