@@ -84,8 +84,9 @@ namespace CylaLix.Tests.Agent
             var given = AgentServer.Rpc("give_item", new { platformId = readable, itemName = "resourceScrapIron", quantity = 25 });
             Assert.True((bool)given["ok"], (string)given["error"]);
             Assert.Equal(25, (int)given["acceptedQuantity"]);
-            // The items are dropped at the player and its client is told to collect them.
+            // The items are dropped at the player and its client is told to collect them: they reach the bag.
             Assert.Contains(AgentServer.OnMain(() => AgentServer.Host.Received("ItemsGiveBob")), p => p is NetPackageEntityCollect);
+            Assert.Equal(25, Count("ItemsGiveBob", "resourceScrapIron"));
 
             var unknown = AgentServer.Rpc("give_item", new { platformId = readable, itemName = "noSuchItem", quantity = 1 });
             Assert.False((bool)unknown["ok"]);

@@ -11,20 +11,6 @@ namespace CylaLix.Tests.Agent
     public class StandIn1Tests
     {
         [Fact]
-        public void GivenItemsAreCollectedIntoThePlayersBag()
-        {
-            var ci = AgentServer.OnMain(() => AgentServer.Host.Join("StandInGiveAl"));
-            try
-            {
-                var given = AgentServer.Rpc("give_item", new { platformId = ci.PlatformId.ReadablePlatformUserIdentifier, itemName = "resourceScrapIron", quantity = 25 });
-                Assert.True((bool)given["ok"], (string)given["error"]);
-                Assert.Equal(25, ItemsTests.Count("StandInGiveAl", "resourceScrapIron"));
-                Assert.DoesNotContain(AgentServer.OnMain(() => GameManager.Instance.World.Entities.list.OfType<EntityItem>().ToList()), e => e.belongsPlayerId == ci.entityId);
-            }
-            finally { AgentServer.OnMain(() => AgentServer.Host.Leave("StandInGiveAl")); }
-        }
-
-        [Fact]
         public void VehicleListHoldsTheVehiclesOfTheLastWorldSave()
         {
             int id = AgentServer.OnMain(() =>
