@@ -478,8 +478,9 @@ namespace CylaLix.Agent
         }
 
         /// <summary>
-        /// Returns the first Y above natural ground at x,z. It tries the engine height map first,
-        /// then scans down from the surface for a terrain-shaped block.
+        /// Returns the Y of the natural ground block at x,z, the floor Capture takes under the
+        /// player's feet. It tries the engine height map first, then scans down from the surface
+        /// for a terrain-shaped block.
         /// </summary>
         private static bool TryGetTerrainSurfaceFloor(World world, int x, int z, out int floorY, out string error)
         {
@@ -513,16 +514,13 @@ namespace CylaLix.Agent
                     if (IsTerrain(world.GetBlock(new Vector3i(x, y, z)))) { height = y; break; }
                 }
             }
-            // A height of 252 is rejected too, because the floor would then be above the top Y
-            // used here.
+            // A height of 252 is rejected too, leaving no room above the floor.
             if (height < 1 || height >= 252)
             {
                 error = "CylaLix could not find safe terrain beneath the anchor. Move to normal ground and try again.";
                 return false;
             }
-            // The floor is one above the ground block. For example, ground at 64 gives a floor at
-            // 65.
-            floorY = height + 1;
+            floorY = height;
             return true;
         }
         private static bool IsTerrain(BlockValue value)
@@ -725,7 +723,8 @@ namespace CylaLix.Agent
                             : parameters[i].ParameterType == typeof(bool) ? (object)false
                             : Activator.CreateInstance(parameters[i].ParameterType);
                     object raw = method.Invoke(null, args);
-                    if (raw is BlockValue && ((BlockValue)raw).Block != null)
+                    // An unknown name comes back as air, which is not the block asked for.
+                    if (raw is BlockValue && ((BlockValue)raw).Block != null && (!((BlockValue)raw).isair || string.Equals(name, "air", StringComparison.OrdinalIgnoreCase)))
                     {
                         value = (BlockValue)raw;
                         return true;

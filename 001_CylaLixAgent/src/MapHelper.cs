@@ -246,6 +246,7 @@ namespace CylaLix.Agent
                     X = o.x + s.x / 2.0, Y = o.y, Z = o.z + s.z / 2.0,
                     OriginX = o.x, OriginY = o.y, OriginZ = o.z,
                     SizeX = s.x, SizeY = s.y, SizeZ = s.z,
+                    ResetCapable = s.x > 0 && s.y > 0 && s.z > 0,
                 });
             }
             return new MapPoisResponse { Pois = pois.ToArray(), Truncated = all.Count > pois.Count };

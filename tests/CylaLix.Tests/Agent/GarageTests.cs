@@ -90,13 +90,13 @@ namespace CylaLix.Tests.Agent
             var recalled = AgentServer.Rpc("garage_action", new { platformId = pid, action = "recall", slot = 2, capacity = 3 });
             Assert.Equal("recalled", (string)recalled["resultCode"]);
             Assert.Equal(JTokenType.Null, recalled["slots"][1].Type);
-            int wood = AgentServer.OnMain(() =>
+            var (wood, health) = AgentServer.OnMain(() =>
             {
                 var p = AgentServer.Host.Player("GarageStoreAlice");
                 var back = GameManager.Instance.World.Entities.list.OfType<EntityVehicle>().Single(v => Vector3.Distance(v.position, p.position) < 12f);
-                return back.bag.GetSlots().Where(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "resourceWood").Sum(s => s.count);
+                return (back.bag.GetSlots().Where(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "resourceWood").Sum(s => s.count), back.Health);
             });
-            Assert.Equal(50, wood);
+            Assert.Equal((50, 40), (wood, health));
             AgentServer.OnMain(() => AgentServer.Host.Leave("GarageStoreAlice"));
         }
 

@@ -22,15 +22,14 @@ namespace CylaLix.Tests.Agent
                 ["inventoryHubEnabled"] = true, ["playersScoreboardEnabled"] = true,
                 ["disabledElements"] = new JArray("subtitle", "shop"),
             };
-            // A link window new since boot needs a restart.
-            var links = new JArray(new JObject { ["id"] = 77, ["title"] = "Studio link", ["url"] = "https://example.invalid" });
+            // No windows.xml at boot: the studio window is new and needs a restart, also with the panel off.
             try
             {
-                var on = AgentServer.Rpc("sync_panel", new JObject { ["headerTitle"] = "Studio Server", ["linkCommands"] = links, ["xuiStudio"] = studio });
+                var on = AgentServer.Rpc("sync_panel", new JObject { ["panelEnabled"] = false, ["xuiStudio"] = studio });
                 Assert.True((bool)on["ok"], (string)on["error"]);
                 Assert.True((bool)on["studioApplied"]);
-                Assert.True((bool)on["restartRequired"]);
-                Assert.Equal(3, (int)on["itemsWritten"]);
+                Assert.Equal((true, "disabled"), ((bool)on["restartRequired"], (string)on["status"]));
+                Assert.Equal(1, (int)on["itemsWritten"]);
                 XElement window = XDocument.Load((string)on["xuiPath"]).Descendants("window").Single(w => (string)w.Attribute("name") == "cylalixStudio");
                 var texts = window.Descendants().Select(e => (string)e.Attribute("text")).Where(t => t != null).ToList();
                 Assert.Contains("Studio Test Title", texts);
@@ -43,7 +42,7 @@ namespace CylaLix.Tests.Agent
                 studio["enabled"] = false;
                 var off = AgentServer.Rpc("sync_panel", new JObject { ["headerTitle"] = "Studio Server", ["xuiStudio"] = studio });
                 Assert.False((bool)off["studioApplied"]);
-                Assert.False((bool)off["restartRequired"]);
+                Assert.True((bool)off["restartRequired"]); // the panel window is new since boot too
                 Assert.Equal(1, (int)off["itemsWritten"]);
                 Assert.DoesNotContain("cylalixStudio", File.ReadAllText((string)off["xuiPath"]));
             }

@@ -152,6 +152,7 @@ namespace CylaLix.Tests.Agent
             Assert.Equal(604, (double)shed["x"], 1);
             Assert.Equal(605, (double)shed["z"], 1);
             Assert.Equal(10, (int)shed["sizeZ"]);
+            Assert.True((bool)shed["resetCapable"]);
         }
     }
 }

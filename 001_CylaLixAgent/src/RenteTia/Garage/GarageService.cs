@@ -234,6 +234,7 @@ namespace RenteTia.Garage
             }
             try { (entity as ILockable)?.SetOwner(owner); } catch { }
             world.SpawnEntityInWorld(entity);
+            if (entity is EntityAlive alive && alive.GetMaxHealth() > 0) alive.Health = (int)Math.Round(alive.GetMaxHealth() * stored.DurabilityPercent / 100.0);
             RestoreCargo(entity, stored);
             result.Swapped = swapOut != null;
             result.Code = result.Swapped ? "recalled_swapped" : "recalled";
