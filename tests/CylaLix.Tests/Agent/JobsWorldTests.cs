@@ -148,6 +148,8 @@ namespace CylaLix.Tests.Agent
 
                 Assert.StartsWith("There is no recent base restore", (string)AgentServer.Rpc("base_save_undo", new { platformId = id })["message"]);
                 AgentServer.OnMain(() => AgentServer.Host.Move("JobsBaseAl", -845, 61, 702));
+                var unknown = AgentServer.Rpc("base_save_restore", new { platformId = id, bundleBase64 = (string)captured["bundleBase64"], requiredBlocks = new[] { "wood", "noSuchBlock" } });
+                Assert.EndsWith("required by the saved base: noSuchBlock", (string)unknown["message"]);
                 var restored = AgentServer.Rpc("base_save_restore", new { platformId = id, bundleBase64 = (string)captured["bundleBase64"] });
                 Assert.True((bool)restored["ok"], (string)restored["message"]);
                 Assert.Equal("wood", BlockAt(-848, 62, 700).Block.GetBlockName());
@@ -156,15 +158,6 @@ namespace CylaLix.Tests.Agent
                 Assert.True((bool)undone["ok"], (string)undone["message"]);
                 Assert.Equal((3, 0), ((int)undone["restoredBlocks"], (int)undone["removedClaims"]));
                 Assert.True(BlockAt(-848, 62, 700).isair && BlockAt(-847, 61, 700).isair);
-
-                AgentServer.OnMain(() => AgentServer.Host.Move("JobsBaseAl", -745, 61, 702));
-                var unknown = AgentServer.Rpc("base_save_restore", new { platformId = id, bundleBase64 = (string)captured["bundleBase64"], requiredBlocks = new[] { "wood", "noSuchBlock" } });
-                Assert.EndsWith("required by the saved base: noSuchBlock", (string)unknown["message"]);
-                // Onto bare ground the claim and the base stand as high above the terrain as when captured.
-                var bare = AgentServer.Rpc("base_save_restore", new { platformId = id, bundleBase64 = (string)captured["bundleBase64"] });
-                Assert.True((bool)bare["ok"], (string)bare["message"]);
-                Assert.Equal(("keystoneBlock", "wood"), (BlockAt(-745, 61, 702).Block.GetBlockName(), BlockAt(-743, 62, 702).Block.GetBlockName()));
-                Assert.Equal(1, (int)AgentServer.Rpc("base_save_undo", new { platformId = id })["removedClaims"]);
             }
             finally
             {

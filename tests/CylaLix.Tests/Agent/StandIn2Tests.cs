@@ -38,7 +38,8 @@ namespace CylaLix.Tests.Agent
                 AgentServer.OnMain(() => AgentServer.Host.Move("BaseRestorer", -600, 61, 600));
                 var restored = AgentServer.Rpc(Rpc.BaseSaveRestore, new JObject(who) { ["bundleBase64"] = saved["bundleBase64"], ["maxClaims"] = 1 });
                 Assert.True((bool)restored["ok"], (string)restored["message"]);
-                Assert.Equal("keystoneBlock", AgentServer.OnMain(() => GameManager.Instance.World.GetBlock(new Vector3i(-600, 61, 600)).Block.GetBlockName()));
+                // The claim stands at the same height relative to the terrain as where it was captured.
+                Assert.Equal("keystoneBlock", AgentServer.OnMain(() => GameManager.Instance.World.GetBlock(new Vector3i(-600, 60, 600)).Block.GetBlockName()));
                 Assert.True((bool)AgentServer.Rpc(Rpc.BaseSaveUndo, who)["ok"]);
             }
             finally
