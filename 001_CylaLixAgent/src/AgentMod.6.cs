@@ -306,10 +306,10 @@ namespace CylaLix.Agent
                 Match customLink = Regex.Match(state.grp, "^customlink(\\d+)$", RegexOptions.IgnoreCase);
                 if (customLink.Success)
                 {
-                    // A customlinkN group is accepted only if its window was in windows.xml at
-                    // boot. Otherwise the request fails and the restart message is
+                    // A customlinkN group is accepted only if its number is among the window ids
+                    // registered at boot. Otherwise the request fails and the restart message is
                     // returned.
-                    if (!PanelGenerator.BootWindowNames.Contains(customLink.Value))
+                    if (!PanelGenerator.BootLinkWindowIds.Contains(customLink.Groups[1].Value))
                     {
                         return Task.FromResult(JToken.FromObject(new ShowUrlPromptResponse { Ok = false, Error = "link popup not active yet — restart the server to enable it" }));
                     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using CylaLix.Protocol;
 
@@ -14,7 +15,7 @@ namespace CylaLix.Agent
     /// <c>customlink&lt;id&gt;</c> window per link command, and the XUi Studio window when the
     /// studio is enabled (<see cref="XuiStudioGenerator.StudioWindow"/>). The game reads the mod's XUi files
     /// only at boot, so the windows present then are the only ones a client can open
-    /// (<see cref="BootWindowNames"/>); new ones need a restart. Also applies the Bazaar crate
+    /// (<see cref="BootWindowNames"/>, <see cref="BootLinkWindowIds"/>); new ones need a restart. Also applies the Bazaar crate
     /// policy of sync_market_policy.
     /// </summary>
     public static class PanelGenerator
@@ -25,6 +26,9 @@ namespace CylaLix.Agent
         private static string _modFolder;
         private static readonly object _sync = new object();
 
+        /// <summary>Ids N of the customlinkN windows that were in windows.xml at boot.</summary>
+        public static ICollection<string> BootLinkWindowIds { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Names of the windows that were in windows.xml at boot.</summary>
         public static ICollection<string> BootWindowNames { get; private set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -33,22 +37,28 @@ namespace CylaLix.Agent
         public static void Initialize(string modFolder)
         {
             _modFolder = modFolder;
+            var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 if (File.Exists(XuiPath))
                     foreach (XElement w in XDocument.Load(XuiPath).Descendants("window"))
+                    {
                         names.Add(w.Attribute("name")?.Value ?? "");
+                        Match m = Regex.Match(w.Attribute("name")?.Value ?? "", "^customlink(\\d+)$", RegexOptions.IgnoreCase);
+                        if (m.Success) ids.Add(m.Groups[1].Value);
+                    }
             }
             catch (Exception ex) { Log.Warning("[CylaLix] PanelGenerator boot read: " + ex.Message); }
+            BootLinkWindowIds = ids;
             BootWindowNames = names;
         }
 
         /// <summary>
-        /// Regenerates windows.xml. RestartRequired is set when a window written is new since boot;
-        /// status is then "restart_required", but "disabled" whenever the panel is switched off (the
-        /// file then holds no panel or link windows; the studio window is written whenever the studio
-        /// is enabled).
+        /// Regenerates windows.xml. RestartRequired is set when any window written is new since boot.
+        /// Status is "restart_required" when a link window is new since boot, "disabled" when the
+        /// panel is switched off (the file then holds no panel or link windows; the studio window is
+        /// written whenever the studio is enabled).
         /// </summary>
         public static SyncPanelResponse Apply(SyncPanelRequest req)
         {
@@ -73,10 +83,11 @@ namespace CylaLix.Agent
                     File.Copy(temp, XuiPath, true);
                     File.Delete(temp);
                 }
-                bool newWindow = root.Elements("window").Any(w => !BootWindowNames.Contains((string)w.Attribute("name")));
+                bool newWindow = (req.LinkCommands ?? Array.Empty<PanelLinkCommandDto>())
+                    .Any(l => l != null && !BootLinkWindowIds.Contains(l.Id.ToString()));
                 resp.Ok = true;
                 resp.Status = !req.PanelEnabled ? "disabled" : newWindow ? "restart_required" : "ok";
-                resp.RestartRequired = newWindow;
+                resp.RestartRequired = root.Elements("window").Any(w => !BootWindowNames.Contains((string)w.Attribute("name")));
                 resp.StudioApplied = req.XuiStudio?.Enabled == true;
                 resp.ItemsWritten = root.Elements("window").Count();
                 Log.Out("[CylaLix] Panel XUi written: " + XuiPath + " (" + resp.Status + ")");
