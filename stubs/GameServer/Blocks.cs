@@ -123,6 +123,10 @@ public class Block
         }
         list[_b.blockID] = _b;
         nameToBlock[_b.blockName] = _b;
+        // Each block is also an item of its name under the block's id (air is the empty item, id 0).
+        if (_b.blockID == 0) return _b;
+        if (ItemClass.list.Length <= _b.blockID) Array.Resize(ref ItemClass.list, _b.blockID + 1);
+        ItemClass.list[_b.blockID] = ItemClass.nameToItem[_b.blockName] = new ItemClass { Name = _b.blockName, Id = _b.blockID };
         return _b;
     }
 

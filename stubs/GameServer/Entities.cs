@@ -353,4 +353,28 @@ public class VehicleManager
         }
         Log.Out(_read ? "VehicleManager read vehicles, loaded " + vehicles.Count : "VehicleManager saved " + bytes + " bytes");
     }
+
+    /// <summary>Writes the vehicles with the world's save as lines "class id x y z".</summary>
+    public void Save(string _path)
+    {
+        string F(float x) => x.ToString("R", CultureInfo.InvariantCulture);
+        var lines = new List<string>();
+        foreach (var v in vehiclesActive) lines.Add(EntityClass.GetEntityClassName(v.entityClass) + " " + v.entityId + " " + F(v.position.x) + " " + F(v.position.y) + " " + F(v.position.z));
+        System.IO.File.WriteAllLines(_path, lines);
+    }
+
+    /// <summary>Puts the saved vehicles back into the world when it loads.</summary>
+    public void Load(string _path)
+    {
+        if (!System.IO.File.Exists(_path)) return;
+        foreach (var line in System.IO.File.ReadAllLines(_path))
+        {
+            var f = line.Split(' ');
+            if (f.Length < 5) continue;
+            float F(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
+            int id = int.Parse(f[1]);
+            GameManager.Instance.World.SpawnEntityInWorld(EntityFactory.CreateEntity(new EntityCreationData { entityClass = EntityClass.FromString(f[0]), id = id, pos = new Vector3(F(2), F(3), F(4)) }));
+            EntityFactory.nextEntityID = Math.Max(EntityFactory.nextEntityID, id + 1);
+        }
+    }
 }

@@ -263,12 +263,13 @@ public class GameManager : MonoBehaviour
         persistentPlayers.Write(Path.Combine(GameIO.GetSaveGameDir(), "players.txt"));
     }
 
-    /// <summary>Saves players, the persistent player list and the world's blocks; logs the vehicles.</summary>
+    /// <summary>Saves players, the persistent player list, the world's blocks and its vehicles; logs the vehicles.</summary>
     public void SaveWorld()
     {
         foreach (var ci in ConnectionManager.Instance.Clients.List) SavePlayerData(ci);
         SavePersistentPlayerData();
         WorldStore.Save(World, Path.Combine(GameIO.GetSaveGameDir(), "blocks.txt"));
+        VehicleManager.Instance.Save(Path.Combine(GameIO.GetSaveGameDir(), "vehicles.txt"));
         VehicleManager.Instance.LogVehicles(false);
         Log.Out("World saved");
     }

@@ -68,12 +68,14 @@ public class ClientInfo
     {
         if (_package == null || disconnecting) return;
         lock (network.Sent) network.Sent.Add(_package);
-        // The client collects an item it is told to collect: the item goes into its bag and the entity is removed.
+        // The client collects an item it is told to collect: the item goes into its bag, the entity is removed and
+        // the client sends its player data.
         var world = GameManager.Instance?.World;
         if (_package is NetPackageEntityCollect collect && world?.GetEntity(collect.entityId) is EntityItem item && world.GetEntity(collect.playerId) is EntityPlayer player)
         {
             if (item.itemStack != null && !item.itemStack.IsEmpty()) player.bag?.AddItem(item.itemStack.Clone());
             world.RemoveEntity(collect.entityId, EnumRemoveEntityReason.Killed);
+            latestPlayerData?.FromPlayer(player);
         }
     }
     public void ClearAndQueueEntityStatsSync() { statsSyncQueued = true; }

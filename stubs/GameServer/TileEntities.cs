@@ -90,17 +90,20 @@ public class TileEntityComposite : TileEntity
         var te = new TileEntityComposite(_worldPos) { blockValue = _blockValue, Owner = _owner, PlayerPlaced = _owner != null };
         te.AddFeature(new TEFeatureStorage(_size));
         te.AddFeature(new TEFeatureLockable());
+        // The market crate also carries a sign.
+        if (_blockValue.Block?.blockName == "cntRgMarketCrate") te.AddFeature(new TEFeatureSignable());
         return te;
     }
 
     /// <summary>A player asks to open this entity: every storage feature may refuse, then the
-    /// lock manager gives the player the exclusive lock on the storage.</summary>
+    /// lock manager gives the player the exclusive lock on the storage, which counts as touched.</summary>
     public bool TryLockServer(int _entityIdThatLocks, ILockContext _context, ushort _channel = 0)
     {
         foreach (var f in Features)
             if (f is TEFeatureStorage s && !s.CanLockOnServer(_entityIdThatLocks, _context, _channel)) return false;
         if (!LockManager.Instance.TryLockServer(LockTarget, _entityIdThatLocks, _channel)) return false;
         UsersAccessing.Add(_entityIdThatLocks);
+        foreach (var f in Features) if (f is TEFeatureStorage s) s.itemGrid.Touched = true;
         return true;
     }
 
@@ -215,6 +218,14 @@ public class TEFeatureLockable : TEFeatureAbs, ILockable
     }
 
     public void Clear() { users.Clear(); password = ""; locked = false; SetModified(); }
+}
+
+/// <summary>A sign's text.</summary>
+public class TEFeatureSignable : TEFeatureAbs
+{
+    private string text = "";
+    public string GetText() { return text; }
+    public void SetText(string _text, bool _syncData, PlatformUserIdentifierAbs _signingPlayer) { text = _text ?? ""; SetModified(); }
 }
 
 public class TEFeatureDoor : TEFeatureAbs

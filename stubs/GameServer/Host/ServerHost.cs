@@ -92,6 +92,7 @@ namespace CylaLix.ServerStandIn
             gm.persistentPlayers = PersistentPlayerList.Read(Path.Combine(SaveFolder, "players.txt"));
             WorldStore.Load(gm.World, Path.Combine(SaveFolder, "blocks.txt"));
             gm.GetDynamicPrefabDecorator().Load(PathAbstractions.WorldsSearchPaths.GetLocation(GamePrefs.GetString(EnumGamePrefs.GameWorld)).FullPath);
+            VehicleManager.Instance.Load(Path.Combine(SaveFolder, "vehicles.txt"));
             VehicleManager.Instance.LogVehicles(true);
             SdtdConsole.Instance.ScanAssemblies();
             gm.gameStateManagerStarted = true;

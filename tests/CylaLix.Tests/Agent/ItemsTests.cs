@@ -84,9 +84,9 @@ namespace CylaLix.Tests.Agent
             var given = AgentServer.Rpc("give_item", new { platformId = readable, itemName = "resourceScrapIron", quantity = 25 });
             Assert.True((bool)given["ok"], (string)given["error"]);
             Assert.Equal(25, (int)given["acceptedQuantity"]);
-            // The items are dropped at the player and its client is told to collect them: they reach the bag.
+            // The items are dropped at the player and its client is told to collect them: they reach the bag and its player data.
             Assert.Contains(AgentServer.OnMain(() => AgentServer.Host.Received("ItemsGiveBob")), p => p is NetPackageEntityCollect);
-            Assert.Equal(25, Count("ItemsGiveBob", "resourceScrapIron"));
+            Assert.Contains(AgentServer.Rpc("player_inventory", new { platformId = pid })["bag"], s => (string)s["itemName"] == "resourceScrapIron" && (int)s["count"] == 25);
 
             var unknown = AgentServer.Rpc("give_item", new { platformId = readable, itemName = "noSuchItem", quantity = 1 });
             Assert.False((bool)unknown["ok"]);

@@ -121,7 +121,7 @@ namespace CylaLix.Tests.Agent
         [Fact]
         public void PlacementGuardRefusesBlocksInAntiblockClaimsAndClaimBlocksInLcbfreeClaims()
         {
-            AgentServer.OnMain(() => AgentServer.Host.Join("PoiPlacer"));
+            int placer = AgentServer.OnMain(() => AgentServer.Host.Join("PoiPlacer").entityId);
             try
             {
                 SyncClaims(Claim("pg-anti", "antiblock", 7200, 7210, 7200, 7210), Claim("pg-lcb", "lcbfree", 7300, 7310, 7300, 7310),
@@ -129,6 +129,9 @@ namespace CylaLix.Tests.Agent
                 var anti = Air(7205, 7205);
                 Place("PoiPlacer", anti, "stone");
                 Assert.Equal("air", BlockAt(anti));
+                // The refused block is handed back as its item, dropped for the placer.
+                Assert.Contains(AgentServer.OnMain(() => GameManager.Instance.World.Entities.list.OfType<EntityItem>().ToList()),
+                    e => e.belongsPlayerId == placer && e.itemStack.itemValue.ItemClass?.Name == "stone");
 
                 var lcbfree = Air(7305, 7305);
                 Place("PoiPlacer", lcbfree, "keystoneBlock");
@@ -199,6 +202,18 @@ namespace CylaLix.Tests.Agent
             Assert.True(Send(locked: false));
             System.Threading.Thread.Sleep(1500);
             Assert.DoesNotContain(CylaLix.PanelStandIn.Program.Events.Skip(n).ToList(), e => e.Name == "container_delta" && (string)e.Payload["platformId"] == pid);
+
+            // A newly placed crate is audited from its first deposit: opening it marks it touched.
+            var fresh = AgentServer.OnMain(() =>
+            {
+                var at = new Vector3i(7610, GameManager.Instance.World.GetHeight(7610, 7600) + 1, 7600);
+                Assert.True(AgentServer.Host.Place("AuditCarl", at, "chest") && AgentServer.Host.Open("AuditCarl", at));
+                return at;
+            });
+            n = AgentServer.EventCount;
+            AgentServer.OnMain(() => AgentServer.Host.Store("AuditCarl", fresh, 0, "foodCan", 3));
+            AgentServer.WaitEvent("container_delta", n, p => (int)p["x"] == fresh.x && p["items"].Any(i => (string)i["itemName"] == "foodCan" && (int)i["change"] == 3));
+            AgentServer.OnMain(() => AgentServer.Host.Close("AuditCarl", fresh));
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace CylaLix.Tests.Agent
                 Assert.True((bool)r["ok"], (string)r["error"]);
                 return (int)r["entityId"];
             }
-            // The stand-in world keeps no entities over a restart, so they come through the agent's spawn RPC after
+            // The stand-in world keeps only vehicles over a restart, so the entities come through the agent's spawn RPC after
             // the game start armed the cleanup and before the panel's toggle arrives, inside the 60 s window.
             bool Present(int id) => (bool)run.Rpc("lua_entity_get", new JObject { ["entityId"] = id })["found"];
             int bike = Spawn("minibike"), jeep = Spawn("jeep"), drone = Spawn("drone"), chicken = Spawn("chicken");

@@ -33,6 +33,22 @@ namespace CylaLix.Tests.Agent
         }
 
         [Fact]
+        public void VehicleListHoldsTheSavedVehiclesAfterARestart()
+        {
+            var first = new OwnServer(OwnServer.Config("standin-vehicles-key"));
+            first.Welcomed();
+            var spawned = first.Rpc("lua_entity_spawn", new JObject { ["x"] = 40.5, ["y"] = 61, ["z"] = -30.25, ["entityClass"] = "bicycle" });
+            first.Host.Send("quit");
+            Assert.True(first.Host.WaitExit(30), "host did not exit");
+            first.Host.Dispose();
+            first.Panel.Dispose();
+            using var second = new OwnServer(OwnServer.Config("standin-vehicles-key"), first.Data);
+            second.Welcomed();
+            var vehicles = (JArray)second.Rpc("vehicle_list")["vehicles"];
+            Assert.Contains(vehicles, v => (int)v["entityId"] == (int)spawned["entityId"] && (string)v["name"] == "bicycle" && (double)v["x"] == 40.5 && (double)v["z"] == -30.25);
+        }
+
+        [Fact]
         public void IsPartyOfAnswersFromTheAlliesThatAddfriendSaves()
         {
             var (a, b, c) = AgentServer.OnMain(() => (AgentServer.Host.Join("StandInAllyAl").entityId, AgentServer.Host.Join("StandInAllyBo").entityId, AgentServer.Host.Join("StandInAllyCy").entityId));

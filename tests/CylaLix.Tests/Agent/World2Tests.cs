@@ -151,13 +151,16 @@ namespace CylaLix.Tests.Agent
                 Assert.Equal(pid, (string)placed["platformId"]);
                 Assert.False((bool)placed["remove"]);
                 AgentServer.WaitFor(() => !labels.IsEmpty, TimeSpan.FromSeconds(10), "the crate auto-setup");
+                Assert.Contains("signed=True", labels.First());
                 Assert.Contains("label='World2CrateDee's W2 Stall'", labels.First());
 
-                // Standing next to it, /listcrate and /unlistcrate raise the register and unregister events.
-                AgentServer.OnMain(() => AgentServer.Host.Move("World2CrateDee", pos.x - 1, pos.y, pos.z));
+                // Standing next to it, /listcrate and /unlistcrate raise the register and unregister events; /listcrate titles the sign.
+                TEFeatureSignable Sign() => ((TileEntityComposite)GameManager.Instance.World.GetTileEntity(pos)).GetFeature<TEFeatureSignable>();
+                AgentServer.OnMain(() => { AgentServer.Host.Move("World2CrateDee", pos.x - 1, pos.y, pos.z); Sign().SetText("", true, null); });
                 n = AgentServer.EventCount;
                 AgentServer.OnMain(() => AgentServer.Host.Chat("World2CrateDee", "/listcrate"));
                 Assert.False((bool)AgentServer.WaitEvent("market_crate_register", n, p => (int)p["x"] == pos.x).Payload["remove"]);
+                AgentServer.WaitFor(() => AgentServer.OnMain(() => Sign().GetText()) == "World2CrateDee's W2 Stall", TimeSpan.FromSeconds(5), "the crate's sign");
                 n = AgentServer.EventCount;
                 AgentServer.OnMain(() => AgentServer.Host.Chat("World2CrateDee", "/unlistcrate"));
                 Assert.True((bool)AgentServer.WaitEvent("market_crate_register", n, p => (int)p["x"] == pos.x && (bool)p["remove"]).Payload["remove"]);
