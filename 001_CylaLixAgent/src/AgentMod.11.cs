@@ -509,7 +509,7 @@ namespace CylaLix.Agent
                         foreach (var entry in z.Entries)
                         {
                             var target = Path.GetFullPath(Path.Combine(modPath, entry.FullName));
-                            if (!target.StartsWith(Path.GetFullPath(modPath)))
+                            if (!target.StartsWith(Path.GetFullPath(modPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                                 continue;
                             if (string.IsNullOrEmpty(entry.Name))
                             {
