@@ -176,9 +176,9 @@ namespace CylaLix.Agent
         /// </summary>
         internal static string NormalizeChatColor(string value)
         {
-            // The order of the trims matters: '#' is removed before '[', so "#[abc123]" is not
-            // cleaned, because its '[' is only reached after the '#' trim has already run.
-            string clean = (value ?? "").Trim().TrimStart('#').TrimStart('[').TrimEnd(']');
+            // The order of the trims matters: '[' is removed before '#', so "#[abc123]" is not
+            // cleaned, because its '[' is only reached after the bracket trim has already run.
+            string clean = (value ?? "").Trim().TrimStart('[').TrimEnd(']').TrimStart('#');
             // A 6 or 8 character string that contains a non-hex character is rejected, so callers
             // only ever get valid hex digits or an empty string.
             if ((clean.Length != 6 && clean.Length != 8) || !clean.All(Uri.IsHexDigit)) return "";
