@@ -318,7 +318,7 @@ namespace CylaLix.Agent
 
             try
             {
-                if (_client == null) return;
+                if (_client != null)
                 _client.RaiseEvent("player_joined", new PlayerJoinedEvent
                 {
                     EntityId = client.entityId,
