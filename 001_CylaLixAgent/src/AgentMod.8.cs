@@ -459,10 +459,12 @@ namespace CylaLix.Agent
                 });
                 if (!string.IsNullOrEmpty(resp.Error))
                     return JToken.FromObject(resp);
-                // The offline path returns without setting Ok, so callers see neither Ok nor an
-                // Error for it.
+                // The offline path reports success as soon as the main-thread wipe is done.
                 if (offlineCompleted)
+                {
+                    resp.Ok = true;
                     return JToken.FromObject(resp);
+                }
                 // A zero count means nothing was removed, so there is no revision change to wait
                 // for and the request succeeds at once.
                 if (before == 0)
@@ -495,14 +497,14 @@ namespace CylaLix.Agent
                                     requireBeltSync,
                                     requireBagSync,
                                     requireEquipmentSync) == true
-                                && actionNames.Count > 0
-                                && InventoryWipeCommands.AllActionNamesCleared(inventory, actionNames))
+                                && (actionNames.Count == 0
+                                    || InventoryWipeCommands.AllActionNamesCleared(inventory, actionNames)))
                             {
                                 // Success needs every required section's revision to have moved
                                 // past the captured baseline and every collected action name to be
-                                // gone; remaining stays at its initial value here, so the loop
-                                // only ends when the else branch last reported zero and this
-                                // branch fires.
+                                // gone; remaining is recounted here after the wipe, so the loop
+                                // ends once this branch fires with nothing left.
+                                remaining = InventoryWipeCommands.CountBelt(inventory) + InventoryWipeCommands.CountBag(inventory);
                                 newerAuthoritativeSync = true;
                                 resp.CountedItemType = false;
                             }
