@@ -255,6 +255,11 @@ namespace AutoSorter
                     {
                         break;
                     }
+                    if (NativeStorageLock.IsBusy(sourceContainer))
+                    {
+                        result.SourceInUse = true;
+                        break;
+                    }
                 }
 
                 // A target reserved by an external caller is counted as in use, not as rejected.
