@@ -226,6 +226,7 @@ namespace CylaLix.Agent
                     catch (Exception e) { Log.Warning("[CylaLix] BannedItems kick failed: " + e.Message); }
                     break;
                 case "remove":
+                    var removedHits = new List<Hit>();
                     if (player != null)
                     {
                         foreach (var h in hits)
@@ -234,15 +235,20 @@ namespace CylaLix.Agent
                             {
                                 // Removal only works for items that have a matching game-event
                                 // sequence named "action_rb_<item>". Items without one are left in
-                                // place, but the player is still told they were removed.
+                                // place, and the player is warned that they still hold them.
                                 string evt = "action_rb_" + h.ItemName;
                                 if (GameEventManager.GameEventSequences.ContainsKey(evt))
+                                {
                                     GameEventManager.Current.HandleAction(evt, null, player, false, "", "", false, true, "", null);
+                                    removedHits.Add(h);
+                                }
                             }
                             catch (Exception e) { Log.Warning("[CylaLix] BannedItems remove failed for " + h.ItemName + ": " + e.Message); }
                         }
                     }
-                    Warn(ci, "Banned item(s) removed from your inventory: " + itemsSummary);
+                    var keptHits = hits.Where(x => !removedHits.Contains(x)).ToList();
+                    if (removedHits.Count > 0) Warn(ci, "Banned item(s) removed from your inventory: " + string.Join(", ", removedHits.Select(x => $"{x.Count}x {x.ItemName}")));
+                    if (keptHits.Count > 0) Warn(ci, "You are holding banned item(s): " + string.Join(", ", keptHits.Select(x => $"{x.Count}x {x.ItemName}")));
                     break;
                 default:
                     Warn(ci, "You are holding banned item(s): " + itemsSummary);
