@@ -269,6 +269,7 @@ namespace CylaLix.Agent
                     var prefab = LoadPrefab(ttsPath);
                     if (prefab == null) return FailRestore(response, "The game could not load a saved claim part.");
                     if (rotation != 0) prefab.RotateY(true, rotation);
+                    if (prefab.size.x > claimSize || prefab.size.z > claimSize || prefab.size.y > manifest.Height) return FailRestore(response, "A saved claim part does not fit its claim.");
                     // The prefab's minimum corner is the claim centre minus the radius, matching
                     // how Capture copied from MinX/MinZ.
                     Vector3i start = new Vector3i(target.Position.x - radius, bottomY, target.Position.z - radius);
@@ -308,7 +309,16 @@ namespace CylaLix.Agent
                         placed++;
                     }
                 }
-                catch { if (placed == 0) RollbackAutomaticClaims(createdClaims); throw; }
+                catch
+                {
+                    if (placed == 0) RollbackAutomaticClaims(createdClaims);
+                    else
+                    {
+                        foreach (var record in before) record.After = GameManager.Instance.World.GetBlock(record.Position);
+                        StoreUndo(request.PlatformId, manifest.Name, before, createdClaims);
+                    }
+                    throw;
+                }
                 // After-images are taken once everything is placed. Undo refuses to run if any of
                 // these cells later differ.
                 foreach (var record in before) record.After = GameManager.Instance.World.GetBlock(record.Position);
@@ -870,9 +880,9 @@ namespace CylaLix.Agent
             using (var zip = new ZipArchive(input, ZipArchiveMode.Read))
             {
                 // The limits are 80 entries, 64 MiB per entry and 128 MiB in total, checked
-                // against each entry's stated length.
+                // against each entry's stated length and the bytes actually written.
                 if (zip.Entries.Count > 80) throw new InvalidDataException("Saved base has too many files");
-                long total = 0;
+                long total = 0, written = 0;
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     total += entry.Length;
@@ -882,9 +892,21 @@ namespace CylaLix.Agent
                     // the temp folder.
                     if (string.IsNullOrEmpty(name) || !string.Equals(name, entry.FullName, StringComparison.Ordinal)) throw new InvalidDataException("Unsafe bundle entry");
                     string target = Path.Combine(destination, name);
-                    using (var source = entry.Open()) using (var output = File.Create(target)) source.CopyTo(output);
+                    using (var source = entry.Open()) using (var output = File.Create(target)) written += CopyCapped(source, output, Math.Min(64L * 1024 * 1024, 128L * 1024 * 1024 - written));
                 }
             }
+        }
+
+        private static long CopyCapped(Stream source, Stream output, long limit)
+        {
+            var buffer = new byte[81920]; long copied = 0; int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                copied += read;
+                if (copied > limit) throw new InvalidDataException("Saved base expands beyond the safety limit");
+                output.Write(buffer, 0, read);
+            }
+            return copied;
         }
 
         private static Prefab LoadPrefab(string ttsPath)
