@@ -49,7 +49,8 @@ namespace CylaLix.Agent
                 {
                     Directory.CreateDirectory(_root);
                     Prune();
-                    if (Directory.GetFiles(_root, "*.intent.json").Length >= MaxOperations)
+                    if (Directory.GetFiles(_root, "*.intent.json")
+                            .Count(p => !File.Exists(p.Substring(0, p.Length - ".intent.json".Length) + ".terminal.json")) >= MaxOperations)
                         return Unknown(request, "beam_receipt_store_full");
                     var reserved = Document(request, null);
                     // The intent is read back after writing, so a reservation counts only once it
