@@ -192,11 +192,12 @@ namespace CylaLix.Agent
             int warn = cfg.NightfallWarnHours > 0 ? cfg.NightfallWarnHours : 2;
             int realMin = RealMinUntilDusk(hour, min, duskHour);
             if (realMin < 0) return;
-            if (realMin > warn * 60) return;
+            int warnRealMin = RealMinUntilDusk(duskHour - warn, 0, duskHour);
+            if (realMin > warnRealMin) return;
             // The day is recorded before the window check, so one notice per day at most, and none
             // if first seen more than 3 minutes inside the window.
             _nightfallAnnouncedDay = day;
-            if (realMin >= warn * 60 - 3) EventMessages.AnnounceNightfall(warn);
+            if (realMin >= warnRealMin - 3) EventMessages.AnnounceNightfall(warn);
         }
 
         // ---- helpers ----
