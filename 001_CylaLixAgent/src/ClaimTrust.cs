@@ -303,7 +303,7 @@ namespace CylaLix.Agent
                     // The copy is made lazily. With positions [a, b, c] and only b blocked,
                     // allowed becomes [a] at b, then [a, c]. If nothing is blocked, the original
                     // list is passed on unchanged.
-                    allowed ??= Enumerable.Range(0, i).Select(j => _list[j]).ToList();
+                    allowed ??= _list.Take(i).ToList();
                     continue;
                 }
                 allowed?.Add(p);
