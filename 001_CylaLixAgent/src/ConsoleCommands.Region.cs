@@ -211,8 +211,8 @@ namespace CylaLix.Agent
                     {
                         // Each removal is tried on its own, so one failure is logged and skipped
                         // without stopping the rest. The count covers only successful calls.
-                        // Removal uses the Unloaded reason.
-                        try { w.RemoveEntity(id, EnumRemoveEntityReason.Unloaded); removed++; }
+                        // Removal uses the Killed reason, so the managers drop the entity for good.
+                        try { w.RemoveEntity(id, EnumRemoveEntityReason.Killed); removed++; }
                         catch (Exception e) { Log.Warning("[CylaLix] rb-region reap RemoveEntity(" + id + "): " + e.Message); }
                     }
                     Out("[rb-region] reaped " + removed + " entity(ies).");
