@@ -150,7 +150,7 @@ namespace CylaLix.Agent
 
                 // Extract into the server root, not inside Mods.
                 // Guard against filesystem-root extraction if modsDir is a root.
-                var serverRoot = System.IO.Path.GetDirectoryName(modsDir);
+                var serverRoot = System.IO.Path.GetDirectoryName(modsDir.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
                 if (string.IsNullOrEmpty(serverRoot) || AgentInstallPaths.IsFileSystemRoot(serverRoot))
                     throw new InvalidOperationException("Refusing to extract Allocs into a filesystem root.");
 
@@ -377,7 +377,7 @@ namespace CylaLix.Agent
         private static int QuarantineMatching(string modsDir, Predicate<string> directoryMatch, string reason)
         {
             var moved = 0;
-            var serverRoot = Path.GetDirectoryName(Path.GetFullPath(modsDir));
+            var serverRoot = Path.GetDirectoryName(Path.GetFullPath(modsDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             if (string.IsNullOrWhiteSpace(serverRoot) || AgentInstallPaths.IsFileSystemRoot(serverRoot))
                 throw new InvalidOperationException("Could not resolve a safe server root for dependency backup.");
             var backup = Path.Combine(serverRoot, "CylaLixDisabledMods", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + reason);
