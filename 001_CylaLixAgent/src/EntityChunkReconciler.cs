@@ -170,9 +170,17 @@ namespace CylaLix.Agent
                             oldCx, oldCz, expectedCx, expectedCz, payload));
                 }
                 catch (Exception ex) {
-                    // Left marked as outside any chunk; the filter at the top of this loop skips
-                    // entities in that state on later scans.
-                    e.addedToChunk = false;
+                    // Put back into its old chunk so later scans still see it and can retry.
+                    try {
+                        expectedChunk.RemoveEntityFromChunk(e);
+                        e.addedToChunk = false;
+                        oldChunk?.AddEntityToChunk(e);
+                    }
+                    catch (Exception restoreEx) {
+                        e.addedToChunk = false;
+                        Log.Warning("[CylaLix] EntityChunkReconciler: could not restore "
+                            + e.GetType().Name + " id=" + e.entityId + ": " + restoreEx.Message);
+                    }
                     Log.Warning("[CylaLix] EntityChunkReconciler: could not re-home "
                         + e.GetType().Name + " " + string.Format(
                             "id={0}; payload remains on the live entity and the engine will retry: {1}",
