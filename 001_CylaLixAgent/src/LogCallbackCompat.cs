@@ -100,23 +100,26 @@ namespace CylaLix.Agent
                     // Shape-mismatch case: build a tiny IL adapter that has the event's
                     // exact signature but just passes the first 6 args through to the
                     // handler we actually want.
-                    Type[] sig = new Type[invokeParams.Length];
+                    Type[] sig = new Type[invokeParams.Length + 1];
+                    sig[0] = typeof(LogLineHandler);
                     for (int i = 0; i < invokeParams.Length; i++)
-                        sig[i] = invokeParams[i].ParameterType;
+                        sig[i + 1] = invokeParams[i].ParameterType;
 
-                    // The dynamic method takes the event's full parameter list and is owned by
-                    // LogCallbackCompat; the true flag skips JIT visibility checks so it can call
-                    // a non-public handler.
+                    // The dynamic method takes the handler followed by the event's full parameter
+                    // list and is owned by LogCallbackCompat; the true flag skips JIT visibility
+                    // checks so it can call a non-public handler.
                     DynamicMethod dm = new DynamicMethod(
                         "RbLogExtendedAdapter", typeof(void), sig, typeof(LogCallbackCompat), true);
                     ILGenerator il = dm.GetILGenerator();
-                    // Loads arguments 0 to 5 and calls the handler; any further event arguments
-                    // are ignored, so with an 8-parameter event the last two are dropped.
-                    for (int i = 0; i < 6; i++)
-                        il.Emit(OpCodes.Ldarg, i);
-                    il.Emit(OpCodes.Call, handler.Method);
+                    // Loads the bound handler and the first six event arguments and invokes the
+                    // handler; any further event arguments are ignored, so with an 8-parameter
+                    // event the last two are dropped.
+                    il.Emit(OpCodes.Ldarg_0);
+                    for (int i = 1; i <= 6; i++)
+                        il.Emit(OpCodes.Ldarg, (short)i);
+                    il.Emit(OpCodes.Callvirt, typeof(LogLineHandler).GetMethod("Invoke"));
                     il.Emit(OpCodes.Ret);
-                    extended = dm.CreateDelegate(eventType);
+                    extended = dm.CreateDelegate(eventType, handler);
                 }
 
                 if (extended == null)
