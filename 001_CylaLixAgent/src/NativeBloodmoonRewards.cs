@@ -43,8 +43,8 @@ internal static class NativeBloodmoonRewards {
 			if (WorldStatsHelper.PrefInt("BloodMoonFrequency") <= 0) { Tracker.Reset(); client.ObserveBloodmoon(new BloodmoonObservationStatus { State = "disabled", ObservedAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }); return; }
 			string epoch = NativeWorldEpoch.Read(world);
 			int nightDay = GameStats.GetInt(EnumGameStats.DayCount);
-			var hours = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.BloodMoonDay));
-			bool active = GameUtils.IsBloodMoonTime(world.worldTime, hours, nightDay);
+			var hours = GameUtils.CalcDuskDawnHours(GameStats.GetInt(EnumGameStats.DayLightLength));
+			bool active = GameUtils.IsBloodMoonTime(world.worldTime, hours, GameStats.GetInt(EnumGameStats.BloodMoonDay));
 			client.ObserveBloodmoon(new BloodmoonObservationStatus { State = epoch is null ? "world_identity_unavailable" : "observing", WorldEpoch = epoch, GameMinute = gameMinute, NightDay = nightDay, Active = active, ObservedAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
 			var checkpoint = Tracker.Observe(epoch, client.BloodmoonBootId, gameMinute, nightDay, active, hours.Item2, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), () => Survivors(world));
 			if (checkpoint is not null) client.CaptureBloodmoon(checkpoint);
