@@ -83,7 +83,9 @@ namespace CylaLix.Agent
                     Return(client);
                     return true;
                 case "nearby":
-                    Nearby(client);
+                    if (!LocTrackConfig.ChatCommandEnabled) Pm(client, "agent.command_switched_off");
+                    else if (!HasPerm(client, LocTrackConfig.PermLevel)) Pm(client, "agent.command_no_access");
+                    else Nearby(client);
                     return true;
                 case "seen":
                 case "lastseen":
