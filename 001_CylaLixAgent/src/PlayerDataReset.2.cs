@@ -115,6 +115,7 @@ namespace CylaLix.Agent
                 else if (request.Action == "clear")
                 {
                     lock (Sync) if (_receipt.OperationId != request.OperationId || !_receipt.Maintenance) throw new InvalidOperationException("Reset is not prepared.");
+                    lock (Sync) if (PlayerDataResetAdmission.Inflight != 0) throw new InvalidOperationException("Earlier Agent actions are still running; resume prepare before clearing.");
                     // Skipped if already cleared, so the clear action is idempotent. Each reset
                     // step must tolerate a rerun after a partial failure, because the receipt
                     // moves to "cleared" only after all steps succeed.
