@@ -169,16 +169,19 @@ namespace CylaLix.Agent
                 // Passive observation runs at the faster of the enabled sample rates, with a
                 // disabled rule counting as 60 s. Example: ping 10 s and AFK off gives a 10 000 ms
                 // interval.
-                var observeEvery = Math.Min(cfg.HighPing.Mode == "off" ? 60 : cfg.HighPing.SampleSeconds, cfg.Afk.Mode == "off" ? 60 : cfg.Afk.SampleSeconds) * 1000L;
-                if (now - st.LastActivitySampleMs >= observeEvery)
+                lock (ConfigLock)
                 {
-                    st.LastActivitySampleMs = now;
-                    ObserveActivity(st, player, now, cfg.CraftMenuGraceMinutes);
+                    var observeEvery = Math.Min(cfg.HighPing.Mode == "off" ? 60 : cfg.HighPing.SampleSeconds, cfg.Afk.Mode == "off" ? 60 : cfg.Afk.SampleSeconds) * 1000L;
+                    if (now - st.LastActivitySampleMs >= observeEvery)
+                    {
+                        st.LastActivitySampleMs = now;
+                        ObserveActivity(st, player, now, cfg.CraftMenuGraceMinutes);
+                    }
+                    if (cfg.HighPing.Mode != "off" && now - st.LastHighSampleMs >= cfg.HighPing.SampleSeconds * 1000L)
+                    { st.LastHighSampleMs = now; EvaluatePing(ci, id, st, cfg, now); }
+                    if (cfg.Afk.Mode != "off" && now - st.LastAfkSampleMs >= cfg.Afk.SampleSeconds * 1000L)
+                    { st.LastAfkSampleMs = now; EvaluateAfk(ci, id, st, cfg, now); }
                 }
-                if (cfg.HighPing.Mode != "off" && now - st.LastHighSampleMs >= cfg.HighPing.SampleSeconds * 1000L)
-                { st.LastHighSampleMs = now; EvaluatePing(ci, id, st, cfg, now); }
-                if (cfg.Afk.Mode != "off" && now - st.LastAfkSampleMs >= cfg.Afk.SampleSeconds * 1000L)
-                { st.LastAfkSampleMs = now; EvaluateAfk(ci, id, st, cfg, now); }
             }
             // Drops state for anyone no longer logged in, even if the PlayerLeft hook was missed.
             lock (ConfigLock) foreach (var gone in States.Keys.Where(x => !live.Contains(x)).ToList()) States.Remove(gone);
