@@ -134,7 +134,7 @@ namespace CylaLix.Agent
                         // counts successes only.
                         try
                         {
-                            w.RemoveEntity(id, EnumRemoveEntityReason.Unloaded);
+                            w.RemoveEntity(id, EnumRemoveEntityReason.Killed);
                             removed++;
                         }
                         catch (Exception e)
