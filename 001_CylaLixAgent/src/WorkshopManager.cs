@@ -217,8 +217,14 @@ namespace CylaLix.Agent
                 preview.Error = "Unknown source block: " + request.SourceBlock;
                 return preview;
             }
-            // OperationId is only length-checked, so the snapshot name depends on its content.
-            // Undo later rejects any name with characters other than letters, digits and '_'.
+            // OperationId must hold only letters, digits, '-' and '_', so the snapshot name stays
+            // a plain file name. Undo rejects any name with characters other than letters, digits and '_'.
+            if (request.OperationId.Any(c => !char.IsLetterOrDigit(c) && c != '-' && c != '_'))
+            {
+                preview.Ok = false;
+                preview.Error = "Invalid operation id.";
+                return preview;
+            }
             string prefab = "rbws_" + request.OperationId.Replace("-", "");
             preview.SnapshotRef = prefab;
             // The snapshot is exported before any block changes, so a failed export leaves the
