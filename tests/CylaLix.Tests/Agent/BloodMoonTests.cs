@@ -13,11 +13,11 @@ namespace CylaLix.Tests.Agent
     /// </summary>
     public class BloodMoonTests
     {
-        private static OwnServer Start(int dayLightHours)
+        private static OwnServer Start(int dayLightHours, int dayNightMinutes = 4)
         {
             string data = OwnServer.NewDataFolder(null);
             string config = Path.Combine(data, "serverconfig.xml");
-            File.WriteAllText(config, "<ServerSettings><property name=\"DayNightLength\" value=\"4\"/>"
+            File.WriteAllText(config, "<ServerSettings><property name=\"DayNightLength\" value=\"" + dayNightMinutes + "\"/>"
                 + "<property name=\"DayLightLength\" value=\"" + dayLightHours + "\"/></ServerSettings>");
             var run = new OwnServer(OwnServer.Config("bloodmoon-key"), data, hostArgs: "\"-configfile=" + config + "\"");
             run.Welcomed();
@@ -52,6 +52,19 @@ namespace CylaLix.Tests.Agent
             int rises = Heard("THE BLOOD MOON RISES", 60);
             int ends = Heard("you survived the night", 60);
             Assert.True(tonight < rises && rises < ends);
+        }
+
+        [Fact]
+        public void NightfallNoticeIsAnnouncedWithinTheWarnHoursBeforeDusk()
+        {
+            // Daylight 18 h: dusk 21:00. A 60-minute day keeps the clock within the default 2 warn hours until the next
+            // 20 s poll (about 8 game minutes later).
+            using var run = Start(18, 60);
+            Join(run, "BmNell");
+            run.Rpc("sync_event_messages", new JObject { ["configJson"] = new JObject { ["nightfallEnabled"] = true }.ToString() });
+            int from = run.Host.Lines.Count;
+            run.Host.Send("settime 2 20 0");
+            run.Host.WaitLine(l => l.StartsWith("[BmNell <- Global]") && l.Contains("Night falls in ~2h"), 45, from);
         }
 
         [Fact]

@@ -165,6 +165,10 @@ namespace CylaLix.Tests.Agent
                 heard = Heard("NearA");
                 Assert.Contains(heard, l => l.Contains("switched off"));
                 Assert.DoesNotContain(heard, l => l.Contains("NearB"));
+                Chat("NearA", "/nearby");
+                heard = Heard("NearA");
+                Assert.Contains(heard, l => l.Contains("switched off"));
+                Assert.DoesNotContain(heard, l => l.Contains("NearB"));
             }
             finally { AgentServer.Rpc("sync_loctrack", new JObject()); }
         }

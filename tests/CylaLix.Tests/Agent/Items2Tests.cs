@@ -169,6 +169,22 @@ namespace CylaLix.Tests.Agent
                 Assert.Contains("online=True", scan);
                 Assert.Contains("HIT belt: 1 x gunPistol", scan);
 
+                // Action "remove" with no removal sequence for the item: the item stays and the player is told so.
+                var sequence = AgentServer.OnMain(() => { GameEventManager.GameEventSequences.Remove("action_rb_gunPistol", out var s); return s; });
+                try
+                {
+                    cfg["action"] = "remove";
+                    Assert.True((bool)AgentServer.Rpc("sync_banned_items", new { config = cfg.ToString() })["ok"]);
+                    AgentServer.OnMain(() => AgentServer.Host.Leave("Items2BanDee"));
+                    Join("Items2BanDee", 2400f, 2400f);
+                    var told = new List<string>();
+                    AgentServer.WaitFor(() => { told.AddRange(Whispers("Items2BanDee")); return told.Any(m => m.Contains("You are holding banned item(s): 1x gunPistol")); },
+                        TimeSpan.FromSeconds(10), "the warning for a banned item that could not be removed");
+                    Assert.DoesNotContain(told, m => m.Contains("removed"));
+                    Assert.Equal(1, Count("Items2BanDee", "gunPistol"));
+                }
+                finally { if (sequence != null) AgentServer.OnMain(() => GameEventManager.GameEventSequences["action_rb_gunPistol"] = sequence); }
+
                 Assert.Equal("bi: 'noSuchItem' was not in the list", AgentServer.Console("bi remove noSuchItem").Last());
                 Assert.StartsWith("usage: bun", AgentServer.Console("bun maybe").Last());
                 Assert.Contains("disabled", AgentServer.Console("bun false").Last());

@@ -63,6 +63,18 @@ namespace CylaLix.Tests.Agent
         }
 
         [Fact]
+        public void ChatSayColoursTheMessageWithABracketedColour()
+        {
+            ChatTests.Join("JobsSayAnn");
+            try
+            {
+                Assert.True((bool)AgentServer.Rpc("chat_say", new { message = "dusk soon", senderName = "Herald", color = "[#ff8800]" })["ok"]);
+                Assert.Contains("Herald: [FF8800]dusk soon[-]", ChatTests.Heard("JobsSayAnn"));
+            }
+            finally { Leave("JobsSayAnn"); }
+        }
+
+        [Fact]
         public void AdminFileJobsReadTheListsAndWriteUsers()
         {
             string file = Path.Combine(AgentServer.DataFolder, "UserData", "Saves", "serveradmin.xml");
