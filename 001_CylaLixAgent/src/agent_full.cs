@@ -378,7 +378,7 @@ namespace CylaLix.Agent
             }
         }
 
-#if CYLALIX_LOADED_MOD_ROOTS_B // second copy of SnapshotLoadedModCVarRoots (AgentMod.4.cs), which is built instead
+#if CYLALIX_LOADED_MOD_ROOTS_B // second copy of SnapshotLoadedModCVarRoots (AgentMod.ChatAndCVarCatalog.cs), which is built instead
         // Adds the Config folder of every loaded mod as a CVar definition source.
         private sealed class LoadedModRootsState
         {
