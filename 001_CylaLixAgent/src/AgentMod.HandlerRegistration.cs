@@ -18,7 +18,7 @@ namespace CylaLix.Agent
         /// </summary>
         private static void RegisterHandlers(CommandRouter router)
         {
-            var c = new ce(); var h = new Handlers(); var ch = new CommandHandlers();
+            var c = new RequestHandlers(); var h = new Handlers(); var ch = new CommandHandlers();
             router.Register("player_data_reset", async r => JToken.FromObject(await PlayerDataReset.HandleAsync(r?.ToObject<PlayerDataResetRequest>() ?? new PlayerDataResetRequest())));
             NativeReadiness.Register(router);
             // Handlers whose own Apply returns nothing are wrapped to reply with { applied = true
@@ -31,36 +31,36 @@ namespace CylaLix.Agent
             router.Register("sync_messages", r => { AgentMessages.Set((string)r?["locale"], r?["messages"]?.ToObject<Dictionary<string, string>>()); return Applied(); });
             router.Register("sync_claims", r => { ClaimEnforcer.SetClaims((r?.ToObject<SyncClaimsRequest>() ?? new SyncClaimsRequest()).Claims); return Applied(); });
             router.Register("sync_vehicle_reaper", r => { VehicleSyncReaper.SetEnabled((r?.ToObject<SyncVehicleReaperRequest>() ?? new SyncVehicleReaperRequest()).Enabled); return Applied(); });
-            router.Register("sync_ghost_reaper", c.apw);
-            router.Register("sync_vehicle_cleanup", c.apx);
-            router.Register("sync_anticheat", c.apy);
-            router.Register("sync_bloodmoon_spawner", c.apz);
-            router.Register("sync_chat_mod", c.aqa);
-            router.Register("sync_event_messages", c.aqb);
-            router.Register("sync_world_protection", c.aqc);
-            router.Register("sync_reserved_slots", c.aqd);
-            router.Register("sync_loctrack", c.aqe);
-            router.Register("sync_safety_policy", c.aqf);
-            router.Register("sync_player_protection", c.aqg);
-            router.Register("sync_banned_items", c.aqh);
-            router.Register("sync_market_policy", c.aqi);
-            router.Register("sync_network_bans", c.aqj);
-            router.Register("sync_prisma_compat", c.aqk);
-            router.Register("map_uncover_status", c.aql);
-            router.Register("map_uncover_full", c.aqm);
+            router.Register("sync_ghost_reaper", c.SyncGhostReaper);
+            router.Register("sync_vehicle_cleanup", c.SyncVehicleCleanup);
+            router.Register("sync_anticheat", c.SyncAntiCheat);
+            router.Register("sync_bloodmoon_spawner", c.SyncBloodMoonSpawner);
+            router.Register("sync_chat_mod", c.SyncChatMod);
+            router.Register("sync_event_messages", c.SyncEventMessages);
+            router.Register("sync_world_protection", c.SyncWorldProtection);
+            router.Register("sync_reserved_slots", c.SyncReservedSlots);
+            router.Register("sync_loctrack", c.SyncLocTrack);
+            router.Register("sync_safety_policy", c.SyncSafetyPolicy);
+            router.Register("sync_player_protection", c.SyncPlayerProtection);
+            router.Register("sync_banned_items", c.SyncBannedItems);
+            router.Register("sync_market_policy", c.SyncMarketPolicy);
+            router.Register("sync_network_bans", c.SyncNetworkBans);
+            router.Register("sync_prisma_compat", c.SyncPrismaCompat);
+            router.Register("map_uncover_status", c.MapUncoverStatus);
+            router.Register("map_uncover_full", c.MapUncoverFull);
             // The receipt directory is read lazily through a delegate, and any exception while
             // reading it becomes an empty string, so the handler never throws just because the data
             // folder is unavailable.
-            BeamMeUpHandler.Register(router, () => { try { return c.aqp(); } catch { return ""; } });
-            router.Register("admin_xml_write", c.aqq);
-            router.Register("exec_console", c.aqr);
-            router.Register("chat_say", c.aqs);
-            router.Register("chat_to_player", c.aqt);
-            router.Register("show_url_prompt", c.aqu);
-            router.Register("player_list", c.aqv);
-            router.Register("player_cvar_catalog", c.aqw);
-            router.Register("xui_studio_snapshot", c.aqx);
-            router.Register("sync_xui_wallets", c.aqy);
+            BeamMeUpHandler.Register(router, () => { try { return c.GetBeamMeUpReceiptsDir(); } catch { return ""; } });
+            router.Register("admin_xml_write", c.AdminXmlWrite);
+            router.Register("exec_console", c.ExecConsole);
+            router.Register("chat_say", c.ChatSay);
+            router.Register("chat_to_player", c.ChatToPlayer);
+            router.Register("show_url_prompt", c.ShowUrlPrompt);
+            router.Register("player_list", c.PlayerList);
+            router.Register("player_cvar_catalog", c.PlayerCVarCatalog);
+            router.Register("xui_studio_snapshot", c.XuiStudioSnapshot);
+            router.Register("sync_xui_wallets", c.SyncXuiWallets);
             router.Register("console_commands", HandleConsoleCommands);
             router.Register("whitelist_list", HandleWhitelistList);
             router.Register("blacklist_list", HandleBlacklist);
@@ -94,7 +94,7 @@ namespace CylaLix.Agent
             // The directory falls back to an empty string on failure; the authority is the Relay
             // authority bound on the router, and reading it throws while none is bound, so no
             // receipt is ever written under an unknown authority.
-            SupplyRelayHandler.Register(router, () => { try { return h.GetSupplyRelayReceiptsDir(); } catch { return ""; } }, new cg { router = router }.ayh);
+            SupplyRelayHandler.Register(router, () => { try { return h.GetSupplyRelayReceiptsDir(); } catch { return ""; } }, new SupplyRelayAuthorityState { router = router }.ReadAuthority);
             router.Register("take_crate", h.HandleTakeCrate);
             router.Register("player_stats", h.HandlePlayerStats);
             router.Register("players_kills", h.HandlePlayersKills);
@@ -146,9 +146,9 @@ namespace CylaLix.Agent
             RegisterWorldToolHandlers(router);
             RegisterPlayerToolHandlers(router);
             router.Register("go_home", GoHome);
-            router.Register("party_quick_join", c.axe);
-            router.Register("resolve_player_quest_poi", c.axf);
-            router.Register("player_social_snapshot", c.axg);
+            router.Register("party_quick_join", c.PartyQuickJoin);
+            router.Register("resolve_player_quest_poi", c.ResolvePlayerQuestPoi);
+            router.Register("player_social_snapshot", c.PlayerSocialSnapshot);
         }
 
         /// <summary>The { applied = true } acknowledgement of the sync commands above.</summary>

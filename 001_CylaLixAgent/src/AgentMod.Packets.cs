@@ -11,14 +11,14 @@ namespace CylaLix.Agent
 {
     public sealed partial class AgentMod : IModApi
     {
-        private sealed partial class ce
+        private sealed partial class RequestHandlers
         {
             /// <summary>
             /// Every outcome lands in resp, which defaults to "join_failed". The result is read
             /// after MainThread.Run returns, so this relies on that call completing the work before
             /// it returns.
             /// </summary>
-            internal Task<JToken> axe(JToken payload)
+            internal Task<JToken> PartyQuickJoin(JToken payload)
             {
                         // Server-initiated party quick-join through the game's own accept path.
                         var req  = payload?.ToObject<PartyQuickJoinRequest>() ?? new PartyQuickJoinRequest();
@@ -105,7 +105,7 @@ namespace CylaLix.Agent
 
                         return Task.FromResult(JToken.FromObject(resp));
             }
-            internal Task<JToken> axf(JToken payload)
+            internal Task<JToken> ResolvePlayerQuestPoi(JToken payload)
             {
                 var req = payload?.ToObject<ResolvePlayerQuestPoiRequest>()
                           ?? new ResolvePlayerQuestPoiRequest();
@@ -124,7 +124,7 @@ namespace CylaLix.Agent
             /// Lists each party of two or more members once. On any failure Parties is left as
             /// created and the exception is only logged.
             /// </summary>
-            internal Task<JToken> axg(JToken payload)
+            internal Task<JToken> PlayerSocialSnapshot(JToken payload)
             {
                 var resp = new PlayerSocialSnapshotResponse();
                 MainThread.Run(() =>
@@ -195,25 +195,25 @@ namespace CylaLix.Agent
                 });
                 return Task.FromResult(JToken.FromObject(resp));
             }
-            internal string axm(KeyValuePair<string, long> kv)
+            internal string EntryKey(KeyValuePair<string, long> kv)
             {
                 return kv.Key;
             }
-            internal void axn(int eid, int landedX, int landedZ)
+            internal void NotifyAdventureLanded(int eid, int landedX, int landedZ)
             {
                 LocalPm(eid, "agent.adventure_landed",
                     V(new (string, object)[] { ("x", landedX), ("z", landedZ) }));
             }
-            internal bool axw(MethodInfo x)
+            internal bool IsGetLoadedMods(MethodInfo x)
             {
                 return x.Name == "GetLoadedMods" && x.GetParameters().Length == 0;
             }
         }
 
-        private sealed class cg
+        private sealed class SupplyRelayAuthorityState
         {
             public CommandRouter router;
-            internal string ayh()
+            internal string ReadAuthority()
             {
                 return router.SupplyRelayAuthority
                     ?? throw new InvalidOperationException("Relay authority unavailable.");
@@ -486,10 +486,10 @@ namespace CylaLix.Agent
             }
         }
 
-        private sealed class dk
+        private sealed class MapUncoverFullStartState
         {
             public MapUncoverFullResponse resp;
-            internal void azv()
+            internal void Run()
                     {
                         try
                         {

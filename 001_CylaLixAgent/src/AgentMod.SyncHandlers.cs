@@ -12,9 +12,9 @@ namespace CylaLix.Agent
 {
     public sealed partial class AgentMod : IModApi
     {
-        private sealed partial class ce
+        private sealed partial class RequestHandlers
         {
-            internal Task<JToken> apw(JToken payload)
+            internal Task<JToken> SyncGhostReaper(JToken payload)
             {
                 // A null payload gives a request with default values, so every sync handler still
                 // applies a configuration rather than failing.
@@ -22,29 +22,29 @@ namespace CylaLix.Agent
                 GhostPlayerReaper.SetEnabled(req.Enabled, req.GraceSeconds);
                 return Task.FromResult(JToken.FromObject(new { ok = true, enabled = req.Enabled, graceSeconds = req.GraceSeconds }));
             }
-            internal Task<JToken> apx(JToken payload)
+            internal Task<JToken> SyncVehicleCleanup(JToken payload)
             {
                 SyncVehicleCleanupRequest req = payload?.ToObject<SyncVehicleCleanupRequest>() ?? new SyncVehicleCleanupRequest();
                 VehicleCleanup.Set(req.VehiclesRemoveOnRestart, req.DronesRemoveOnRestart);
                 AutoSorter.AutoSorterSettings.Apply(req);
                 return Task.FromResult(JToken.FromObject(new { ok = true, vehiclesRemoveOnRestart = req.VehiclesRemoveOnRestart, dronesRemoveOnRestart = req.DronesRemoveOnRestart, autoSorterEnabled = AutoSorter.AutoSorterSettings.Current.Enabled, externalSorterPresent = LegacySorterMigration.ExternalRuntimePresent }));
             }
-            internal Task<JToken> apy(JToken payload)
+            internal Task<JToken> SyncAntiCheat(JToken payload)
             {
                 AntiCheatGuard.SetConfig(payload?.ToObject<SyncAntiCheatRequest>() ?? new SyncAntiCheatRequest());
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> apz(JToken payload)
+            internal Task<JToken> SyncBloodMoonSpawner(JToken payload)
             {
                 BloodMoonSpawnerConfig.Set(payload?.ToObject<SyncBloodMoonSpawnerRequest>() ?? new SyncBloodMoonSpawnerRequest());
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqa(JToken payload)
+            internal Task<JToken> SyncChatMod(JToken payload)
             {
                 ChatModConfig.ApplyJson((payload?.ToObject<SyncChatModRequest>() ?? new SyncChatModRequest()).ConfigJson);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqb(JToken payload)
+            internal Task<JToken> SyncEventMessages(JToken payload)
             {
                 SyncEventMessagesRequest req = payload?.ToObject<SyncEventMessagesRequest>() ?? new SyncEventMessagesRequest();
                 // Blank ConfigJson is parsed as "{}", which yields a Config with default values. A
@@ -53,37 +53,37 @@ namespace CylaLix.Agent
                 EventMessages.Apply(cfg);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqc(JToken payload)
+            internal Task<JToken> SyncWorldProtection(JToken payload)
             {
                 WorldProtectionConfig.Set(payload?.ToObject<SyncWorldProtectionRequest>() ?? new SyncWorldProtectionRequest());
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqd(JToken payload)
+            internal Task<JToken> SyncReservedSlots(JToken payload)
             {
                 ReservedSlots.ApplyJson((payload?.ToObject<SyncReservedSlotsRequest>() ?? new SyncReservedSlotsRequest()).ConfigJson);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqe(JToken payload)
+            internal Task<JToken> SyncLocTrack(JToken payload)
             {
                 SyncLocTrackRequest req = payload?.ToObject<SyncLocTrackRequest>() ?? new SyncLocTrackRequest();
                 LocTrackConfig.Set(req.Enabled, req.RecordingIntervalSeconds, req.MaximumDataAgeHours, req.NearDistance, req.ChatCommand, req.ChatCommandEnabled, req.ResponseColor, req.PermLevel);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqf(JToken payload)
+            internal Task<JToken> SyncSafetyPolicy(JToken payload)
             {
                 SyncSafetyPolicyRequest request = payload?.ToObject<SyncSafetyPolicyRequest>() ?? new SyncSafetyPolicyRequest();
                 // The policy is applied on the main thread. The reply is always Ok=true.
                 MainThread.Run(() => SafetyMonitor.Apply(request));
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqg(JToken payload)
+            internal Task<JToken> SyncPlayerProtection(JToken payload)
             {
                 SyncPlayerProtectionRequest req = payload?.ToObject<SyncPlayerProtectionRequest>() ?? new SyncPlayerProtectionRequest();
                 PlayerProtectionGuard.Apply(req);
                 // The reply carries the number of leases sent, or 0 when Leases is null.
                 return Task.FromResult(JToken.FromObject(new { ok = true, leases = req.Leases?.Length ?? 0 }));
             }
-            internal Task<JToken> aqh(JToken payload)
+            internal Task<JToken> SyncBannedItems(JToken payload)
             {
                 SyncBannedItemsRequest req = payload?.ToObject<SyncBannedItemsRequest>() ?? new SyncBannedItemsRequest();
                 // Same rule as the event messages sync: blank JSON yields a default Config.
@@ -91,36 +91,36 @@ namespace CylaLix.Agent
                 BannedItems.Apply(cfg);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqi(JToken payload)
+            internal Task<JToken> SyncMarketPolicy(JToken payload)
             {
                 return Task.FromResult(JToken.FromObject(PanelGenerator.ApplyMarketPolicy(payload?.ToObject<SyncMarketPolicyRequest>() ?? new SyncMarketPolicyRequest())));
             }
-            internal Task<JToken> aqj(JToken payload)
+            internal Task<JToken> SyncNetworkBans(JToken payload)
             {
                 SyncNetworkBansRequest req = payload?.ToObject<SyncNetworkBansRequest>() ?? new SyncNetworkBansRequest();
                 NetworkBans.Apply(req);
                 return Task.FromResult(JToken.FromObject(new { ok = true }));
             }
-            internal Task<JToken> aqk(JToken payload)
+            internal Task<JToken> SyncPrismaCompat(JToken payload)
             {
                 SyncPrismaCompatRequest req = payload?.ToObject<SyncPrismaCompatRequest>() ?? new SyncPrismaCompatRequest();
                 PrismaCompat.Set(req.Enabled, req.CommandPrefix);
                 // Reports true twice whatever Enabled holds.
                 return Task.FromResult(JToken.FromObject(new { ok = true, applied = true }));
             }
-            internal Task<JToken> aql(JToken _) => Task.FromResult(JToken.FromObject(MapUncoverFullState.Snapshot()));
+            internal Task<JToken> MapUncoverStatus(JToken _) => Task.FromResult(JToken.FromObject(MapUncoverFullState.Snapshot()));
             /// <summary>
             /// Starts as Ok=false with status "idle"; whatever the main-thread step fills in is
             /// returned, and an exception thrown through MainThread.Run leaves that state and adds
             /// only its message as Error.
             /// </summary>
-            internal Task<JToken> aqm(JToken payload)
+            internal Task<JToken> MapUncoverFull(JToken payload)
             {
-                dk state = new dk();
+                MapUncoverFullStartState state = new MapUncoverFullStartState();
                 state.resp = new MapUncoverFullResponse { Ok = false, Status = "idle" };
                 try
                 {
-                    MainThread.Run(state.azv);
+                    MainThread.Run(state.Run);
                 }
                 catch (Exception ex)
                 {
@@ -133,7 +133,7 @@ namespace CylaLix.Agent
             /// exists and otherwise only computes its colors, then records progress for the
             /// snapshot handler.
             /// </summary>
-            internal void aqn(object chunk, int done, int total, float elapsed)
+            internal void OnMapUncoverProgress(object chunk, int done, int total, float elapsed)
             {
                 if (V3Compat.Map.RendererHasInstance())
                 {
@@ -155,7 +155,7 @@ namespace CylaLix.Agent
                     Log.Out(string.Format("[CylaLix] map_uncover_full: {0}/{1} ({2}%) elapsed={3:F1}s", done, total, pct, elapsed));
                 }
             }
-            internal void aqo(int chunks, float duration)
+            internal void OnMapUncoverFinished(int chunks, float duration)
             {
                 MapUncoverFullState.Finish(chunks, duration);
                 Log.Out(string.Format("[CylaLix] map_uncover_full done: {0} chunks in {1:F1}s", chunks, duration));
@@ -164,12 +164,12 @@ namespace CylaLix.Agent
             /// Receipts are stored in beam-me-up-receipts/v1 under the data dir. The folder is
             /// resolved when _modFolder is still null.
             /// </summary>
-            internal string aqp() => Path.Combine(CylaLixPaths.DataDir(AgentMod._modFolder ?? AgentMod.ResolveModFolder()), "beam-me-up-receipts", "v1");
+            internal string GetBeamMeUpReceiptsDir() => Path.Combine(CylaLixPaths.DataDir(AgentMod._modFolder ?? AgentMod.ResolveModFolder()), "beam-me-up-receipts", "v1");
             /// <summary>
             /// Adds, updates or removes one entry in Saves/serveradmin.xml under the user game data
             /// dir. Each early exit returns Ok=false with an Error, and the file is left untouched.
             /// </summary>
-            internal Task<JToken> aqq(JToken payload)
+            internal Task<JToken> AdminXmlWrite(JToken payload)
             {
                 AdminXmlWriteRequest req = payload?.ToObject<AdminXmlWriteRequest>() ?? new AdminXmlWriteRequest();
                 var resp = new AdminXmlWriteResponse { Ok = false, Action = "noop" };
@@ -225,7 +225,7 @@ namespace CylaLix.Agent
                 catch (Exception e) { resp.Error = e.Message; Log.Warning("[CylaLix] AdminXmlWrite: " + e.Message); }
                 return Task.FromResult(JToken.FromObject(resp));
             }
-            internal Task<JToken> aqr(JToken payload)
+            internal Task<JToken> ExecConsole(JToken payload)
             {
             // ---- exec_console ----
                 ExecConsoleRequest req = payload?.ToObject<ExecConsoleRequest>() ?? new ExecConsoleRequest();
@@ -246,7 +246,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(new ExecConsoleResponse { Ok = ok, Output = output, Error = ok ? null : output }));
             }
 
-            internal Task<JToken> aqs(JToken payload)
+            internal Task<JToken> ChatSay(JToken payload)
             {
             // ---- chat_say ----
                 ChatSayRequest req = payload?.ToObject<ChatSayRequest>() ?? new ChatSayRequest();
@@ -270,7 +270,7 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(new ChatSayResponse { Ok = ok }));
             }
 
-            internal Task<JToken> aqt(JToken payload)
+            internal Task<JToken> ChatToPlayer(JToken payload)
             {
             // ---- chat_to_player ----
                 ChatToPlayerRequest req = payload?.ToObject<ChatToPlayerRequest>() ?? new ChatToPlayerRequest();
@@ -292,7 +292,7 @@ namespace CylaLix.Agent
             }
 
             // ---- show_url_prompt ----
-            internal Task<JToken> aqu(JToken payload)
+            internal Task<JToken> ShowUrlPrompt(JToken payload)
             {
                 ShowUrlPromptState state = new ShowUrlPromptState();
                 state.req = payload?.ToObject<ShowUrlPromptRequest>() ?? new ShowUrlPromptRequest();
@@ -336,7 +336,7 @@ namespace CylaLix.Agent
             }
 
             // ---- Player list ----
-            internal Task<JToken> aqv(JToken payload)
+            internal Task<JToken> PlayerList(JToken payload)
             {
                 PlayerListRequest req = payload?.ToObject<PlayerListRequest>() ?? new PlayerListRequest();
                 string[] customVarNames = NormalizePublicCVarNames(req.CustomVarNames);
@@ -344,10 +344,10 @@ namespace CylaLix.Agent
                 return Task.FromResult(JToken.FromObject(new PlayerListResponse { Players = players }));
             }
 
-            internal Task<JToken> aqw(JToken _) => Task.FromResult(JToken.FromObject(SnapshotPlayerCVarCatalog()));
+            internal Task<JToken> PlayerCVarCatalog(JToken _) => Task.FromResult(JToken.FromObject(SnapshotPlayerCVarCatalog()));
 
             // ---- XUi Studio snapshot ----
-            internal Task<JToken> aqx(JToken payload)
+            internal Task<JToken> XuiStudioSnapshot(JToken payload)
             {
                 XuiStudioSnapshotRequest req = payload?.ToObject<XuiStudioSnapshotRequest>() ?? new XuiStudioSnapshotRequest();
                 string locationPrivacy = NormalizeStudioLocationPrivacy(req.LocationPrivacy);
@@ -380,7 +380,7 @@ namespace CylaLix.Agent
             }
 
             // ---- XUi Studio wallet sync ----
-            internal Task<JToken> aqy(JToken payload)
+            internal Task<JToken> SyncXuiWallets(JToken payload)
             {
                 SyncXuiWalletsRequest req = payload?.ToObject<SyncXuiWalletsRequest>() ?? new SyncXuiWalletsRequest();
                 int applied = 0;
