@@ -222,7 +222,7 @@ namespace CylaLix.Agent
             if (V3Compat.ContainerBool(storage, "bTouched", out var modern)) return true;
             if (modern) return false;
             var grid = V3Compat.GetMember(storage, "ItemGrid") ?? V3Compat.GetMember(storage, "itemGrid");
-            return grid != null && V3Compat.ContainerBool(grid, "Touched", out var value) && value;
+            return grid != null && V3Compat.ContainerBool(grid, "Touched", out var found) && found;
         }
 
         private static void ReadPostfix(object __instance, ReadState __state, bool __runOriginal)

@@ -771,11 +771,11 @@ namespace CylaLix.Agent
 
         private static bool IsPlayerStorage(object container)
         {
-            bool hasPlayerStorage = V3Compat.ContainerBool(container, "bPlayerStorage", out bool playerStorage);
-            bool hasBackpack = V3Compat.ContainerBool(container, "bPlayerBackpack", out bool backpack);
-            // A box counts only if it reports a player-storage flag that is true and has no
-            // backpack flag at all. Containers that expose neither flag are excluded.
-            return hasPlayerStorage && playerStorage && !hasBackpack;
+            bool playerStorage = V3Compat.ContainerBool(container, "bPlayerStorage", out bool hasPlayerStorage);
+            bool backpack = V3Compat.ContainerBool(container, "bPlayerBackpack", out bool hasBackpack);
+            // A box counts only if it reports a player-storage flag that is true and no backpack
+            // flag that is true. Containers that expose neither flag are excluded.
+            return hasPlayerStorage && playerStorage && !backpack;
         }
 
         internal static bool IsBusy(TileEntity entity, object container)

@@ -272,7 +272,7 @@ namespace AutoSorter
                 TileEntity targetEntity = world.GetTileEntity(candidate.Position);
                 // The target is re-read at transfer time because the tile entity found by
                 // FindCandidates may have been replaced or changed since.
-                if (!TryGetContainer(targetEntity, out object targetContainer) || !V3Compat.ContainerBool(targetContainer, "bPlayerStorage", out bool playerStorage) || !playerStorage)
+                if (!TryGetContainer(targetEntity, out object targetContainer) || !V3Compat.ContainerBool(targetContainer, "bPlayerStorage", out bool hasPlayerStorage) || !hasPlayerStorage)
                 {
                     continue;
                 }
@@ -351,7 +351,7 @@ namespace AutoSorter
                         {
                             continue;
                         }
-                        if (!TryGetContainer(entity, out object container) || !V3Compat.ContainerBool(container, "bPlayerStorage", out bool playerStorage) || !playerStorage)
+                        if (!TryGetContainer(entity, out object container) || !V3Compat.ContainerBool(container, "bPlayerStorage", out bool hasPlayerStorage) || !hasPlayerStorage)
                         {
                             continue;
                         }
