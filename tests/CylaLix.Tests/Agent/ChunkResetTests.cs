@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>Chunk reset, POI reset, region files, the fight arena and the world epoch (issue 12).</summary>
+    /// <summary>Chunk reset, POI reset, region files, the fight arena and the world epoch.</summary>
     public class ChunkResetTests
     {
         private static JObject Area(int x1, int z1, int x2, int z2, string confirmation = "") =>

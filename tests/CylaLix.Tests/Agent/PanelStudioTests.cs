@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>The XUi Studio window of sync_panel (issue 28), through the router.</summary>
+    /// <summary>The XUi Studio window of sync_panel, through the router.</summary>
     public class PanelStudioTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>Panel-driven windows, wallets and the market policy (issue 11), through the router.</summary>
+    /// <summary>Panel-driven windows, wallets and the market policy, through the router.</summary>
     public class PanelWindowTests
     {
         [Fact]

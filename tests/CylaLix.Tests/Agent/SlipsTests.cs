@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>Slips seen by use (issue 27) whose jobs no other test drives with the case that shows them.</summary>
+    /// <summary>Slips seen by use whose jobs no other test drives with the case that shows them.</summary>
     public class SlipsTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>Jobs that wait for the game server's own behaviour (issue 29, items 1–5).</summary>
+    /// <summary>Jobs that wait for the game server's own behaviour.</summary>
     public class StandIn1Tests
     {
         [Fact]

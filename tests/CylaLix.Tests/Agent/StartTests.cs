@@ -140,7 +140,7 @@ namespace CylaLix.Tests.Agent
             finally { Log.LogCallbacks -= listen; }
         }
 
-        // ---- RPC names joined to their bodies (issue 22) ----
+        // ---- RPC names joined to their bodies ----
 
         [Fact]
         public void DependencyRpcsReachTheirBodiesUnderTheRpcNames()

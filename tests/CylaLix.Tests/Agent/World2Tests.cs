@@ -6,7 +6,7 @@ using Xunit;
 namespace CylaLix.Tests.Agent
 {
     /// <summary>
-    /// The rest of issues 10 and 11: the POI voxel preview, the XUI live cvars of sync_panel and the
+    /// The POI voxel preview, the XUI live cvars of sync_panel and the
     /// item removal through the game-event sequences installed at game start.
     /// </summary>
     public class World2Tests

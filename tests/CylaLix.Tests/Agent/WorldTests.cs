@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CylaLix.Tests.Agent
 {
-    /// <summary>World stats, host info and the web map (issue 10), through the router, console and chat.</summary>
+    /// <summary>World stats, host info and the web map, through the router, console and chat.</summary>
     public class WorldTests
     {
         private static string ChatLines(string name) =>
