@@ -319,18 +319,18 @@ namespace CylaLix.Agent
             try
             {
                 if (_client != null)
-                _client.RaiseEvent("player_joined", new PlayerJoinedEvent
-                {
-                    EntityId = client.entityId,
-                    Name = client.playerName ?? "",
-                    PlatformId = client.PlatformId?.ReadablePlatformUserIdentifier ?? "",
-                    SteamId = ResolveSteam64(client),
-                    Ip = client.ip,
-                    RespawnType = data.RespawnType.ToString(),
-                    EosId = client.CrossplatformId?.ReadablePlatformUserIdentifier ?? "",
-                    ZombieKills = (GameManager.Instance?.World?.GetEntity(client.entityId) as EntityPlayer)?.KilledZombies,
-                    PlayerKills = (GameManager.Instance?.World?.GetEntity(client.entityId) as EntityPlayer)?.KilledPlayers
-                });
+                    _client.RaiseEvent("player_joined", new PlayerJoinedEvent
+                    {
+                        EntityId = client.entityId,
+                        Name = client.playerName ?? "",
+                        PlatformId = client.PlatformId?.ReadablePlatformUserIdentifier ?? "",
+                        SteamId = ResolveSteam64(client),
+                        Ip = client.ip,
+                        RespawnType = data.RespawnType.ToString(),
+                        EosId = client.CrossplatformId?.ReadablePlatformUserIdentifier ?? "",
+                        ZombieKills = (GameManager.Instance?.World?.GetEntity(client.entityId) as EntityPlayer)?.KilledZombies,
+                        PlayerKills = (GameManager.Instance?.World?.GetEntity(client.entityId) as EntityPlayer)?.KilledPlayers
+                    });
             }
             catch (Exception ex) { Log.Warning("[CylaLix] OnPlayerSpawned: " + ex.Message); }
             try { LastSeen.MarkOnline(client.PlatformId?.ReadablePlatformUserIdentifier, client.playerName); }
