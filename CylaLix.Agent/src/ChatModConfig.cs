@@ -251,10 +251,10 @@ namespace CylaLix.Agent
             Config cfg = null;
             if (!string.IsNullOrWhiteSpace(json))
             {
-                // A parse failure or blank input leaves cfg null, and Apply then stores and saves
-                // the defaults, replacing the current settings.
+                // Blank input leaves cfg null, and Apply then stores and saves the defaults; a parse
+                // failure keeps the current settings.
                 try { cfg = JsonConvert.DeserializeObject<Config>(json); }
-                catch (Exception e) { Log.Warning("[CylaLix] ChatModConfig ApplyJson parse failed: " + e.Message); }
+                catch (Exception e) { Log.Warning("[CylaLix] ChatModConfig ApplyJson parse failed: " + e.Message); return; }
             }
             Apply(cfg ?? new Config());
         }

@@ -46,6 +46,11 @@ namespace CylaLix.Tests.Agent
                 Assert.DoesNotContain(Heard("ModBob"), l => l.Contains("zzzz"));
                 Assert.Contains(Heard("ModAlice"), l => l.Contains("40"));
                 AgentServer.WaitEvent("chat_message", n, p => (string)p["senderName"] == "ModAlice" && (string)p["moderationAction"] == "blocked");
+
+                // A config the panel sends malformed keeps the rules in force.
+                AgentServer.Rpc("sync_chat_mod", new JObject { ["config"] = "{ \"maxChatLength\": " });
+                Chat("ModAlice", "gronk again");
+                Assert.Contains("[FF8800]*** again[-]", Heard("ModBob"));
             }
             finally { ChatMod(new JObject()); }
         }
